@@ -1,0 +1,80 @@
+/*
+ * The program's start: takes the admin and server flags, loads rvtmcp.config.json, and runs the
+ * admin console, the MCP server over stdio, or both. Standard output carries only the protocol;
+ * logs go to standard error and DiagnosticLog. The registered tool set is worked out here once, so
+ * the server, the admin console and the batch checks of MetaTools see the same tools.
+ */
+using System.Reflection;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using ModelContextProtocol.Protocol;
+using ModelContextProtocol.Server;
+using RvtMcp.Plugin;
+using RvtMcp.Server.Admin;
+
+namespace RvtMcp.Server;
+
+internal static class Program
+{
+    internal static string ServerVersion { get; } =
+        typeof(Program).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+        ?? typeof(Program).Assembly.GetName().Version?.ToString() ?? "0.0.0";
+
+    internal static async Task Main(string[] args)
+    {
+        var admin = AdminHost.ParseArguments(ref args);
+        var config = RvtMcpConfig.Load(RvtMcpConfig.DefaultConfigFilePath);
+        config.ApplyArguments(args);
+        ServerState.Config = config;
+        DiagnosticLog.MaintainLegacyLogs();
+        if (config.IsConfigCorrupt)
+            DiagnosticLog.Write("Startup", "rvtmcp.config.json could not be read: " + config.ConfigLoadError);
+
+        if (admin.AdminOnly)
+        {
+            await AdminHost.RunAsync(config, admin);
+            return;
+        }
+        if (admin.Enabled) AdminHost.StartBackground(config, admin);
+        await RunServerAsync(config);
+    }
+
+    private static async Task RunServerAsync(RvtMcpConfig config)
+    {
+        var toolsets = ToolsetFilter.Resolve(config);
+        var builder = Host.CreateApplicationBuilder(Array.Empty<string>());
+        builder.Logging.ClearProviders();
+        builder.Logging.AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
+        var mcp = builder.Services
+            .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
+            .WithStdioServerTransport()
+            .WithTools(CreateRegisteredTools(toolsets, config));
+        await builder.Build().RunAsync();
+    }
+
+    /// <summary>
+    /// The tool methods of every tool type whose toolset is enabled; the code-module types only as
+    /// CodeModuleToolRegistration picks them, and revit_send_code_to_revit not at all on a
+    /// read-only server or with sending code disabled.
+    /// </summary>
+    internal static IEnumerable<MethodInfo> ResolveRegisteredToolMethods(HashSet<string> toolsets, RvtMcpConfig config)
+    {
+        var types = typeof(Program).Assembly.GetTypes()
+            .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null
+                && t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name));
+        bool sendCode = !config.ReadOnlyOrDefault && config.EnableSendCodeOrDefault;
+        return types
+            .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly))
+            .Where(m => m.GetCustomAttribute<McpServerToolAttribute>() is { } tool
+                && (sendCode || tool.Name != "revit_send_code_to_revit"))
+            .ToList();
+    }
+
+    internal static IEnumerable<McpServerTool> CreateRegisteredTools(HashSet<string> toolsets, RvtMcpConfig config) =>
+        ResolveRegisteredToolMethods(toolsets, config)
+            .Select(m => m.IsStatic
+                ? McpServerTool.Create(m)
+                : McpServerTool.Create(m, _ => Activator.CreateInstance(m.DeclaringType!)!))
+            .ToList();
+}
