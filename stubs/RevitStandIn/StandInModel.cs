@@ -1,0 +1,126 @@
+/*
+ * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
+ * elements and one dispatch from command name to handler. create_* adds an element and returns its
+ * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
+ * the held elements (only the given ids when the parameters name some), health answers ok, and
+ * every other command returns its name and the parameters it received. Every answer's data echoes
+ * the command and parameters. New commands are entries in Handlers.
+ */
+using Newtonsoft.Json.Linq;
+
+namespace RevitStandIn;
+
+/// <summary>One command as received; Emit sends an interim frame (event or progress) for it.</summary>
+public sealed record StandInCall(string Command, JObject Parameters, JObject Request, Func<JObject, Task> Emit);
+
+/// <summary>A handler's answer: data on success, or an error text; Mutated when the model changed.</summary>
+public sealed record StandInResult(JObject? Data, bool Mutated = false, string? Error = null)
+{
+    public static StandInResult Failed(string error) => new(null, false, error);
+}
+
+public sealed class StandInModel
+{
+    private static readonly string[] IdKeys = { "elementIds", "element_ids", "elementId", "element_id" };
+    private readonly object _gate = new();
+    private readonly SortedDictionary<long, JObject> _elements = new();
+    private long _lastId = 100000;
+
+    public StandInModel(StandInHost host)
+    {
+        Host = host;
+        Handlers = new Dictionary<string, Func<StandInCall, Task<StandInResult>>>(StringComparer.Ordinal)
+        {
+            ["delete_element"] = call => Task.FromResult(Delete(call)),
+            ["health"] = call => Task.FromResult(new StandInResult(new JObject
+            {
+                ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,
+            })),
+        };
+    }
+
+    public StandInHost Host { get; }
+    public string DocumentId { get; } = Guid.NewGuid().ToString();
+    public string DocumentTitle => "Stand-in model";
+
+    /// <summary>Commands by exact name; names not here fall to the create_/get_/list_ rules, then to the echo.</summary>
+    public Dictionary<string, Func<StandInCall, Task<StandInResult>>> Handlers { get; }
+
+    public Task<StandInResult> HandleAsync(StandInCall call)
+    {
+        if (Handlers.TryGetValue(call.Command, out var handler)) return handler(call);
+        if (call.Command.StartsWith("create_", StringComparison.Ordinal)) return Task.FromResult(Create(call));
+        if (call.Command.StartsWith("get_", StringComparison.Ordinal) || call.Command.StartsWith("list_", StringComparison.Ordinal))
+            return Task.FromResult(Read(call));
+        return Task.FromResult(new StandInResult(Echo(call)));
+    }
+
+    /// <summary>The command name and the parameters as received, to which handlers add their results.</summary>
+    public static JObject Echo(StandInCall call) => new() { ["command"] = call.Command, ["parameters"] = call.Parameters.DeepClone() };
+
+    private StandInResult Create(StandInCall call)
+    {
+        var element = new JObject
+        {
+            ["category"] = call.Command.Substring("create_".Length),
+            ["name"] = call.Parameters.Value<string>("name") ?? "",
+            ["parameters"] = call.Parameters.DeepClone(),
+        };
+        long id;
+        lock (_gate)
+        {
+            id = ++_lastId;
+            element.AddFirst(new JProperty("id", id));
+            _elements[id] = element;
+        }
+        var data = Echo(call);
+        data["elementId"] = id;
+        data["element"] = element.DeepClone();
+        return new StandInResult(data, Mutated: true);
+    }
+
+    private StandInResult Delete(StandInCall call)
+    {
+        if (Ids(call.Parameters) is not { } ids) return StandInResult.Failed("elementIds is required: an array of element ids.");
+        var deleted = new JArray();
+        var notFound = new JArray();
+        lock (_gate)
+            foreach (var id in ids)
+                (_elements.Remove(id) ? deleted : notFound).Add(id);
+        var data = Echo(call);
+        data["deleted"] = deleted;
+        data["not_found"] = notFound;
+        return new StandInResult(data, Mutated: deleted.Count > 0);
+    }
+
+    private StandInResult Read(StandInCall call)
+    {
+        var ids = Ids(call.Parameters);
+        var elements = new JArray();
+        var notFound = new JArray();
+        lock (_gate)
+        {
+            if (ids == null) foreach (var element in _elements.Values) elements.Add(element.DeepClone());
+            else foreach (var id in ids)
+                if (_elements.TryGetValue(id, out var element)) elements.Add(element.DeepClone());
+                else notFound.Add(id);
+        }
+        var data = Echo(call);
+        data["elements"] = elements;
+        data["count"] = elements.Count;
+        if (ids != null) data["not_found"] = notFound;
+        return new StandInResult(data);
+    }
+
+    /// <summary>The element ids the parameters name under one of the usual keys, or null.</summary>
+    private static List<long>? Ids(JObject parameters)
+    {
+        foreach (var key in IdKeys)
+            switch (parameters[key])
+            {
+                case JArray array: return array.Where(t => t.Type == JTokenType.Integer).Select(t => t.Value<long>()).ToList();
+                case JValue { Type: JTokenType.Integer } single: return new List<long> { single.Value<long>() };
+            }
+        return null;
+    }
+}
