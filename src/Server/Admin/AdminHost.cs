@@ -149,7 +149,7 @@ internal static class AdminHost
             var targets = Discovery.ReadTargets();
             return Results.Json(new
             {
-                server = new { name = "RVT-MCP", version = Program.ServerVersion, pid = Environment.ProcessId, transport = "stdio", adminPort = port, toolCount = tools.Count, readOnly = config.ReadOnlyOrDefault, uptimeSeconds = Environment.TickCount64 / 1000 },
+                server = new { name = "RVT-MCP", version = Program.ServerVersion, pid = Environment.ProcessId, transport = "stdio", adminPort = port, toolCount = tools.Count, readOnly = config.ReadOnlyOrDefault, uptimeSeconds = (long)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds },
                 config = new { target = config.Target, toolsets = config.Toolsets ?? new List<string>(), configPath = RvtMcpConfig.DefaultConfigFilePath, dataDir = Diagnostics.DataDir(), readOnly = config.ReadOnlyOrDefault, sendCode = config.EnableSendCodeOrDefault, toolbaker = config.EnableToolbakerOrDefault },
                 revit = new { installs = Discovery.RevitInstalls(), targets },
                 health = new { connected = targets.Count > 0, targetCount = targets.Count, warning = targets.Count == 0 ? "未检测到运行中的 Revit 插件；请打开 Revit 并在 Add-Ins 中启用 RvtMcp。" : null }
