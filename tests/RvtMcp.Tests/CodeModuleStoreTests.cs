@@ -44,4 +44,92 @@ public sealed class CodeModuleStoreTests : IDisposable
         var page = _store.ReadPage("", 0, 10);
         Assert.Equal(new[] { "current", "current" }, page.Items.Select(i => i.DependencyStatus));
     }
+
+    static string Code(Action call) => Assert.Throws<ScriptContractException>(call).ErrorCode;
+    static async Task<string> CodeAsync(Func<Task> call) => (await Assert.ThrowsAsync<ScriptContractException>(call)).ErrorCode;
+
+    [Fact]
+    public async Task DeleteIsRefusedWhileRequiredAndNeedsTheCurrentHash()
+    {
+        var walls = await Save("walls", "public static class Walls { }");
+        var report = await Save("report", "public static class Report { }", new[] { "walls" });
+        var wallsHash = walls.Record.Revision.Hash;
+        Assert.Equal("MODULE_IN_USE", Code(() => _store.Delete("walls", wallsHash)));
+        Assert.Equal("MODULE_CONFLICT", Code(() => _store.Delete("report", wallsHash)));
+        Assert.Equal("SCRIPT_INPUT_INVALID", Code(() => _store.Delete("report", null!)));
+        _store.Delete("report", report.Record.Revision.Hash.ToUpperInvariant());
+        _store.Delete("walls", wallsHash);
+        Assert.Empty(_store.List());
+    }
+
+    [Fact]
+    public async Task SaveChecksExpectedHashAndRequirementsBeforeCompiling()
+    {
+        var first = await Save("walls", "public static class Walls { }");
+        // A second save of a name that exists needs its hash; a new name must not be given one.
+        Assert.Equal("MODULE_CONFLICT", await CodeAsync(() => Save("walls", "public static class Walls2 { }")));
+        Assert.Equal("MODULE_CONFLICT", await CodeAsync(() => Save("other", "class O { }", expected: first.Record.Revision.Hash)));
+        Assert.Equal("MODULE_NOT_FOUND", await CodeAsync(() => Save("report", "class R { }", new[] { "missing" })));
+        Assert.Equal("SCRIPT_SOURCE_NOT_STORABLE", await CodeAsync(() => Save("secret", "var password = \"hunter22\";")));
+        var same = await Save("walls", "public static class Walls { }", expected: first.Record.Revision.Hash);
+        Assert.False(same.Changed);
+        var next = await Save("walls", "public static class Walls2 { }", expected: first.Record.Revision.Hash);
+        Assert.True(next.Changed);
+        Assert.NotEqual(first.Record.Revision.Hash, next.Record.Revision.Hash);
+        Assert.Equal(new[] { "walls" }, _store.List().Select(r => r.Revision.Name));
+    }
+
+    [Fact]
+    public async Task CyclesAreRefusedAndMovedDependenciesListAsChanged()
+    {
+        var a = await Save("a", "class A { }");
+        var b = await Save("b", "class B { }", new[] { "a" });
+        Assert.Equal("MODULE_CYCLE", await CodeAsync(() => Save("a", "class A { }", new[] { "b" }, a.Record.Revision.Hash)));
+        await Save("a", "class A2 { }", expected: a.Record.Revision.Hash);
+        var statuses = _store.ReadPage("", 0, 10).Items.ToDictionary(i => i.Record.Revision.Name, i => i.DependencyStatus);
+        Assert.Equal("current", statuses["a"]);
+        Assert.Equal("changed", statuses["b"]);
+    }
+
+    [Fact]
+    public async Task FailedCompileOrAbortedWriteStoresNothing()
+    {
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _store.SaveAsync("walls", "class W { }", "", null, null,
+            (_, _) => throw new InvalidOperationException("compile failed")));
+        Assert.Equal("SCRIPT_COMPILE_FAILED", await CodeAsync(() => _store.SaveAsync("walls", "class W { }", "", null, null,
+            (_, _) => Task.FromResult<CodeModuleCompilation>(null!))));
+        _store.WriteCheckpointForTests = step => { if (step == "after_head") throw new IOException("crash"); };
+        await Assert.ThrowsAsync<IOException>(() => Save("walls", "class W { }"));
+        Assert.Empty(_store.List());
+    }
+
+    [Fact]
+    public async Task DamagedSchemaIsReportedCorruptAndNotReset()
+    {
+        await Save("walls", "class W { }");
+        using (var connection = _db.OpenModuleConnection(false))
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = "ALTER TABLE code_modules DROP COLUMN signatures_json";
+            command.ExecuteNonQuery();
+        }
+        Assert.Equal("MODULE_STORE_CORRUPT", Code(() => _store.List()));
+        Assert.Equal("MODULE_STORE_CORRUPT", Code(() => new CodeModuleStore(new BakeDb(new BakePaths(_root))).List()));
+    }
+
+    [Fact]
+    public async Task ResolvedModulesTravelToThePluginWithMatchingIdentity()
+    {
+        await Save("walls", "public static class Walls {\r\n}\r\n");
+        await Save("report", "public static class Report { }", new[] { "walls" });
+        var modules = _store.Resolve(new[] { "report" }).Modules;
+        var input = new ScriptInput("return Walls.Count(data);", ScriptData.FromJson("{ \"a\" : 1 }"), new[] { "report" }, false, "legacy", "project");
+        var request = new ScriptWireRequest(input, modules);
+        var metadata = request.Metadata();
+        // What Revit receives is parsed back and checked against the metadata sent beside it.
+        var received = ScriptWireRequest.Parse(request.Parameters().ToString());
+        received.ValidateMetadata(metadata.ToJson());
+        Assert.Equal(ScriptData.FromJson("{\"a\":1}").Hash, metadata.DataHash);
+        Assert.Equal(modules.Select(m => m.Hash), received.Modules.Select(m => m.Hash));
+    }
 }
