@@ -50,6 +50,15 @@ internal static class Program
             .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
             .WithStdioServerTransport()
             .WithTools(CreateRegisteredTools(toolsets, config));
+        // Gateway: the configured target, and one TargetCallContext around each tool call.
+        RevitTargetBinding.Configure(config.Target);
+        mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next =>
+            new McpRequestHandler<CallToolRequestParams, CallToolResult>(async (request, ct) =>
+            {
+                using var call = TargetCallContext.Begin(request.Server?.ClientInfo?.Name, ct);
+                if (call.ClientNameResolved) ToolGateway.ClientName = call.ClientName;
+                return await next(request, ct);
+            })));
         await builder.Build().RunAsync();
     }
 
