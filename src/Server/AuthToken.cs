@@ -29,22 +29,17 @@ internal static class AuthToken
         : AdminHost.Discovery.DataDir();
 
     /// <summary>
-    /// Every readable descriptor in the folder, one per pid: a per-instance file wins over a
-    /// legacy one. Files that cannot be read or lack a pid are skipped.
+    /// Every readable descriptor in the folder, ordered by pid; a legacy file counts only when no
+    /// per-instance file names its pid. Files that cannot be read or lack a pid are skipped.
     /// </summary>
     internal static List<TargetDescriptor> ReadAll(string? directory = null)
     {
         var dir = directory ?? DiscoveryDir();
-        var byPid = new Dictionary<int, TargetDescriptor>();
         if (!Directory.Exists(dir)) return new List<TargetDescriptor>();
-        foreach (var path in Directory.GetFiles(dir, "revit-*.json").OrderBy(p => p, StringComparer.OrdinalIgnoreCase))
-        {
-            var descriptor = Read(path);
-            if (descriptor == null) continue;
-            if (descriptor.Source == DescriptorSource.Legacy && byPid.ContainsKey(descriptor.Pid)) continue;
-            byPid[descriptor.Pid] = descriptor;
-        }
-        return byPid.Values.OrderBy(d => d.Pid).ToList();
+        var all = Directory.GetFiles(dir, "revit-*.json").Select(Read).OfType<TargetDescriptor>().ToList();
+        return all.Where(d => d.Source == DescriptorSource.PerInstance
+                || !all.Any(o => o.Source == DescriptorSource.PerInstance && o.Pid == d.Pid))
+            .OrderBy(d => d.Pid).ThenBy(d => d.HostYear).ToList();
     }
 
     /// <summary>The descriptor the process with this pid and host year wrote, or null.</summary>
