@@ -12,6 +12,7 @@ using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using RvtMcp.Plugin;
 using RvtMcp.Server.Admin;
+using RvtMcp.Server.Prompts;
 
 namespace RvtMcp.Server;
 
@@ -50,7 +51,27 @@ internal static class Program
             .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
             .WithStdioServerTransport()
             .WithTools(CreateRegisteredTools(toolsets, config));
+        // Workflow skills and prompts, with their request logging.
+        var observer = new McpSessionObserver();
+        RevitSkills.Register(mcp, toolsets, config, observer);
+        PromptRequestLogging.Register(mcp, observer);
+        mcp.WithPrompts(WorkflowCatalog.All.Select(CreateWorkflowPrompt).ToList());
         await builder.Build().RunAsync();
+    }
+
+    /// <summary>
+    /// A workflow's prompt: its name and optional argument from the catalogue, rendered per request.
+    /// </summary>
+    private static McpServerPrompt CreateWorkflowPrompt(WorkflowDefinition def)
+    {
+        var prompt = McpServerPrompt.Create(
+            (RequestContext<GetPromptRequestParams> request) => WorkflowCatalog.RenderForPrompt(def.Id,
+                def.ArgName != null && request.Params?.Arguments?.TryGetValue(def.ArgName, out var arg) == true
+                    && arg.ValueKind == System.Text.Json.JsonValueKind.String ? arg.GetString() : null),
+            new McpServerPromptCreateOptions { Name = def.PromptName, Description = def.Description });
+        if (def.ArgName != null)
+            prompt.ProtocolPrompt.Arguments = [new PromptArgument { Name = def.ArgName, Required = false, Description = "Optional. Default: " + def.DefaultPromptArg }];
+        return prompt;
     }
 
     /// <summary>

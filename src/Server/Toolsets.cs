@@ -23,6 +23,7 @@ internal static class ToolsetFilter
     internal static readonly IReadOnlyList<string> KnownToolsets = typeof(ToolsetFilter).Assembly.GetTypes()
         .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null)
         .Select(t => t.GetCustomAttribute<ToolsetAttribute>()?.Name)
+        .Concat(Prompts.WorkflowCatalog.All.SelectMany(w => w.RequiredToolsets))
         .Where(n => !string.IsNullOrEmpty(n))
         .Select(n => n!)
         .Distinct(StringComparer.OrdinalIgnoreCase)

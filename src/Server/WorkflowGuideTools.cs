@@ -50,8 +50,8 @@ public class WorkflowGuideTools
         // Null, empty and whitespace-only names all produce the listing.
         if (string.IsNullOrWhiteSpace(name))
         {
-            // The listing request is still logged, with no definition and userSkill false.
-            PromptRequestLogging.LogWorkflowTool(name, null, sessionId, client, userSkill: false);
+            // The listing request is still logged, with no definition and matchedUserSkill false.
+            PromptRequestLogging.LogWorkflowTool(name, null, sessionId, client, matchedUserSkill: false);
             var list = new System.Collections.Generic.List<object>();
             // Built-in guides come first in the list. The out reason from IsAvailable is
             // discarded, so only the boolean reaches the client.
@@ -97,19 +97,19 @@ public class WorkflowGuideTools
         // to the bundled guide.
         if (Prompts.WorkflowCatalog.TryFind(name, out var foundDef))
         {
-            PromptRequestLogging.LogWorkflowTool(name, foundDef, sessionId, client, userSkill: false);
+            PromptRequestLogging.LogWorkflowTool(name, foundDef, sessionId, client, matchedUserSkill: false);
             return Prompts.WorkflowCatalog.RenderBody(foundDef, toolsets, config);
         }
 
         // Reached only when no built-in matched.
         if (Prompts.UserSkillStore.TryFind(name, out var foundSkill))
         {
-            PromptRequestLogging.LogWorkflowTool(name, null, sessionId, client, userSkill: true);
+            PromptRequestLogging.LogWorkflowTool(name, null, sessionId, client, matchedUserSkill: true);
             return Prompts.UserSkillStore.RenderBody(foundSkill, toolsets, config);
         }
 
         // Unknown names are logged too, so failed lookups can be traced.
-        PromptRequestLogging.LogWorkflowTool(name, null, sessionId, client, userSkill: false);
+        PromptRequestLogging.LogWorkflowTool(name, null, sessionId, client, matchedUserSkill: false);
         // Lists every known name from both sources, so the client can retry with a valid one.
         var known = Prompts.WorkflowCatalog.All.Select(w => w.Id)
             .Concat(Prompts.UserSkillStore.ListAll().Select(u => u.Name)).ToArray();
