@@ -51,12 +51,21 @@ internal static class Program
             .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
             .WithStdioServerTransport()
             .WithTools(CreateRegisteredTools(toolsets, config));
-        // Workflow skills and prompts, with their request logging.
         var observer = new McpSessionObserver();
+        AddWorkflows(mcp, toolsets, config, observer);
+        await builder.Build().RunAsync();
+    }
+
+    /// <summary>
+    /// The workflow skills (built-in and user) and the six workflow prompts, with their request
+    /// logging.
+    /// </summary>
+    internal static IMcpServerBuilder AddWorkflows(IMcpServerBuilder mcp, HashSet<string> toolsets, RvtMcpConfig config,
+        McpSessionObserver? observer)
+    {
         RevitSkills.Register(mcp, toolsets, config, observer);
         PromptRequestLogging.Register(mcp, observer);
-        mcp.WithPrompts(WorkflowCatalog.All.Select(CreateWorkflowPrompt).ToList());
-        await builder.Build().RunAsync();
+        return mcp.WithPrompts(WorkflowCatalog.All.Select(CreateWorkflowPrompt).ToList());
     }
 
     /// <summary>
