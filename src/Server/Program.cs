@@ -50,6 +50,10 @@ internal static class Program
             .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
             .WithStdioServerTransport()
             .WithTools(CreateRegisteredTools(toolsets, config));
+        var observer = new McpSessionObserver();
+        McpFeatureLogging.Register(mcp, observer);
+        builder.Services.AddHostedService(_ => new SpillCleanupService(() => ResponseSpillCleanup.Run(
+            ResponseSpillCleanup.Folder(AdminHost.Discovery.DataDir()), DateTime.UtcNow)));
         await builder.Build().RunAsync();
     }
 
