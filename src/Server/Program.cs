@@ -52,6 +52,9 @@ internal static class Program
             .WithStdioServerTransport()
             .WithTools(CreateRegisteredTools(toolsets, config));
         var observer = new McpSessionObserver();
+        McpFeatureLogging.Register(mcp, observer);
+        builder.Services.AddHostedService(_ => new SpillCleanupService(() => ResponseSpillCleanup.Run(
+            ResponseSpillCleanup.Folder(AdminHost.Discovery.DataDir()), DateTime.UtcNow)));
         AddWorkflows(mcp, toolsets, config, observer);
         await builder.Build().RunAsync();
     }
