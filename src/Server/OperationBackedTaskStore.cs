@@ -862,7 +862,7 @@ namespace RvtMcp.Server
                     {
                         new TextContentBlock { Text = recovered.ToString(Newtonsoft.Json.Formatting.Indented) }
                     }
-                }, ModelContextProtocol.McpJsonUtilities.GetTypeInfo<CallToolResult>(ModelContextProtocol.McpJsonUtilities.ProtocolOptions));
+                }, ModelContextProtocol.McpJsonUtilities.GetTypeInfo<CallToolResult>(ModelContextProtocol.McpJsonUtilities.DefaultOptions));
 
                 var statusMessage = interrupted
                     ? $"Recovered interrupted operation from ledger (operationId={taskId}, execution=interrupted_unknown); inspect revit_get_operation_status before retrying."

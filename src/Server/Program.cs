@@ -65,6 +65,10 @@ internal static class Program
                 if (call.ClientNameResolved) ToolGateway.ClientName = call.ClientName;
                 return await next(request, ct);
             })));
+        // Each tool call's collected changes, report reminder and size limit; reminders only where the report tool is served.
+        bool reports = ResolveRegisteredToolMethods(toolsets, config).Any(m => m.GetCustomAttribute<McpServerToolAttribute>()?.Name == RuntimeToolFilter.ReportTool);
+        var reminder = new AgentReportReminder(() => reports);
+        mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next => RuntimeToolFilter.Create(next, reminder)));
         await builder.Build().RunAsync();
     }
 

@@ -1,6 +1,6 @@
 /*
  * Decides for each tool call whether the tasks extension may run it as a background task: the
- * listed export and clash tools get AllowTask, and every other call gets RequireImmediate.
+ * listed export and clash tools get Optional, and every other call gets Synchronous.
  * Register plugs this selector and a task store into the server builder.
  */
 using Microsoft.Extensions.DependencyInjection;
@@ -31,12 +31,12 @@ internal static class RevitTaskSupport
         // Names are matched ordinally, so a name that differs only in case runs immediately.
         if (!string.IsNullOrEmpty(name) && TaskEnabledTools.Contains(name!))
         {
-            // The log records whether the client opted into a task, but AllowTask is returned
+            // The log records whether the client opted into a task, but Optional is returned
             // either way.
             McpFeatureLogging.LogTaskEligible(name!, McpFeatureLogging.HasTaskOptIn(request.Server, request.JsonRpcRequest), request.Server, request.JsonRpcRequest);
-            return McpTaskExecutionMode.AllowTask;
+            return McpTaskExecutionMode.Optional;
         }
-        return McpTaskExecutionMode.RequireImmediate;
+        return McpTaskExecutionMode.Synchronous;
     }
 
     /// <summary>

@@ -6,11 +6,14 @@
  * CallAsync gives the reply as JSON text and turns every target failure into a JSON envelope;
  * SendToRevit gives the reply object with the command's data fields at its top level and throws.
  * Replies carry the summaries of earlier operations that finished since (_previousOperation) and,
- * once, the notice that declared dialog answers were dropped (_dialogAnswers).
+ * once, the notice that declared dialog answers were dropped (_dialogAnswers). While a request
+ * waits for the user in a Revit dialog, other calls are refused (REVIT_BUSY, naming it in
+ * blockedBy) and nothing is sent.
  */
 using Dalnorix.Targeting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using RvtMcp.Failures;
 using RvtMcp.Plugin;
 using RvtMcp.Scripting;
 using RvtMcp.Server.Memory;
@@ -76,7 +79,10 @@ internal static class ToolGateway
     {
         var reply = await SendCoreAsync(command, ToParameters(parameters), timeoutSeconds, verification, metadata, true);
         if (reply.Value<string>("error") is { } error && error.StartsWith("Unknown command:", StringComparison.Ordinal))
+        {
+            ReturnCarried(reply);
             throw new InvalidOperationException(error);
+        }
         if (reply["data"] is JObject data)
         {
             reply.Remove("data");
@@ -102,6 +108,14 @@ internal static class ToolGateway
                 target[field] = source[field]!.DeepClone();
                 source.Remove(field);
             }
+    }
+
+    /// <summary>Hands back the once-only fields of a reply that does not reach its caller, so a later reply carries them.</summary>
+    internal static void ReturnCarried(JObject reply)
+    {
+        if (reply["_previousOperation"] is JArray previous)
+            PreviousOperations.Return(previous.Select(p => p.Value<string>("operationId")).OfType<string>().ToList());
+        if (reply["_dialogAnswers"] is JObject notice) DialogAnswers.ReturnNotice(notice);
     }
 
     /// <summary>
@@ -154,6 +168,7 @@ internal static class ToolGateway
             call.PinnedGeneration = plan.EffectiveGeneration;
         }
         var connection = await ConnectAsync(plan, call, ct);
+        if (connection.WaitingForUser is { } blocking) return Blocked(blocking);
 
         bool isWrite = !ToolReadPolicy.IsReadOnly(command);
         var operationId = Guid.NewGuid().ToString("N");
@@ -214,6 +229,27 @@ internal static class ToolGateway
         PreviousOperations.Attach(reply);
         if (DialogAnswers.TakeNotice() is { } notice) reply["_dialogAnswers"] = notice;
         return reply;
+    }
+
+    /// <summary>
+    /// The refusal for a call made while another request waits for the user in a Revit dialog:
+    /// nothing is sent, and blockedBy names that operation and its dialog.
+    /// </summary>
+    private static JObject Blocked(GatewayPendingRequest blocking)
+    {
+        var operation = GatewayPendingRequest.NotStarted(Guid.NewGuid().ToString("N"));
+        var blockedBy = operation["blockedBy"] = blocking.BlockedBy();
+        if (blockedBy["dialog"] is JObject dialog && dialog.Value<string>("kind") == "window")
+        {
+            operation["window"] = new JObject { ["title"] = dialog["title"]?.DeepClone() };
+            operation["nextStep"] = FailureCapture.WindowBlockedNextStep;
+        }
+        else operation["nextStep"] = FailureCapture.NotStartedNextStep;
+        return new JObject
+        {
+            ["success"] = false, ["_operation"] = operation,
+            ["error"] = $"REVIT_BUSY: operation {blocking.OperationId} waits for the user in a Revit dialog; this call was not sent.",
+        };
     }
 
     /// <summary>The connection to the planned instance: the open one when it is that instance, else a new one.</summary>

@@ -3,7 +3,9 @@
  * the data folder as one Revit instance and answers the gateway's commands from a small in-memory
  * model. Arguments: --year <yyyy> (default 2025), --data-dir <folder> (default the data folder
  * under local application data), --transport tcp|pipe, --port <n> (tcp, default any free port),
- * --token <text> (default random). It runs until Ctrl+C or SIGTERM and then removes its discovery file.
+ * --token <text> (default random), --dialog-seconds <n> (how long show_message's box stays open,
+ * default 5), --export-seconds <n> (how long export_* and clash_detection run, default 0). It runs
+ * until Ctrl+C or SIGTERM and then removes its discovery file.
  */
 using System.Runtime.InteropServices;
 
@@ -41,6 +43,8 @@ public sealed class StandInOptions
     public string Transport { get; set; } = "tcp";
     public int Port { get; set; }
     public string Token { get; set; } = Guid.NewGuid().ToString("N");
+    public double DialogSeconds { get; set; } = 5;
+    public double ExportSeconds { get; set; }
 
     public static StandInOptions Parse(string[] args)
     {
@@ -55,9 +59,15 @@ public sealed class StandInOptions
                 case "--transport": options.Transport = Next() is var t && t is "tcp" or "pipe" ? t : throw new ArgumentException("--transport is tcp or pipe."); break;
                 case "--port": options.Port = int.TryParse(Next(), out var p) && p is >= 0 and <= 65535 ? p : throw new ArgumentException("--port takes 0-65535."); break;
                 case "--token": options.Token = Next(); break;
-                default: throw new ArgumentException("Unknown argument " + args[i] + ". Use --year, --data-dir, --transport, --port, --token.");
+                case "--dialog-seconds": options.DialogSeconds = Seconds(Next(), "--dialog-seconds"); break;
+                case "--export-seconds": options.ExportSeconds = Seconds(Next(), "--export-seconds"); break;
+                default: throw new ArgumentException("Unknown argument " + args[i] + ". Use --year, --data-dir, --transport, --port, --token, --dialog-seconds, --export-seconds.");
             }
         }
         return options;
     }
+
+    private static double Seconds(string text, string name) =>
+        double.TryParse(text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var s) && s is >= 0 and <= 3600
+            ? s : throw new ArgumentException(name + " takes 0-3600 seconds.");
 }

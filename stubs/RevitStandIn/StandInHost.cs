@@ -43,6 +43,7 @@ public sealed class StandInHost : IDisposable
     public string TargetId { get; }
     public string PipeName { get; }
     public int Year => _options.Year;
+    public StandInOptions Options => _options;
     public int Port { get; private set; }
     public StandInModel Model { get; }
     /// <summary>Every request that passed the token check, in arrival order.</summary>

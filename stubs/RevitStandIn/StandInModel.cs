@@ -2,9 +2,12 @@
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
- * the held elements (only the given ids when the parameters name some), health answers ok, and
- * every other command returns its name and the parameters it received. Every answer's data echoes
- * the command and parameters. New commands are entries in Handlers.
+ * the held elements (only the given ids when the parameters name some), health answers ok,
+ * show_message stands for Revit's message box (a dialog_wait event of kind window, then after
+ * --dialog-seconds a window_closed event and the answer), export_* and clash_detection take
+ * --export-seconds before they answer, and every other command returns its name and the parameters
+ * it received. Every answer's data echoes the command and parameters. New commands are entries in
+ * Handlers.
  */
 using Newtonsoft.Json.Linq;
 
@@ -36,6 +39,7 @@ public sealed class StandInModel
             {
                 ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,
             })),
+            ["show_message"] = ShowMessageAsync,
         };
     }
 
@@ -52,7 +56,43 @@ public sealed class StandInModel
         if (call.Command.StartsWith("create_", StringComparison.Ordinal)) return Task.FromResult(Create(call));
         if (call.Command.StartsWith("get_", StringComparison.Ordinal) || call.Command.StartsWith("list_", StringComparison.Ordinal))
             return Task.FromResult(Read(call));
+        if (call.Command.StartsWith("export_", StringComparison.Ordinal) || call.Command == "clash_detection")
+            return RunLongAsync(call);
         return Task.FromResult(new StandInResult(Echo(call)));
+    }
+
+    /// <summary>An export or clash run: it takes --export-seconds, then answers with the echo.</summary>
+    private async Task<StandInResult> RunLongAsync(StandInCall call)
+    {
+        await Task.Delay(TimeSpan.FromSeconds(Host.Options.ExportSeconds));
+        return new StandInResult(Echo(call));
+    }
+
+    /// <summary>
+    /// The message box: announces a window dialog with a fresh appearance id and waits for the user,
+    /// who here closes it after --dialog-seconds; the close is announced before the answer.
+    /// </summary>
+    private async Task<StandInResult> ShowMessageAsync(StandInCall call)
+    {
+        var appearanceId = Guid.NewGuid().ToString("N");
+        await call.Emit(new JObject
+        {
+            ["frame"] = "event", ["event"] = "dialog_wait",
+            ["payload"] = new JObject
+            {
+                ["dialog"] = new JObject
+                {
+                    ["kind"] = "window", ["appearanceId"] = appearanceId,
+                    ["title"] = call.Parameters.Value<string>("title") ?? "Revit",
+                    ["text"] = call.Parameters.Value<string>("message") ?? "",
+                },
+            },
+        });
+        await Task.Delay(TimeSpan.FromSeconds(Host.Options.DialogSeconds));
+        await call.Emit(new JObject { ["frame"] = "event", ["event"] = "window_closed", ["appearanceId"] = appearanceId });
+        var data = Echo(call);
+        data["closed"] = true;
+        return new StandInResult(data);
     }
 
     /// <summary>The command name and the parameters as received, to which handlers add their results.</summary>
