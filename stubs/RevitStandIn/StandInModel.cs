@@ -2,9 +2,10 @@
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
- * the held elements (only the given ids when the parameters name some), health answers ok, and
- * every other command returns its name and the parameters it received. Every answer's data echoes
- * the command and parameters. New commands are entries in Handlers.
+ * the held elements (only the given ids when the parameters name some), health answers ok,
+ * report_task_result adds a new report id, and every other command returns its name and the
+ * parameters it received. Every answer's data echoes the command and parameters. New commands are
+ * entries in Handlers.
  */
 using Newtonsoft.Json.Linq;
 
@@ -36,6 +37,13 @@ public sealed class StandInModel
             {
                 ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,
             })),
+            // A filed report gets a new 32-hex report id, as revit_show_report takes it.
+            ["report_task_result"] = call =>
+            {
+                var data = Echo(call);
+                data["report_id"] = Guid.NewGuid().ToString("N");
+                return Task.FromResult(new StandInResult(data));
+            },
         };
     }
 
