@@ -9,6 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
+using Newtonsoft.Json.Linq;
 using RvtMcp.Plugin;
 using RvtMcp.Server;
 using RvtMcp.Server.Prompts;
@@ -16,8 +17,11 @@ using Xunit;
 
 namespace RvtMcp.Tests;
 
+// Sets the process-wide config and log folder, so it runs apart from other tests, as the gateway's do.
+[Collection("Gateway")]
 public sealed class PromptsAndSkillsTests : IDisposable
 {
+    private readonly string? _previousOverride = DiagnosticLog.LocalAppDataOverride;
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rvtmcp-skills-" + Guid.NewGuid().ToString("N"));
 
     public PromptsAndSkillsTests()
@@ -31,6 +35,9 @@ public sealed class PromptsAndSkillsTests : IDisposable
     public void Dispose()
     {
         UserSkillStore.SkillsDirOverride = null;
+        ServerState.Config = null;
+        DiagnosticLog.Flush();
+        DiagnosticLog.LocalAppDataOverride = _previousOverride;
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
@@ -104,6 +111,25 @@ public sealed class PromptsAndSkillsTests : IDisposable
         var builtIn = await client.ReadResourceAsync("skill://revit-stairs/SKILL.md");
         Assert.StartsWith("---\nname: revit-stairs\n", ((TextResourceContents)builtIn.Contents[0]).Text);
         await host.StopAsync();
+    }
+
+    [Fact]
+    public void GetWorkflowListsRendersAndNamesTheKnownOnAMiss()
+    {
+        Assert.Contains("\"ok\": true", WorkflowGuideTools.SaveSkill("my-check", "d", "Look at the doors."));
+
+        var list = JObject.Parse(WorkflowGuideTools.GetWorkflow());
+        Assert.Equal(new[] { "change", "getting_started", "model_audit", "pre_issue_check", "drawing_layout", "stairs", "my-check" },
+            list["workflows"]!.Select(w => (string)w["name"]!));
+        Assert.StartsWith("# Revit: create a stair", WorkflowGuideTools.GetWorkflow("revit-stairs"));
+        Assert.EndsWith("Look at the doors.", WorkflowGuideTools.GetWorkflow("skill://my-check/SKILL.md"));
+        var miss = JObject.Parse(WorkflowGuideTools.GetWorkflow("nope"));
+        Assert.StartsWith("INVALID_ARGUMENT", (string)miss["error"]!);
+        Assert.Contains("my-check", miss["available_workflows"]!.Select(n => (string)n!));
+
+        ServerState.Config = new RvtMcpConfig { ReadOnly = true };
+        Assert.Contains("READ_ONLY", WorkflowGuideTools.DeleteSkill("my-check"));
+        Assert.True(UserSkillStore.TryFind("my-check", out _));
     }
 
     [Fact]
