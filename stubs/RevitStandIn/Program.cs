@@ -37,7 +37,7 @@ public sealed class StandInOptions
 {
     public int Year { get; set; } = 2025;
     public string DataDir { get; set; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnorix", "rvt-mcp");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Dalnorix", "rvt-mcp");
     public string Transport { get; set; } = "tcp";
     public int Port { get; set; }
     public string Token { get; set; } = Guid.NewGuid().ToString("N");
