@@ -104,7 +104,9 @@ internal static class Program
     {
         var types = typeof(Program).Assembly.GetTypes()
             .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null
-                && t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name));
+                && t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name)
+                && !CodeModuleToolRegistration.Definitions.Contains(t))
+            .Concat(CodeModuleToolRegistration.Resolve(toolsets, config, true));
         bool sendCode = !config.ReadOnlyOrDefault && config.EnableSendCodeOrDefault;
         return types
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly))

@@ -189,6 +189,7 @@ public sealed class StandInHost : IDisposable
             ["document_id"] = Model.DocumentId,
             ["document_title"] = Model.DocumentTitle,
         };
+        if (result.Frame != null) foreach (var property in result.Frame.Properties()) frame[property.Name] = property.Value;
         try { await send(frame); }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
     }

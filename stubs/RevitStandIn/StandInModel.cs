@@ -2,7 +2,8 @@
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
- * the held elements (only the given ids when the parameters name some), health answers ok, and
+ * the held elements (only the given ids when the parameters name some), health answers ok,
+ * send_code_to_revit answers script requests as StandInScripts describes, and
  * every other command returns its name and the parameters it received. Every answer's data echoes
  * the command and parameters. New commands are entries in Handlers.
  */
@@ -13,8 +14,9 @@ namespace RevitStandIn;
 /// <summary>One command as received; Emit sends an interim frame (event or progress) for it.</summary>
 public sealed record StandInCall(string Command, JObject Parameters, JObject Request, Func<JObject, Task> Emit);
 
-/// <summary>A handler's answer: data on success, or an error text; Mutated when the model changed.</summary>
-public sealed record StandInResult(JObject? Data, bool Mutated = false, string? Error = null)
+/// <summary>A handler's answer: data on success, or an error text; Mutated when the model changed;
+/// Frame holds fields for the response frame's top level (a script's _script and _task).</summary>
+public sealed record StandInResult(JObject? Data, bool Mutated = false, string? Error = null, JObject? Frame = null)
 {
     public static StandInResult Failed(string error) => new(null, false, error);
 }
@@ -32,6 +34,7 @@ public sealed class StandInModel
         Handlers = new Dictionary<string, Func<StandInCall, Task<StandInResult>>>(StringComparer.Ordinal)
         {
             ["delete_element"] = call => Task.FromResult(Delete(call)),
+            ["send_code_to_revit"] = call => Task.FromResult(StandInScripts.Answer(call, Host)),
             ["health"] = call => Task.FromResult(new StandInResult(new JObject
             {
                 ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,

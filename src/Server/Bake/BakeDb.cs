@@ -12,10 +12,11 @@ namespace RvtMcp.Server.Bake;
 
 internal sealed class BakePaths
 {
-    /// <summary>Defaults to the bake folder under AdminHost.Discovery.DataDir().</summary>
+    /// <summary>Defaults to the bake folder under the data folder (AuthToken.DiscoveryDir, which
+    /// follows DiagnosticLog.LocalAppDataOverride like the logs do).</summary>
     internal BakePaths(string? root = null)
     {
-        Root = root ?? Path.Combine(Admin.AdminHost.Discovery.DataDir(), "bake");
+        Root = root ?? Path.Combine(AuthToken.DiscoveryDir(), "bake");
     }
 
     internal string Root { get; }
