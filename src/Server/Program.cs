@@ -56,6 +56,15 @@ internal static class Program
         builder.Services.AddHostedService(_ => new SpillCleanupService(() => ResponseSpillCleanup.Run(
             ResponseSpillCleanup.Folder(AdminHost.Discovery.DataDir()), DateTime.UtcNow)));
         AddWorkflows(mcp, toolsets, config, observer);
+        // Gateway: the configured target, and one TargetCallContext around each tool call.
+        RevitTargetBinding.Configure(config.Target);
+        mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next =>
+            new McpRequestHandler<CallToolRequestParams, CallToolResult>(async (request, ct) =>
+            {
+                using var call = TargetCallContext.Begin(request.Server?.ClientInfo?.Name, ct);
+                if (call.ClientNameResolved) ToolGateway.ClientName = call.ClientName;
+                return await next(request, ct);
+            })));
         await builder.Build().RunAsync();
     }
 
