@@ -11,6 +11,7 @@
 using Dalnorix.Targeting;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using RvtMcp.Failures;
 using RvtMcp.Plugin;
 using RvtMcp.Scripting;
 using RvtMcp.Server.Memory;
@@ -115,6 +116,38 @@ internal static class ToolGateway
         if (history != null) captured["request_id"] = history.Id;
         if (removeFromFrame) frame.Remove("_history");
         return captured;
+    }
+
+    /// <summary>
+    /// Declares (or with clear removes) the dialog answers later writes carry. The answers are
+    /// checked with DialogAnswerPolicy.Validate against the message catalogue of the instance the
+    /// next call goes to (ArgumentException when one is invalid or denied, TargetException when
+    /// there is none) and kept for its target id, generation and active document stamp. Without a
+    /// readable stamp (none published, and always off Windows) a declaration would expire before
+    /// any write, as DialogDocumentContext.RequireCurrent rules, so nothing is kept and the reply
+    /// says DOCUMENT_CHANGED.
+    /// </summary>
+    internal static JObject ConfigureDialogAnswers(JArray? answers, string scope, bool clear)
+    {
+        if (clear)
+        {
+            DialogAnswers.Clear();
+            return new JObject { ["success"] = true, ["status"] = "cleared" };
+        }
+        var planned = RevitTargetBinding.Plan(RevitTargetBinding.Scan().Live);
+        if (planned is FailPlan fail) throw Failed(TargetCallContext.Current, fail.Payload);
+        var plan = (ConnectPlan)planned;
+        var descriptor = plan.FirstCandidate.Descriptor;
+        var catalog = RevitMessageLookup.Read(RevitMessageLookup.CachePath(plan.Record.HostYear, descriptor.RevitBuild, descriptor.RevitLanguage));
+        var validated = DialogAnswerPolicy.Validate(answers!, catalog?.RevitYear == plan.Record.HostYear ? catalog : null!);
+        if (DialogDocumentContext.Read(plan.Record.TargetId) is not { } stamp)
+            return new JObject
+            {
+                ["success"] = false, ["error"] = "DOCUMENT_CHANGED",
+                ["message"] = $"No active document stamp of {plan.Record.TargetId} can be read (the add-in publishes one for its open document; it cannot be read off Windows), so the answers would expire before any write. No declaration was changed.",
+            };
+        DialogAnswers.Set(plan.Record.TargetId, plan.EffectiveGeneration, scope, validated, stamp);
+        return new JObject { ["success"] = true, ["status"] = "declared", ["scope"] = scope, ["answers"] = validated };
     }
 
     private static async Task<string> CallCoreAsync(string command, JObject parameters, int? timeoutSeconds)
