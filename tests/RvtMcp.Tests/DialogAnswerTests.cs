@@ -1,0 +1,67 @@
+/*
+ * Tests of declared dialog answers at the gateway: ToolGateway.ConfigureDialogAnswers checks them
+ * against the message catalogue of the instance the next call goes to, keeps nothing when no
+ * document stamp can be read, and clears without a target. The stand-in runs in this process with
+ * a catalogue written for it in the test's own data folder.
+ */
+using Dalnorix.Targeting;
+using Newtonsoft.Json.Linq;
+using RvtMcp.Failures;
+using RvtMcp.Server;
+using Xunit;
+
+namespace RvtMcp.Tests;
+
+[Collection("Gateway")]
+public class DialogAnswerTests
+{
+    internal static RevitMessageCatalogData Catalogue(int year, string? build = null, string? language = null) => new()
+    {
+        RevitYear = year, Build = build, Language = language,
+        TaskDialogs =
+        {
+            new TaskDialogEntry { Id = "TaskDialog_Save_File", CommonButtons = "Yes, No" },
+            new TaskDialogEntry { Id = "TaskDialog_Unresolved_References", CommonButtons = "Close",
+                Buttons = { new CatalogButton { Id = "1001", Text = "Ignore and continue" } } },
+        },
+    };
+
+    private static JArray Answer(string code, string button) => new() { new JObject { ["code"] = code, ["button"] = button } };
+
+    [Fact]
+    public async Task AnswersAreCheckedAgainstTheTargetsOwnCatalogueAndNeedADocumentStamp()
+    {
+        using var scope = new GatewayScope();
+        var revit = scope.Start(2026);
+        RevitMessageLookup.RootOverride = scope.DataDir;
+        try
+        {
+            // The stand-in's descriptor names a build and language, so a year-only file is not its catalogue.
+            RevitMessageLookup.Write(RevitMessageLookup.CachePath(2026), Catalogue(2026));
+            var unavailable = Assert.Throws<ArgumentException>(() => ToolGateway.ConfigureDialogAnswers(Answer("Unresolved_References", "1001"), "next", false));
+            Assert.Contains("catalogue is unavailable", unavailable.Message);
+            RevitMessageLookup.Write(RevitMessageLookup.CachePath(2026, "2026.0.0-standin", "ENU"), Catalogue(2026, "2026.0.0-standin", "ENU"));
+
+            var denied = Assert.Throws<ArgumentException>(() => ToolGateway.ConfigureDialogAnswers(Answer("Save_File", "Yes"), "next", false));
+            Assert.Contains("denied", denied.Message);
+            // The stand-in publishes no document stamp, and none can be read off Windows.
+            var valid = ToolGateway.ConfigureDialogAnswers(Answer("Unresolved_References", "1001"), "session", false);
+            Assert.Equal("DOCUMENT_CHANGED", valid.Value<string>("error"));
+
+            var write = JObject.Parse(await ToolGateway.CallAsync("create_level", new { elevation = 0 }));
+            Assert.Null(Assert.Single(revit.Received)["dialog_answers"]);
+            Assert.Null(write["_dialogAnswers"]);
+        }
+        finally { RevitMessageLookup.RootOverride = null; }
+    }
+
+    [Fact]
+    public void ClearingNeedsNoTargetWhileDeclaringDoes()
+    {
+        using var scope = new GatewayScope();
+
+        Assert.Equal("cleared", ToolGateway.ConfigureDialogAnswers(null, "next", true).Value<string>("status"));
+        var thrown = Assert.Throws<TargetException>(() => ToolGateway.ConfigureDialogAnswers(Answer("Save_File", "No"), "next", false));
+        Assert.Equal(TargetCode.NoTarget, thrown.Payload.Code);
+    }
+}
