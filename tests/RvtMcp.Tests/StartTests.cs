@@ -26,4 +26,18 @@ public class StartTests
         }
         finally { File.Delete(path); }
     }
+
+    [Fact]
+    public void ToolSelectionFollowsTheConfiguredToolsetsAndHidesSendCodeWhenReadOnly()
+    {
+        var query = new RvtMcpConfig { Toolsets = new List<string> { "query" } };
+        var names = Program.CreateRegisteredTools(ToolsetFilter.Resolve(query), query).Select(t => t.ProtocolTool.Name).ToList();
+        Assert.Contains("revit_get_current_view_info", names);
+        Assert.DoesNotContain("revit_create_level", names);
+
+        var all = new RvtMcpConfig();
+        Assert.Contains(Program.ResolveRegisteredToolMethods(ToolsetFilter.Resolve(all), all), m => m.Name == "SendCodeToRevit");
+        var readOnly = new RvtMcpConfig { ReadOnly = true };
+        Assert.DoesNotContain(Program.ResolveRegisteredToolMethods(ToolsetFilter.Resolve(readOnly), readOnly), m => m.Name == "SendCodeToRevit");
+    }
 }
