@@ -65,6 +65,37 @@ internal static class Program
                 if (call.ClientNameResolved) ToolGateway.ClientName = call.ClientName;
                 return await next(request, ct);
             })));
+        // The argument guard runs each call; each call leaves one line in mcp-calls.jsonl.
+        mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next =>
+            new McpRequestHandler<CallToolRequestParams, CallToolResult>(async (request, ct) =>
+            {
+                var started = System.Diagnostics.Stopwatch.GetTimestamp();
+                CallToolResult? result = null;
+                string? guardLog = null;
+                var outcome = "exception";
+                try
+                {
+                    (result, guardLog) = await ToolArgumentGuard.InvokeAsync(request, next, ct);
+                    outcome = result?.IsError == true ? "error" : "ok";
+                    return result!;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { outcome = "cancelled"; throw; }
+                finally
+                {
+                    McpCallLog.Append(AdminHost.Discovery.DataDir(), request.Params?.Name ?? "(unknown)", outcome,
+                        System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, request.Params?.Arguments, result);
+                }
+            })));
+        // tools/list carries the runtime identity under the key that revit_health names.
+        var runtime = HealthRuntimeInfo.ClientRuntime(GatewayRuntime.Identity).ToString(Newtonsoft.Json.Formatting.None);
+        mcp.WithRequestFilters(filters => filters.AddListToolsFilter(next =>
+            new McpRequestHandler<ListToolsRequestParams, ListToolsResult>(async (request, ct) =>
+            {
+                var result = await next(request, ct);
+                (result.Meta ??= new System.Text.Json.Nodes.JsonObject())[HealthRuntimeInfo.ClientRuntimeMetadataKey] =
+                    System.Text.Json.Nodes.JsonNode.Parse(runtime);
+                return result;
+            })));
         await builder.Build().RunAsync();
     }
 
