@@ -3,7 +3,8 @@
  * the data folder as one Revit instance and answers the gateway's commands from a small in-memory
  * model. Arguments: --year <yyyy> (default 2025), --data-dir <folder> (default the data folder
  * under local application data), --transport tcp|pipe, --port <n> (tcp, default any free port),
- * --token <text> (default random). It runs until Ctrl+C or SIGTERM and then removes its discovery file.
+ * --token <text> (default random), --without-health (answers health as an add-in that does not know
+ * it). It runs until Ctrl+C or SIGTERM and then removes its discovery file.
  */
 using System.Runtime.InteropServices;
 
@@ -41,6 +42,7 @@ public sealed class StandInOptions
     public string Transport { get; set; } = "tcp";
     public int Port { get; set; }
     public string Token { get; set; } = Guid.NewGuid().ToString("N");
+    public bool KnowsHealth { get; set; } = true;
 
     public static StandInOptions Parse(string[] args)
     {
@@ -55,7 +57,8 @@ public sealed class StandInOptions
                 case "--transport": options.Transport = Next() is var t && t is "tcp" or "pipe" ? t : throw new ArgumentException("--transport is tcp or pipe."); break;
                 case "--port": options.Port = int.TryParse(Next(), out var p) && p is >= 0 and <= 65535 ? p : throw new ArgumentException("--port takes 0-65535."); break;
                 case "--token": options.Token = Next(); break;
-                default: throw new ArgumentException("Unknown argument " + args[i] + ". Use --year, --data-dir, --transport, --port, --token.");
+                case "--without-health": options.KnowsHealth = false; break;
+                default: throw new ArgumentException("Unknown argument " + args[i] + ". Use --year, --data-dir, --transport, --port, --token, --without-health.");
             }
         }
         return options;

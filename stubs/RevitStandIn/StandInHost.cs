@@ -43,6 +43,7 @@ public sealed class StandInHost : IDisposable
     public string TargetId { get; }
     public string PipeName { get; }
     public int Year => _options.Year;
+    public bool KnowsHealth => _options.KnowsHealth;
     public int Port { get; private set; }
     public StandInModel Model { get; }
     /// <summary>Every request that passed the token check, in arrival order.</summary>
@@ -83,7 +84,7 @@ public sealed class StandInHost : IDisposable
             ["auth_token"] = _options.Token,
             ["revit_build"] = $"{_options.Year}.0.0-standin",
             ["revit_language"] = "ENU",
-            ["capabilities"] = new JArray("health"),
+            ["capabilities"] = _options.KnowsHealth ? new JArray("health") : new JArray(),
             ["process_start_utc"] = Process.GetCurrentProcess().StartTime.ToUniversalTime(),
         };
         var temp = DiscoveryFile + ".tmp";

@@ -2,11 +2,14 @@
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
- * the held elements (only the given ids when the parameters name some), health answers ok,
+ * the held elements (only the given ids when the parameters name some), health answers ok with
+ * its own assembly as setup_plugin (or, started with --without-health, as an unknown command),
  * report_task_result adds a new report id, and every other command returns its name and the
  * parameters it received. Every answer's data echoes the command and parameters. New commands are
  * entries in Handlers.
  */
+using System.Diagnostics;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 
 namespace RevitStandIn;
@@ -33,9 +36,10 @@ public sealed class StandInModel
         Handlers = new Dictionary<string, Func<StandInCall, Task<StandInResult>>>(StringComparer.Ordinal)
         {
             ["delete_element"] = call => Task.FromResult(Delete(call)),
-            ["health"] = call => Task.FromResult(new StandInResult(new JObject
+            // setup_plugin is this program's own assembly and process, as the add-in reports its own.
+            ["health"] = call => Task.FromResult(!Host.KnowsHealth ? StandInResult.Failed("Unknown command: health") : new StandInResult(new JObject
             {
-                ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,
+                ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year, ["setup_plugin"] = SetupPlugin(),
             })),
             // A filed report gets a new 32-hex report id, as revit_show_report takes it.
             ["report_task_result"] = call =>
@@ -61,6 +65,20 @@ public sealed class StandInModel
         if (call.Command.StartsWith("get_", StringComparison.Ordinal) || call.Command.StartsWith("list_", StringComparison.Ordinal))
             return Task.FromResult(Read(call));
         return Task.FromResult(new StandInResult(Echo(call)));
+    }
+
+    private static JObject SetupPlugin()
+    {
+        var assembly = typeof(StandInModel).Assembly;
+        return new JObject
+        {
+            ["assembly_name"] = assembly.GetName().Name,
+            ["assembly_version"] = assembly.GetName().Version?.ToString(),
+            ["assembly_informational_version"] = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion,
+            ["module_version_id"] = assembly.ManifestModule.ModuleVersionId.ToString("D"),
+            ["process_id"] = Environment.ProcessId,
+            ["process_started_utc"] = Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString("o"),
+        };
     }
 
     /// <summary>The command name and the parameters as received, to which handlers add their results.</summary>
