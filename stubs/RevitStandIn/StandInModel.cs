@@ -4,9 +4,10 @@
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
  * the held elements (only the given ids when the parameters name some), health answers ok with
  * its own assembly as setup_plugin (or, started with --without-health, as an unknown command),
- * report_task_result adds a new report id, and every other command returns its name and the
- * parameters it received. Every answer's data echoes the command and parameters. New commands are
- * entries in Handlers.
+ * report_task_result adds a new report id, send_code_to_revit answers script requests as
+ * StandInScripts describes, and every other command returns its name and the parameters it
+ * received. Every answer's data echoes the command and parameters. New commands are entries in
+ * Handlers.
  */
 using System.Diagnostics;
 using System.Reflection;
@@ -17,8 +18,9 @@ namespace RevitStandIn;
 /// <summary>One command as received; Emit sends an interim frame (event or progress) for it.</summary>
 public sealed record StandInCall(string Command, JObject Parameters, JObject Request, Func<JObject, Task> Emit);
 
-/// <summary>A handler's answer: data on success, or an error text; Mutated when the model changed.</summary>
-public sealed record StandInResult(JObject? Data, bool Mutated = false, string? Error = null)
+/// <summary>A handler's answer: data on success, or an error text; Mutated when the model changed;
+/// Frame holds fields for the response frame's top level (a script's _script and _task).</summary>
+public sealed record StandInResult(JObject? Data, bool Mutated = false, string? Error = null, JObject? Frame = null)
 {
     public static StandInResult Failed(string error) => new(null, false, error);
 }
@@ -36,6 +38,7 @@ public sealed class StandInModel
         Handlers = new Dictionary<string, Func<StandInCall, Task<StandInResult>>>(StringComparer.Ordinal)
         {
             ["delete_element"] = call => Task.FromResult(Delete(call)),
+            ["send_code_to_revit"] = call => Task.FromResult(StandInScripts.Answer(call, Host)),
             // setup_plugin is this program's own assembly and process, as the add-in reports its own.
             ["health"] = call => Task.FromResult(!Host.KnowsHealth ? StandInResult.Failed("Unknown command: health") : new StandInResult(new JObject
             {
