@@ -14,7 +14,7 @@ namespace RvtMcp.Server;
 internal static class ClientSandbox
 {
     /// <summary>Observed afresh on each read.</summary>
-    internal static ClientSandboxResult Current => Detect(AdminHost.Discovery.DataDir());
+    internal static ClientSandboxResult Current => Detect(AuthToken.DiscoveryDir());
 
     internal static ClientSandboxResult Detect(string discoveryDir)
     {

@@ -295,7 +295,7 @@ public class MetaTools
                 host_year = c.HostYear,
                 process_start_utc = c.ObservedStartUtc?.ToString("o"),
                 identity_verified = c.IdentityVerified,
-                source = c.Descriptor.Source == DalnorixTargetSource.PerInstance
+                source = c.Descriptor.Source == DescriptorSource.PerInstance
                     ? "per_instance"
                     : "legacy",
                 is_current = snap.Record != null

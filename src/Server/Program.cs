@@ -50,20 +50,22 @@ internal static class Program
         var mcp = builder.Services
             .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
             .WithStdioServerTransport()
-            .WithTools(CreateRegisteredTools(toolsets, config));
+            .WithTools(CreateRegisteredTools(toolsets, config))
+            .WithResources<RevitResources>();
+        RevitResources.Session = ToolGateway.Session;
         var observer = new McpSessionObserver();
         McpFeatureLogging.Register(mcp, observer);
         builder.Services.AddHostedService(_ => new SpillCleanupService(() => ResponseSpillCleanup.Run(
             ResponseSpillCleanup.Folder(AdminHost.Discovery.DataDir()), DateTime.UtcNow)));
         AddWorkflows(mcp, toolsets, config, observer);
-        // Gateway: the configured target, and one TargetCallContext around each tool call.
+        // Gateway: the configured target, and one TargetCallContext around each tool call, which the session records.
         RevitTargetBinding.Configure(config.Target);
         mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next =>
             new McpRequestHandler<CallToolRequestParams, CallToolResult>(async (request, ct) =>
             {
                 using var call = TargetCallContext.Begin(request.Server?.ClientInfo?.Name, ct);
                 if (call.ClientNameResolved) ToolGateway.ClientName = call.ClientName;
-                return await next(request, ct);
+                return await ToolGateway.RecordCallAsync(request.Params?.Name, () => next(request, ct));
             })));
         await builder.Build().RunAsync();
     }

@@ -4,15 +4,21 @@
  * config's target names one), the record of the instance bound to, its generation (raised each
  * time the binding moves to another instance) and its state. Plan resolves the selector against a
  * scan for one call: the bound instance while it lives, else the single match, else a payload that
- * says why there is none.
+ * says why there is none. Switch moves the binding on a tool's request; after a switch, writes wait
+ * until Confirm has accepted the instance's document, and Restore puts back the binding a failed
+ * verification left.
  */
 using System.ComponentModel;
 using System.Diagnostics;
 using Dalnorix.Targeting;
+using Newtonsoft.Json.Linq;
 
 namespace RvtMcp.Server;
 
 internal sealed record TargetScan(IReadOnlyList<TargetCandidate> Live);
+
+/// <summary>A switch's outcome: the binding it left (Previous) and made (Current), or the Failure that left it unchanged.</summary>
+internal sealed record SwitchResult(bool Ok, TargetPayload? Failure, BindingRecord? Previous, BindingRecord? Current);
 
 internal static class RevitTargetBinding
 {
@@ -27,6 +33,9 @@ internal static class RevitTargetBinding
     private static long _generation;
     private static BindingRecord? _record;
     private static BindingState _state = BindingState.None;
+    private static SwitchInfo? _lastSwitch;
+    /// <summary>Set by a switch: from then on model writes go only to a record whose document was confirmed.</summary>
+    private static bool _confirmationRequired;
 
     /// <summary>The live instances: descriptors whose process runs and, where both start times are known, is the process that wrote them.</summary>
     internal static TargetScan Scan()
@@ -48,7 +57,7 @@ internal static class RevitTargetBinding
 
     internal static BindingSnapshot Snapshot()
     {
-        lock (Gate) return new BindingSnapshot(_state, _selector, _generation, _record, null, false);
+        lock (Gate) return new BindingSnapshot(_state, _selector, _generation, _record, _lastSwitch, _confirmationRequired);
     }
 
     /// <summary>
@@ -73,6 +82,8 @@ internal static class RevitTargetBinding
             }
             _record = null;
             _state = BindingState.None;
+            _lastSwitch = null;
+            _confirmationRequired = false;
             _generation++;
         }
     }
@@ -97,8 +108,8 @@ internal static class RevitTargetBinding
                 }
                 _state = BindingState.Lost;
             }
-            var matches = Matches(live);
-            if (matches.Count != 1) return new FailPlan(Failure(live, matches));
+            var matches = Matches(_selector, live);
+            if (matches.Count != 1) return new FailPlan(Failure(_selector, live, matches));
             var chosen = matches[0];
             _generation++;
             _record = new BindingRecord(_generation,
@@ -126,24 +137,118 @@ internal static class RevitTargetBinding
             if (_record != null && live.Any(c => c.Pid == _record.Pid
                     && string.Equals(c.TargetId, _record.TargetId, StringComparison.OrdinalIgnoreCase)))
                 return _record.TargetId;
-            var matches = Matches(live);
+            var matches = Matches(_selector, live);
             return matches.Count == 1 ? matches[0].TargetId : null;
         }
     }
 
+    /// <summary>
+    /// Moves the binding to the one live instance the selector names, with a new generation; its
+    /// document counts as unconfirmed until Confirm, and from now on writes need a confirmed one.
+    /// Refused with the binding unchanged when no or several instances match, or when it would leave
+    /// a live instance whose document was confirmed and forceRebind is not set.
+    /// </summary>
+    internal static SwitchResult Switch(TargetSelector selector, IReadOnlyList<TargetCandidate> live, bool forceRebind,
+        string? expectedDocumentId, out BindingSnapshot previous)
+    {
+        lock (Gate)
+        {
+            previous = Snapshot();
+            var matches = Matches(selector, live);
+            if (matches.Count != 1) return new SwitchResult(false, Failure(selector, live, matches), previous.Record, null);
+            var chosen = matches[0];
+            if (_record is { SelectionConfirmed: true } confirmed && !forceRebind && !Same(chosen, confirmed)
+                && live.Any(c => Same(c, confirmed)))
+                return new SwitchResult(false, new TargetPayload(TargetCode.TargetRebindRequired,
+                    $"{TargetPayload.CodeName(TargetCode.TargetRebindRequired)}: the gateway is bound to {confirmed.TargetId}, which is running with its document {confirmed.DocumentId} confirmed. The binding was not changed.",
+                    "Call revit_switch_target again with rebind=true to leave it on purpose.",
+                    "revit_switch_target") { Selector = selector.Canonical, Current = chosen.View() }, confirmed, null);
+            _generation++;
+            _selector = selector;
+            _selectorFailure = null;
+            _record = new BindingRecord(_generation,
+                selector.Kind == SelectorKind.Auto ? BindingKind.Implicit : BindingKind.Explicit,
+                selector, chosen.TargetId, chosen.Pid, chosen.ObservedStartUtc, chosen.HostYear,
+                chosen.IdentityVerified, DateTime.UtcNow) { ExpectedDocumentId = expectedDocumentId };
+            _state = BindingState.Bound;
+            _confirmationRequired = true;
+            _lastSwitch = new SwitchInfo(previous.Record?.TargetId ?? previous.Selector!.Canonical, chosen.TargetId, DateTime.UtcNow);
+            return new SwitchResult(true, null, previous.Record, _record);
+        }
+    }
+
+    /// <summary>
+    /// Confirms the document a verification reply named (its _target) for the binding of this
+    /// generation: it must name a document, the bound instance and, when one was given, the expected
+    /// document.
+    /// </summary>
+    internal static bool Confirm(long generation, JObject? target)
+    {
+        var documentId = target?.Value<string>("document_id");
+        var targetId = target?.Value<string>("target_id");
+        lock (Gate)
+        {
+            if (_record == null || _generation != generation || _record.Generation != generation || string.IsNullOrEmpty(documentId)
+                || targetId != null && !string.Equals(targetId, _record.TargetId, StringComparison.OrdinalIgnoreCase)
+                || _record.ExpectedDocumentId != null && _record.ExpectedDocumentId != documentId)
+                return false;
+            _record = _record with { SelectionConfirmed = true, DocumentId = documentId };
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Puts back the binding a snapshot holds, under a new generation, when nothing has moved the
+    /// binding since the given generation and the instance it names is still live.
+    /// </summary>
+    internal static bool Restore(BindingSnapshot snapshot, long generation, IReadOnlyList<TargetCandidate> live)
+    {
+        lock (Gate)
+        {
+            if (_generation != generation || snapshot.Record is not { } earlier || !live.Any(c => Same(c, earlier)))
+                return false;
+            _generation++;
+            _selector = snapshot.Selector ?? TargetSelector.Auto;
+            _record = earlier with { Generation = _generation };
+            _state = BindingState.Bound;
+            _lastSwitch = snapshot.LastSwitch;
+            _confirmationRequired = snapshot.ConfirmationRequired;
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Why a model write may not go to this plan's instance: after a switch, a write needs the
+    /// document confirmed; open_model, which changes the document, does not. Null when it may go.
+    /// </summary>
+    internal static TargetPayload? Unconfirmed(ConnectPlan plan, string command, bool isWrite)
+    {
+        lock (Gate)
+        {
+            if (!_confirmationRequired || !isWrite || command == "open_model" || plan.Record.SelectionConfirmed) return null;
+        }
+        return new TargetPayload(TargetCode.TargetUnconfirmed,
+            $"{TargetPayload.CodeName(TargetCode.TargetUnconfirmed)}: the document of {plan.Record.TargetId} has not been confirmed since the target was switched. '{command}' was not sent.",
+            "Open the intended model, then call revit_switch_target with verify=true to confirm it.",
+            "revit_switch_target") { Current = plan.FirstCandidate.View() };
+    }
+
+    private static bool Same(TargetCandidate candidate, BindingRecord record) =>
+        candidate.Pid == record.Pid && string.Equals(candidate.TargetId, record.TargetId, StringComparison.OrdinalIgnoreCase);
+
     internal static string? WindowTitle(int pid) => Probe.Probe(pid).WindowTitle;
 
-    private static List<TargetCandidate> Matches(IReadOnlyList<TargetCandidate> live) => live.Where(c => _selector.Kind switch
+    private static List<TargetCandidate> Matches(TargetSelector by, IReadOnlyList<TargetCandidate> live) => live.Where(c => by.Kind switch
     {
-        SelectorKind.Year => c.HostYear == _selector.Year,
-        SelectorKind.Pid => c.Pid == _selector.Pid,
-        SelectorKind.TargetId => string.Equals(c.TargetId, _selector.TargetId, StringComparison.OrdinalIgnoreCase),
+        SelectorKind.Year => c.HostYear == by.Year,
+        SelectorKind.Pid => c.Pid == by.Pid,
+        SelectorKind.TargetId => string.Equals(c.TargetId, by.TargetId, StringComparison.OrdinalIgnoreCase),
         _ => true,
     }).ToList();
 
-    private static TargetPayload Failure(IReadOnlyList<TargetCandidate> live, List<TargetCandidate> matches)
+    private static TargetPayload Failure(TargetSelector by, IReadOnlyList<TargetCandidate> live, List<TargetCandidate> matches)
     {
-        var selector = _selector.Canonical;
+        var selector = by.Canonical;
         var lost = _state == BindingState.Lost && _record != null
             ? $" The Revit instance bound before ({_record.TargetId}) is no longer running." : "";
         if (live.Count == 0)

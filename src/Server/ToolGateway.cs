@@ -17,7 +17,7 @@ using RvtMcp.Server.Memory;
 
 namespace RvtMcp.Server;
 
-internal static class ToolGateway
+internal static partial class ToolGateway
 {
     /// <summary>The wait the tool descriptions promise when they give none: "Do not retry on 60s timeout".</summary>
     internal const int DefaultTimeoutSeconds = 60;
@@ -125,9 +125,7 @@ internal static class ToolGateway
         }
         catch (TargetException error)
         {
-            var envelope = new JObject { ["success"] = false, ["error"] = error.Payload.Message, ["target"] = error.Payload.ToJson() };
-            if (error.Operation != null) envelope["_operation"] = error.Operation.DeepClone();
-            return envelope.ToString(Formatting.None);
+            return MetaTools.TargetEnvelope(error.Payload, error.Operation).ToString(Formatting.None);
         }
     }
 
@@ -156,6 +154,7 @@ internal static class ToolGateway
         var connection = await ConnectAsync(plan, call, ct);
 
         bool isWrite = !ToolReadPolicy.IsReadOnly(command);
+        if (RevitTargetBinding.Unconfirmed(plan, command, isWrite) is { } unconfirmed) throw Failed(call, unconfirmed);
         var operationId = Guid.NewGuid().ToString("N");
         var request = new JObject
         {

@@ -2,8 +2,9 @@
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
- * the held elements (only the given ids when the parameters name some), health answers ok, and
- * every other command returns its name and the parameters it received. Every answer's data echoes
+ * the held elements (only the given ids when the parameters name some), health answers ok,
+ * get_current_view_info names the document, batch_execute runs its commands in order and rolls the
+ * model back on a failure, and every other command returns its name and the parameters it received. Every answer's data echoes
  * the command and parameters. New commands are entries in Handlers.
  */
 using Newtonsoft.Json.Linq;
@@ -36,6 +37,14 @@ public sealed class StandInModel
             {
                 ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,
             })),
+            ["get_current_view_info"] = call =>
+            {
+                var data = Echo(call);
+                data["document_id"] = DocumentId;
+                data["document_title"] = DocumentTitle;
+                return Task.FromResult(new StandInResult(data));
+            },
+            ["batch_execute"] = BatchAsync,
         };
     }
 
@@ -77,6 +86,45 @@ public sealed class StandInModel
         data["elementId"] = id;
         data["element"] = element.DeepClone();
         return new StandInResult(data, Mutated: true);
+    }
+
+    /// <summary>
+    /// Runs each {command, params} in order through HandleAsync. A failure puts the model back as it
+    /// was before the batch and stops, unless continueOnError is set.
+    /// </summary>
+    private async Task<StandInResult> BatchAsync(StandInCall call)
+    {
+        if (call.Parameters["commands"] is not JArray commands) return StandInResult.Failed("commands is required: an array of {command, params}.");
+        bool continueOnError = call.Parameters.Value<bool?>("continueOnError") ?? false;
+        SortedDictionary<long, JObject> before;
+        long lastId;
+        lock (_gate) { before = new SortedDictionary<long, JObject>(_elements); lastId = _lastId; }
+        var results = new JArray();
+        bool mutated = false, rolledBack = false;
+        for (int i = 0; i < commands.Count; i++)
+        {
+            var command = commands[i].Value<string>("command") ?? "";
+            var result = await HandleAsync(new StandInCall(command, commands[i]["params"] as JObject ?? new JObject(), call.Request, call.Emit));
+            mutated |= result.Mutated;
+            results.Add(result.Error == null
+                ? new JObject { ["index"] = i, ["ok"] = true, ["data"] = result.Data }
+                : new JObject { ["index"] = i, ["ok"] = false, ["error"] = result.Error });
+            if (result.Error != null && !continueOnError)
+            {
+                lock (_gate)
+                {
+                    _elements.Clear();
+                    foreach (var element in before) _elements[element.Key] = element.Value;
+                    _lastId = lastId;
+                }
+                rolledBack = true;
+                break;
+            }
+        }
+        var data = Echo(call);
+        data["results"] = results;
+        data["rolledBack"] = rolledBack;
+        return new StandInResult(data, Mutated: mutated && !rolledBack);
     }
 
     private StandInResult Delete(StandInCall call)
