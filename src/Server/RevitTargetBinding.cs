@@ -57,7 +57,9 @@ internal static class RevitTargetBinding
 
     internal static BindingSnapshot Snapshot()
     {
-        lock (Gate) return new BindingSnapshot(_state, _selector, _generation, _record, _lastSwitch, _confirmationRequired);
+        // ConfirmationRequired: writes wait for a confirmation now.
+        lock (Gate) return new BindingSnapshot(_state, _selector, _generation, _record, _lastSwitch,
+            _confirmationRequired && _record?.SelectionConfirmed != true);
     }
 
     /// <summary>
@@ -212,7 +214,8 @@ internal static class RevitTargetBinding
             _record = earlier with { Generation = _generation };
             _state = BindingState.Bound;
             _lastSwitch = snapshot.LastSwitch;
-            _confirmationRequired = snapshot.ConfirmationRequired;
+            // Only a switch confirms a document, so a confirmed record means writes needed one then.
+            _confirmationRequired = snapshot.ConfirmationRequired || earlier.SelectionConfirmed;
             return true;
         }
     }

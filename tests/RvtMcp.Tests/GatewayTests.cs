@@ -64,8 +64,8 @@ internal sealed class GatewayScope : IDisposable
 [Collection("Gateway")]
 public class GatewayTests
 {
-    /// <summary>Calls a tool method the way the server registers it, binding arguments by parameter name.</summary>
-    private static async Task<JObject> Tool(string name, string arguments = "{}")
+    /// <summary>Calls a tool method (sync or async) the way the server registers it, binding arguments by parameter name.</summary>
+    internal static async Task<JObject> Tool(string name, string arguments = "{}")
     {
         var method = typeof(ToolGateway).Assembly.GetTypes()
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly))
@@ -74,7 +74,8 @@ public class GatewayTests
         var values = method.GetParameters().Select(p => args[p.Name!] is { } value ? value.ToObject(p.ParameterType)
             : p.HasDefaultValue ? p.DefaultValue : null).ToArray();
         var instance = method.IsStatic ? null : Activator.CreateInstance(method.DeclaringType!);
-        return JObject.Parse(await (Task<string>)method.Invoke(instance, values)!);
+        var result = method.Invoke(instance, values);
+        return JObject.Parse(result as string ?? await (Task<string>)result!);
     }
 
     [Fact]
