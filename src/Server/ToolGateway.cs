@@ -133,7 +133,7 @@ internal static partial class ToolGateway
         bool verification, ScriptRuntimeMetadata? metadata, bool throwInterruption)
     {
         var config = ServerState.Config ?? new RvtMcpConfig();
-        if (ToolReadPolicy.Rejection(command, config.ReadOnlyOrDefault, config.EnableSendCodeOrDefault,
+        if (ToolReadPolicy.Rejection(command, config.ReadOnlyOrDefault && !IsPreview(command, parameters), config.EnableSendCodeOrDefault,
                 config.EnableToolbakerOrDefault, config.EnableAdaptiveBakeOrDefault, config.IsConfigCorrupt) is { } refusal)
             return new JObject { ["success"] = false, ["error"] = refusal };
 

@@ -2,7 +2,8 @@
  * Tests of the target and meta tools through the gateway and in-process stand-ins: switching by
  * year and what a switch refuses, a failed verification putting the earlier binding back, writes
  * waiting for a confirmed document after a switch, batch_execute and the checks made before it is
- * sent, and the session's record of tool calls with its journal.
+ * sent, a purge preview in a read-only session, and the session's record of tool calls with its
+ * journal.
  */
 using ModelContextProtocol.Protocol;
 using Newtonsoft.Json.Linq;
@@ -132,6 +133,17 @@ public class TargetsTests
             Error(await Tool("revit_batch_execute", Batch(new { command = "revit_create_level" }))));
         Assert.Contains("invalid 'params'", Error(await Tool("revit_batch_execute", Batch(new { command = "create_level", @params = new[] { 1 } }))));
         Assert.Empty(revit.Received);
+    }
+
+    [Fact]
+    public async Task AReadOnlySessionSendsAPurgePreviewButNotAPurge()
+    {
+        using var scope = new GatewayScope(new RvtMcpConfig { ReadOnly = true });
+        var revit = scope.Start();
+
+        Assert.True((await Tool("revit_purge_unused")).Value<bool>("success"));
+        Assert.Equal("READ_ONLY", (await Tool("revit_purge_unused", """{"dry_run":false}""")).Value<string>("error"));
+        Assert.Equal("purge_unused", Assert.Single(revit.Received).Value<string>("command"));
     }
 
     [Fact]
