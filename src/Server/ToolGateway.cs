@@ -18,7 +18,7 @@ using RvtMcp.Server.Memory;
 
 namespace RvtMcp.Server;
 
-internal static class ToolGateway
+internal static partial class ToolGateway
 {
     /// <summary>The wait the tool descriptions promise when they give none: "Do not retry on 60s timeout".</summary>
     internal const int DefaultTimeoutSeconds = 60;
@@ -158,9 +158,7 @@ internal static class ToolGateway
         }
         catch (TargetException error)
         {
-            var envelope = new JObject { ["success"] = false, ["error"] = error.Payload.Message, ["target"] = error.Payload.ToJson() };
-            if (error.Operation != null) envelope["_operation"] = error.Operation.DeepClone();
-            return envelope.ToString(Formatting.None);
+            return MetaTools.TargetEnvelope(error.Payload, error.Operation).ToString(Formatting.None);
         }
     }
 
@@ -168,7 +166,7 @@ internal static class ToolGateway
         bool verification, ScriptRuntimeMetadata? metadata, bool throwInterruption)
     {
         var config = ServerState.Config ?? new RvtMcpConfig();
-        if (ToolReadPolicy.Rejection(command, config.ReadOnlyOrDefault, config.EnableSendCodeOrDefault,
+        if (ToolReadPolicy.Rejection(command, config.ReadOnlyOrDefault && !IsPreview(command, parameters), config.EnableSendCodeOrDefault,
                 config.EnableToolbakerOrDefault, config.EnableAdaptiveBakeOrDefault, config.IsConfigCorrupt) is { } refusal)
             return new JObject { ["success"] = false, ["error"] = refusal };
 
@@ -189,6 +187,7 @@ internal static class ToolGateway
         var connection = await ConnectAsync(plan, call, ct);
 
         bool isWrite = !ToolReadPolicy.IsReadOnly(command);
+        if (RevitTargetBinding.Unconfirmed(plan, command, isWrite) is { } unconfirmed) throw Failed(call, unconfirmed);
         var operationId = Guid.NewGuid().ToString("N");
         var request = new JObject
         {
