@@ -5,9 +5,10 @@
  * the held elements (only the given ids when the parameters name some), health answers ok with
  * its own assembly as setup_plugin (or, started with --without-health, as an unknown command),
  * report_task_result adds a new report id, send_code_to_revit answers script requests as
- * StandInScripts describes, and every other command returns its name and the parameters it
- * received. Every answer's data echoes the command and parameters. New commands are entries in
- * Handlers.
+ * StandInScripts describes, get_current_view_info names the document, batch_execute runs its
+ * commands in order and rolls the model back on a failure, and every other command returns its name
+ * and the parameters it received. Every answer's data echoes the command and parameters. New
+ * commands are entries in Handlers.
  */
 using System.Diagnostics;
 using System.Reflection;
@@ -51,6 +52,14 @@ public sealed class StandInModel
                 data["report_id"] = Guid.NewGuid().ToString("N");
                 return Task.FromResult(new StandInResult(data));
             },
+            ["get_current_view_info"] = call =>
+            {
+                var data = Echo(call);
+                data["document_id"] = DocumentId;
+                data["document_title"] = DocumentTitle;
+                return Task.FromResult(new StandInResult(data));
+            },
+            ["batch_execute"] = BatchAsync,
         };
     }
 
@@ -106,6 +115,45 @@ public sealed class StandInModel
         data["elementId"] = id;
         data["element"] = element.DeepClone();
         return new StandInResult(data, Mutated: true);
+    }
+
+    /// <summary>
+    /// Runs each {command, params} in order through HandleAsync. A failure puts the model back as it
+    /// was before the batch and stops, unless continueOnError is set.
+    /// </summary>
+    private async Task<StandInResult> BatchAsync(StandInCall call)
+    {
+        if (call.Parameters["commands"] is not JArray commands) return StandInResult.Failed("commands is required: an array of {command, params}.");
+        bool continueOnError = call.Parameters.Value<bool?>("continueOnError") ?? false;
+        SortedDictionary<long, JObject> before;
+        long lastId;
+        lock (_gate) { before = new SortedDictionary<long, JObject>(_elements); lastId = _lastId; }
+        var results = new JArray();
+        bool mutated = false, rolledBack = false;
+        for (int i = 0; i < commands.Count; i++)
+        {
+            var command = commands[i].Value<string>("command") ?? "";
+            var result = await HandleAsync(new StandInCall(command, commands[i]["params"] as JObject ?? new JObject(), call.Request, call.Emit));
+            mutated |= result.Mutated;
+            results.Add(result.Error == null
+                ? new JObject { ["index"] = i, ["ok"] = true, ["data"] = result.Data }
+                : new JObject { ["index"] = i, ["ok"] = false, ["error"] = result.Error });
+            if (result.Error != null && !continueOnError)
+            {
+                lock (_gate)
+                {
+                    _elements.Clear();
+                    foreach (var element in before) _elements[element.Key] = element.Value;
+                    _lastId = lastId;
+                }
+                rolledBack = true;
+                break;
+            }
+        }
+        var data = Echo(call);
+        data["results"] = results;
+        data["rolledBack"] = rolledBack;
+        return new StandInResult(data, Mutated: mutated && !rolledBack);
     }
 
     private StandInResult Delete(StandInCall call)
