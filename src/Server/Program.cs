@@ -50,20 +50,53 @@ internal static class Program
         var mcp = builder.Services
             .AddMcpServer(o => o.ServerInfo = new Implementation { Name = "rvt-mcp", Version = ServerVersion })
             .WithStdioServerTransport()
-            .WithTools(CreateRegisteredTools(toolsets, config));
+            .WithTools(CreateRegisteredTools(toolsets, config))
+            .WithResources<RevitResources>();
+        RevitResources.Session = ToolGateway.Session;
         var observer = new McpSessionObserver();
         McpFeatureLogging.Register(mcp, observer);
         builder.Services.AddHostedService(_ => new SpillCleanupService(() => ResponseSpillCleanup.Run(
             ResponseSpillCleanup.Folder(AdminHost.Discovery.DataDir()), DateTime.UtcNow)));
         AddWorkflows(mcp, toolsets, config, observer);
-        // Gateway: the configured target, and one TargetCallContext around each tool call.
+        // Gateway: the configured target, and one TargetCallContext around each tool call, which the session records.
         RevitTargetBinding.Configure(config.Target);
         mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next =>
             new McpRequestHandler<CallToolRequestParams, CallToolResult>(async (request, ct) =>
             {
                 using var call = TargetCallContext.Begin(request.Server?.ClientInfo?.Name, ct);
                 if (call.ClientNameResolved) ToolGateway.ClientName = call.ClientName;
-                return await next(request, ct);
+                return await ToolGateway.RecordCallAsync(request.Params?.Name, () => next(request, ct));
+            })));
+        // The argument guard runs each call; each call leaves one line in mcp-calls.jsonl.
+        mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next =>
+            new McpRequestHandler<CallToolRequestParams, CallToolResult>(async (request, ct) =>
+            {
+                var started = System.Diagnostics.Stopwatch.GetTimestamp();
+                CallToolResult? result = null;
+                string? guardLog = null;
+                var outcome = "exception";
+                try
+                {
+                    (result, guardLog) = await ToolArgumentGuard.InvokeAsync(request, next, ct);
+                    outcome = result?.IsError == true ? "error" : "ok";
+                    return result!;
+                }
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { outcome = "cancelled"; throw; }
+                finally
+                {
+                    McpCallLog.Append(AdminHost.Discovery.DataDir(), request.Params?.Name ?? "(unknown)", outcome,
+                        System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, request.Params?.Arguments, result);
+                }
+            })));
+        // tools/list carries the runtime identity under the key that revit_health names.
+        var runtime = HealthRuntimeInfo.ClientRuntime(GatewayRuntime.Identity).ToString(Newtonsoft.Json.Formatting.None);
+        mcp.WithRequestFilters(filters => filters.AddListToolsFilter(next =>
+            new McpRequestHandler<ListToolsRequestParams, ListToolsResult>(async (request, ct) =>
+            {
+                var result = await next(request, ct);
+                (result.Meta ??= new System.Text.Json.Nodes.JsonObject())[HealthRuntimeInfo.ClientRuntimeMetadataKey] =
+                    System.Text.Json.Nodes.JsonNode.Parse(runtime);
+                return result;
             })));
         // Each tool call's collected changes, report reminder and size limit; reminders only where the report tool is served.
         bool reports = ResolveRegisteredToolMethods(toolsets, config).Any(m => m.GetCustomAttribute<McpServerToolAttribute>()?.Name == RuntimeToolFilter.ReportTool);

@@ -2,14 +2,18 @@
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
- * the held elements (only the given ids when the parameters name some), health answers ok,
+ * the held elements (only the given ids when the parameters name some), health answers ok with
+ * its own assembly as setup_plugin (or, started with --without-health, as an unknown command),
  * report_task_result adds a new report id, send_code_to_revit answers script requests as
- * StandInScripts describes, show_message stands for Revit's message box (a dialog_wait event of
- * kind window, then after --dialog-seconds a window_closed event and the answer), export_* and
- * clash_detection take --export-seconds before they answer, and every other command returns its
- * name and the parameters it received. Every answer's data echoes the command and parameters. New
- * commands are entries in Handlers.
+ * StandInScripts describes, get_current_view_info names the document, batch_execute runs its
+ * commands in order and rolls the model back on a failure, show_message stands for Revit's message
+ * box (a dialog_wait event of kind window, then after --dialog-seconds a window_closed event and the
+ * answer), export_* and clash_detection take --export-seconds before they answer, and every other
+ * command returns its name and the parameters it received. Every answer's data echoes the command
+ * and parameters. New commands are entries in Handlers.
  */
+using System.Diagnostics;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 
 namespace RevitStandIn;
@@ -38,9 +42,10 @@ public sealed class StandInModel
         {
             ["delete_element"] = call => Task.FromResult(Delete(call)),
             ["send_code_to_revit"] = call => Task.FromResult(StandInScripts.Answer(call, Host)),
-            ["health"] = call => Task.FromResult(new StandInResult(new JObject
+            // setup_plugin is this program's own assembly and process, as the add-in reports its own.
+            ["health"] = call => Task.FromResult(!Host.KnowsHealth ? StandInResult.Failed("Unknown command: health") : new StandInResult(new JObject
             {
-                ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year,
+                ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year, ["setup_plugin"] = SetupPlugin(),
             })),
             // A filed report gets a new 32-hex report id, as revit_show_report takes it.
             ["report_task_result"] = call =>
@@ -49,6 +54,14 @@ public sealed class StandInModel
                 data["report_id"] = Guid.NewGuid().ToString("N");
                 return Task.FromResult(new StandInResult(data));
             },
+            ["get_current_view_info"] = call =>
+            {
+                var data = Echo(call);
+                data["document_id"] = DocumentId;
+                data["document_title"] = DocumentTitle;
+                return Task.FromResult(new StandInResult(data));
+            },
+            ["batch_execute"] = BatchAsync,
             ["show_message"] = ShowMessageAsync,
         };
     }
@@ -105,6 +118,20 @@ public sealed class StandInModel
         return new StandInResult(data);
     }
 
+    private static JObject SetupPlugin()
+    {
+        var assembly = typeof(StandInModel).Assembly;
+        return new JObject
+        {
+            ["assembly_name"] = assembly.GetName().Name,
+            ["assembly_version"] = assembly.GetName().Version?.ToString(),
+            ["assembly_informational_version"] = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion,
+            ["module_version_id"] = assembly.ManifestModule.ModuleVersionId.ToString("D"),
+            ["process_id"] = Environment.ProcessId,
+            ["process_started_utc"] = Process.GetCurrentProcess().StartTime.ToUniversalTime().ToString("o"),
+        };
+    }
+
     /// <summary>The command name and the parameters as received, to which handlers add their results.</summary>
     public static JObject Echo(StandInCall call) => new() { ["command"] = call.Command, ["parameters"] = call.Parameters.DeepClone() };
 
@@ -127,6 +154,45 @@ public sealed class StandInModel
         data["elementId"] = id;
         data["element"] = element.DeepClone();
         return new StandInResult(data, Mutated: true);
+    }
+
+    /// <summary>
+    /// Runs each {command, params} in order through HandleAsync. A failure puts the model back as it
+    /// was before the batch and stops, unless continueOnError is set.
+    /// </summary>
+    private async Task<StandInResult> BatchAsync(StandInCall call)
+    {
+        if (call.Parameters["commands"] is not JArray commands) return StandInResult.Failed("commands is required: an array of {command, params}.");
+        bool continueOnError = call.Parameters.Value<bool?>("continueOnError") ?? false;
+        SortedDictionary<long, JObject> before;
+        long lastId;
+        lock (_gate) { before = new SortedDictionary<long, JObject>(_elements); lastId = _lastId; }
+        var results = new JArray();
+        bool mutated = false, rolledBack = false;
+        for (int i = 0; i < commands.Count; i++)
+        {
+            var command = commands[i].Value<string>("command") ?? "";
+            var result = await HandleAsync(new StandInCall(command, commands[i]["params"] as JObject ?? new JObject(), call.Request, call.Emit));
+            mutated |= result.Mutated;
+            results.Add(result.Error == null
+                ? new JObject { ["index"] = i, ["ok"] = true, ["data"] = result.Data }
+                : new JObject { ["index"] = i, ["ok"] = false, ["error"] = result.Error });
+            if (result.Error != null && !continueOnError)
+            {
+                lock (_gate)
+                {
+                    _elements.Clear();
+                    foreach (var element in before) _elements[element.Key] = element.Value;
+                    _lastId = lastId;
+                }
+                rolledBack = true;
+                break;
+            }
+        }
+        var data = Echo(call);
+        data["results"] = results;
+        data["rolledBack"] = rolledBack;
+        return new StandInResult(data, Mutated: mutated && !rolledBack);
     }
 
     private StandInResult Delete(StandInCall call)
