@@ -102,6 +102,8 @@ internal static class Program
         bool reports = ResolveRegisteredToolMethods(toolsets, config).Any(m => m.GetCustomAttribute<McpServerToolAttribute>()?.Name == RuntimeToolFilter.ReportTool);
         var reminder = new AgentReportReminder(() => reports);
         mcp.WithRequestFilters(filters => filters.AddCallToolFilter(next => RuntimeToolFilter.Create(next, reminder)));
+        // Task-augmented tools/call for the long export and clash tools.
+        RevitTaskSupport.Register(mcp);
         await builder.Build().RunAsync();
     }
 

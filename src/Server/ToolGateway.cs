@@ -8,7 +8,9 @@
  * Replies carry the summaries of earlier operations that finished since (_previousOperation) and,
  * once, the notice that declared dialog answers were dropped (_dialogAnswers). While a request
  * waits for the user in a Revit dialog, other calls are refused (REVIT_BUSY, naming it in
- * blockedBy) and nothing is sent.
+ * blockedBy) and nothing is sent. A call inside an MCP task sends its first command under the task's
+ * id, marks the task dispatched first (a task cancelled before that sends nothing), and waits for
+ * the final frame until the task's deadline.
  */
 using Dalnorix.Targeting;
 using Newtonsoft.Json;
@@ -202,7 +204,10 @@ internal static partial class ToolGateway
 
         bool isWrite = !ToolReadPolicy.IsReadOnly(command);
         if (RevitTargetBinding.Unconfirmed(plan, command, isWrite) is { } unconfirmed) throw Failed(call, unconfirmed);
-        var operationId = Guid.NewGuid().ToString("N");
+        // A task's first command runs under the task's id, so tasks/get and the operation status name one operation.
+        var task = RevitTaskContext.Current;
+        var operationId = task is { DispatchedToHost: false } ? task.TaskId : Guid.NewGuid().ToString("N");
+        if (task != null && !task.TryMarkDispatched(command, ct)) return NotDispatched(operationId);
         var request = new JObject
         {
             ["frame"] = "request", ["id"] = operationId, ["command"] = command, ["parameters"] = parameters,
@@ -229,7 +234,11 @@ internal static partial class ToolGateway
         try
         {
             await connection.SendAsync(pending, request);
-            try { text = await pending.Caller.Task.WaitAsync(TimeSpan.FromSeconds(timeoutSeconds ?? DefaultTimeoutSeconds), ct); }
+            try
+            {
+                text = task != null ? await TaskFinalAsync(pending, task)
+                    : await pending.Caller.Task.WaitAsync(TimeSpan.FromSeconds(timeoutSeconds ?? DefaultTimeoutSeconds), ct);
+            }
             catch (TimeoutException)
             {
                 // The request stays open: its result reaches PreviousOperations when it arrives.
@@ -281,6 +290,27 @@ internal static partial class ToolGateway
             ["success"] = false, ["_operation"] = operation,
             ["error"] = $"REVIT_BUSY: operation {blocking.OperationId} waits for the user in a Revit dialog; this call was not sent.",
         };
+    }
+
+    /// <summary>The reply of a task cancelled before its command was sent.</summary>
+    private static JObject NotDispatched(string operationId) => new()
+    {
+        ["success"] = false, ["error"] = "TASK_CANCELLED: the task was cancelled before its command reached Revit; nothing was sent.",
+        ["_operation"] = GatewayPendingRequest.NotStarted(operationId),
+    };
+
+    /// <summary>
+    /// A task's wait: through dialogs and progress until the final frame or the task's deadline, and
+    /// not cut short by a cancel once dispatched, since Revit cannot stop the command. Gives the final
+    /// reply, else what the caller was answered (the pending reply, or the interruption).
+    /// </summary>
+    private static async Task<string> TaskFinalAsync(GatewayPendingRequest pending, RevitTaskContext task)
+    {
+        var wait = task.DeadlineUtc - DateTimeOffset.UtcNow;
+        try { await pending.Execution.Task.WaitAsync(wait > TimeSpan.Zero ? wait : TimeSpan.Zero); }
+        catch (TimeoutException) { pending.Timeout(); }
+        catch (OperationCanceledException) { }
+        return pending.Execution.Task.IsCompletedSuccessfully ? pending.Execution.Task.Result : await pending.Caller.Task;
     }
 
     /// <summary>The connection to the planned instance: the open one when it is that instance, else a new one.</summary>
