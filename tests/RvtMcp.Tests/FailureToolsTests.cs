@@ -13,21 +13,10 @@ namespace RvtMcp.Tests;
 
 public sealed class FailureRecordTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "rvtmcp-failures-" + Guid.NewGuid().ToString("N"));
-    private readonly Func<FailureLedgerStore> _previousFactory = FailureTools.StoreFactory;
-    private readonly FailureLedgerStore _ledger;
+    private readonly LedgerScope _scope = new();
+    private FailureLedgerStore _ledger => _scope.Ledger;
 
-    public FailureRecordTests()
-    {
-        _ledger = new FailureLedgerStore(Path.Combine(_root, "failures", "ledger.db"));
-        FailureTools.StoreFactory = () => new FailureLedgerStore(_ledger.DatabasePath, true);
-    }
-
-    public void Dispose()
-    {
-        FailureTools.StoreFactory = _previousFactory;
-        try { Directory.Delete(_root, true); } catch (IOException) { }
-    }
+    public void Dispose() => _scope.Dispose();
 
     [Fact]
     public void RecordsByOperationIdComeFromTheLedger()

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace RvtMcp.Tests;
 
-/// <summary>A gateway scope whose failure ledger is an empty one in its own temporary folder.</summary>
+/// <summary>An empty failure ledger in its own temporary folder, which the failure tools read while it lives.</summary>
 internal sealed class LedgerScope : IDisposable
 {
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rvtmcp-ledger-" + Guid.NewGuid().ToString("N"));
@@ -35,6 +35,17 @@ internal sealed class LedgerScope : IDisposable
     }
 }
 
+internal static class HeldExport
+{
+    /// <summary>Makes the stand-in's export_ifc answer only once the returned source is set.</summary>
+    internal static TaskCompletionSource On(StandInHost revit)
+    {
+        var release = new TaskCompletionSource();
+        revit.Model.Handlers["export_ifc"] = async call => { await release.Task; return new StandInResult(StandInModel.Echo(call)); };
+        return release;
+    }
+}
+
 [Collection("Gateway")]
 public class OperationStatusWaitTests
 {
@@ -44,8 +55,7 @@ public class OperationStatusWaitTests
         using var ledger = new LedgerScope();
         using var scope = new GatewayScope();
         var revit = scope.Start();
-        var release = new TaskCompletionSource();
-        revit.Model.Handlers["export_ifc"] = async call => { await release.Task; return new StandInResult(StandInModel.Echo(call)); };
+        var release = HeldExport.On(revit);
 
         var pending = JObject.Parse(await ToolGateway.CallAsync("export_ifc", new { output_folder = "/tmp/out" }, 1));
         Assert.Equal("REVIT_OPERATION_TIMED_OUT", pending.Value<string>("error"));
@@ -71,8 +81,7 @@ public class OperationStatusWaitTests
         using var ledger = new LedgerScope();
         using var scope = new GatewayScope();
         var revit = scope.Start();
-        var release = new TaskCompletionSource();
-        revit.Model.Handlers["export_ifc"] = async call => { await release.Task; return new StandInResult(StandInModel.Echo(call)); };
+        var release = HeldExport.On(revit);
         var operationId = JObject.Parse(await ToolGateway.CallAsync("export_ifc", new { output_folder = "/tmp/out" }, 1))["_operation"]!.Value<string>("operationId")!;
 
         var status = JObject.Parse(await FailureTools.GetOperationStatus(operationId, 1));
@@ -102,8 +111,7 @@ public class RevitTaskTests
     {
         using var scope = new GatewayScope();
         var revit = scope.Start();
-        var release = new TaskCompletionSource();
-        revit.Model.Handlers["export_ifc"] = async call => { await release.Task; return new StandInResult(StandInModel.Echo(call)); };
+        var release = HeldExport.On(revit);
         var store = Store();
 
         var created = await store.CreateTaskAsync();
