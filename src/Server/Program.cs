@@ -56,7 +56,7 @@ internal static class Program
         var observer = new McpSessionObserver();
         McpFeatureLogging.Register(mcp, observer);
         builder.Services.AddHostedService(_ => new SpillCleanupService(() => ResponseSpillCleanup.Run(
-            ResponseSpillCleanup.Folder(AdminHost.Discovery.DataDir()), DateTime.UtcNow)));
+            ResponseSpillCleanup.Folder(AuthToken.DiscoveryDir()), DateTime.UtcNow)));
         AddWorkflows(mcp, toolsets, config, observer);
         // Gateway: the configured target, and one TargetCallContext around each tool call, which the session records.
         RevitTargetBinding.Configure(config.Target);
@@ -84,7 +84,7 @@ internal static class Program
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { outcome = "cancelled"; throw; }
                 finally
                 {
-                    McpCallLog.Append(AdminHost.Discovery.DataDir(), request.Params?.Name ?? "(unknown)", outcome,
+                    McpCallLog.Append(AuthToken.DiscoveryDir(), request.Params?.Name ?? "(unknown)", outcome,
                         System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, request.Params?.Arguments, result);
                 }
             })));

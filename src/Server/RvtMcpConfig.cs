@@ -5,13 +5,12 @@
  * server still starts.
  */
 using Newtonsoft.Json;
-using RvtMcp.Server.Admin;
 
 namespace RvtMcp.Server;
 
 internal sealed class RvtMcpConfig
 {
-    internal static string DefaultConfigFilePath => Path.Combine(AdminHost.Discovery.DataDir(), "rvtmcp.config.json");
+    internal static string DefaultConfigFilePath => Path.Combine(AuthToken.DiscoveryDir(), "rvtmcp.config.json");
 
     [JsonProperty("target")] public string? Target { get; set; }
     [JsonProperty("toolsets")] public List<string>? Toolsets { get; set; }

@@ -18,7 +18,7 @@ namespace RvtMcp.Plugin.Reports.History
         /// <summary>Null reads the report history database in the data folder.</summary>
         public ReportHistoryLookup(string? dbPath)
         {
-            _dbPath = dbPath ?? Path.Combine(RvtMcp.Server.Admin.AdminHost.Discovery.DataDir(), "reports", "history.db");
+            _dbPath = dbPath ?? Path.Combine(RvtMcp.Server.AuthToken.DiscoveryDir(), "reports", "history.db");
         }
 
         /// <summary>
