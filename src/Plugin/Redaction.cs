@@ -3,8 +3,6 @@
  * values, BakeRedactor turns a body of text into its SHA-256 hex digest so logs can name code
  * without holding it, and McpResponsePrivacy makes an error message safe to hand to a client.
  */
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace RvtMcp.Plugin
@@ -32,8 +30,7 @@ namespace RvtMcp.Plugin
 
     public static class BakeRedactor
     {
-        public static string HashBody(string body) =>
-            Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(body ?? ""))).ToLowerInvariant();
+        public static string HashBody(string body) => RvtMcp.Scripting.ScriptIdentity.CodeSha256(body);
     }
 
     public static class McpResponsePrivacy
