@@ -55,11 +55,7 @@ internal static class McpCallLog
         catch (Exception ex) { DiagnosticLog.Write("mcp-calls", "append failed: " + ex.GetType().Name); }
     }
 
-    private static JObject? Envelope(CallToolResult? result)
-    {
-        var text = result?.Content?.OfType<TextContentBlock>().FirstOrDefault()?.Text;
-        if (string.IsNullOrEmpty(text) || text[0] != '{') return null;
-        try { return JObject.Parse(text); }
-        catch (JsonReaderException) { return null; }
-    }
+    private static JObject? Envelope(CallToolResult? result) =>
+        result?.Content?.OfType<TextContentBlock>().FirstOrDefault()?.Text is { } text
+            && RuntimeToolFilter.TryParseObject(text, out var envelope) ? envelope : null;
 }

@@ -75,7 +75,8 @@ internal static class RuntimeToolFilter
         }
     }
 
-    private static bool TryParseObject(string text, out JObject data)
+    /// <summary>A tool's reply text as one JSON object; false for any other text.</summary>
+    internal static bool TryParseObject(string text, out JObject data)
     {
         data = null!;
         if (!text.StartsWith('{')) return false;

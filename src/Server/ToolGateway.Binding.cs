@@ -75,13 +75,8 @@ internal static partial class ToolGateway
     {
         if (result.Content.OfType<TextContentBlock>().FirstOrDefault()?.Text is not { } text) return false;
         if (text.StartsWith("Error:", StringComparison.Ordinal)) return true;
-        if (!text.TrimStart().StartsWith('{')) return false;
-        try
-        {
-            var reply = JObject.Parse(text);
-            bool False(string key) => reply[key] is JValue { Type: JTokenType.Boolean } value && !(bool)value!;
-            return False("success") || False("ok");
-        }
-        catch (Newtonsoft.Json.JsonException) { return false; }
+        if (!RuntimeToolFilter.TryParseObject(text, out var reply)) return false;
+        bool False(string key) => reply[key] is JValue { Type: JTokenType.Boolean } value && !(bool)value!;
+        return False("success") || False("ok");
     }
 }
