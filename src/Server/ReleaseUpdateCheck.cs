@@ -73,7 +73,6 @@ internal sealed class ReleaseUpdateCheck
         result["status"] = "disabled";
         result["reason"] = "update_check_disabled_in_rvt_mcp";
         result["notification"] = null;
-        UpdateStatus.Remember(result);
         return result;
     }
 

@@ -1,7 +1,7 @@
 /*
- * The state of the last release update check this server ran, as the target status tools show it
- * (update_available). ReleaseUpdateCheck leaves each report here; the check is disabled in rvt-mcp,
- * so its reports carry no notification and status results show null.
+ * The update state the target status tools show (update_available). The release update check is
+ * disabled in rvt-mcp (ReleaseUpdateCheck.CheckAsync reports no notification), so there is never
+ * an update to show.
  */
 using Newtonsoft.Json.Linq;
 
@@ -9,13 +9,6 @@ namespace RvtMcp.Server;
 
 internal static class UpdateStatus
 {
-    private static JObject? _last;
-
-    /// <summary>Keeps an update check's report as the last one.</summary>
-    internal static void Remember(JObject report) => Volatile.Write(ref _last, (JObject)report.DeepClone());
-
-    /// <summary>The last check's notification (code, message, agent_action, ...), or null when no check ran or it had nothing to report.</summary>
-    internal static JObject? ForStatusResult() => Volatile.Read(ref _last)?["notification"] is JObject notification
-        ? (JObject)notification.DeepClone()
-        : null;
+    /// <summary>The update check's notification, which is always null while the check is disabled.</summary>
+    internal static JObject? ForStatusResult() => null;
 }
