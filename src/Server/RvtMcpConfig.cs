@@ -5,6 +5,7 @@
  * server still starts.
  */
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace RvtMcp.Server;
 
@@ -80,6 +81,6 @@ internal static class ServerState
     /// The refusal a guarded command returns on a read-only server, or null when it may run.
     /// </summary>
     internal static string? BlockIfReadOnly(string command) => IsReadOnly
-        ? JsonConvert.SerializeObject(new { success = false, error = "READ_ONLY", message = $"'{command}' is disabled because the server runs with --read-only." })
+        ? new JObject { ["success"] = false, ["error"] = "READ_ONLY", ["message"] = $"'{command}' is disabled because the server runs with --read-only." }.ToString(Formatting.None)
         : null;
 }
