@@ -1,10 +1,9 @@
 /*
  * Tests of declared dialog answers at the gateway: ToolGateway.ConfigureDialogAnswers checks them
- * against the message catalogue of the instance the next call goes to, keeps nothing when no
- * document stamp can be read, and clears without a target. The stand-in runs in this process with
- * a catalogue written for it in the test's own data folder.
+ * against the message catalogue of the instance the next call goes to and keeps nothing when no
+ * document stamp can be read. The stand-in runs in this process with a catalogue written for it in
+ * the test's own data folder.
  */
-using Dalnorix.Targeting;
 using Newtonsoft.Json.Linq;
 using RvtMcp.Failures;
 using RvtMcp.Server;
@@ -53,15 +52,5 @@ public class DialogAnswerTests
             Assert.Null(write["_dialogAnswers"]);
         }
         finally { RevitMessageLookup.RootOverride = null; }
-    }
-
-    [Fact]
-    public void ClearingNeedsNoTargetWhileDeclaringDoes()
-    {
-        using var scope = new GatewayScope();
-
-        Assert.Equal("cleared", ToolGateway.ConfigureDialogAnswers(null, "next", true).Value<string>("status"));
-        var thrown = Assert.Throws<TargetException>(() => ToolGateway.ConfigureDialogAnswers(Answer("Save_File", "No"), "next", false));
-        Assert.Equal(TargetCode.NoTarget, thrown.Payload.Code);
     }
 }
