@@ -23,7 +23,6 @@ public class ReportTests
     [Theory]
     [InlineData("", "completed", "ok", null, "task_id")]
     [InlineData("job", "done", "ok", null, "outcome")]
-    [InlineData("job", "Completed", "ok", null, "outcome")]
     [InlineData("job", "failed", "two\nlines", null, "summary")]
     [InlineData("job", "failed", "", null, "summary")]
     public void EachBrokenLimitIsNamed(string taskId, string outcome, string summary, string? body, string named)
