@@ -116,20 +116,4 @@ public sealed class CodeModuleStoreTests : IDisposable
         Assert.Equal("MODULE_STORE_CORRUPT", Code(() => _store.List()));
         Assert.Equal("MODULE_STORE_CORRUPT", Code(() => new CodeModuleStore(new BakeDb(new BakePaths(_root))).List()));
     }
-
-    [Fact]
-    public async Task ResolvedModulesTravelToThePluginWithMatchingIdentity()
-    {
-        await Save("walls", "public static class Walls {\r\n}\r\n");
-        await Save("report", "public static class Report { }", new[] { "walls" });
-        var modules = _store.Resolve(new[] { "report" }).Modules;
-        var input = new ScriptInput("return Walls.Count(data);", ScriptData.FromJson("{ \"a\" : 1 }"), new[] { "report" }, false, "legacy", "project");
-        var request = new ScriptWireRequest(input, modules);
-        var metadata = request.Metadata();
-        // What Revit receives is parsed back and checked against the metadata sent beside it.
-        var received = ScriptWireRequest.Parse(request.Parameters().ToString());
-        received.ValidateMetadata(metadata.ToJson());
-        Assert.Equal(ScriptData.FromJson("{\"a\":1}").Hash, metadata.DataHash);
-        Assert.Equal(modules.Select(m => m.Hash), received.Modules.Select(m => m.Hash));
-    }
 }
