@@ -49,17 +49,21 @@ internal static class HeldExport
 [Collection("Gateway")]
 public class OperationStatusWaitTests
 {
+    /// <summary>An export that the stand-in holds, called with a one-second timeout: its release and operation id.</summary>
+    private static async Task<(TaskCompletionSource Release, string OperationId)> TimedOutExport(GatewayScope scope)
+    {
+        var release = HeldExport.On(scope.Start());
+        var pending = JObject.Parse(await ToolGateway.CallAsync("export_ifc", new { output_folder = "/tmp/out" }, 1));
+        Assert.Equal("REVIT_OPERATION_TIMED_OUT", pending.Value<string>("error"));
+        return (release, pending["_operation"]!.Value<string>("operationId")!);
+    }
+
     [Fact]
     public async Task AStatusWaitEndsWithTheFinalResultWhenTheOperationFinishes()
     {
         using var ledger = new LedgerScope();
         using var scope = new GatewayScope();
-        var revit = scope.Start();
-        var release = HeldExport.On(revit);
-
-        var pending = JObject.Parse(await ToolGateway.CallAsync("export_ifc", new { output_folder = "/tmp/out" }, 1));
-        Assert.Equal("REVIT_OPERATION_TIMED_OUT", pending.Value<string>("error"));
-        var operationId = pending["_operation"]!.Value<string>("operationId")!;
+        var (release, operationId) = await TimedOutExport(scope);
 
         var wait = FailureTools.GetOperationStatus(operationId, 10);
         await Task.Delay(300);
@@ -80,9 +84,7 @@ public class OperationStatusWaitTests
     {
         using var ledger = new LedgerScope();
         using var scope = new GatewayScope();
-        var revit = scope.Start();
-        var release = HeldExport.On(revit);
-        var operationId = JObject.Parse(await ToolGateway.CallAsync("export_ifc", new { output_folder = "/tmp/out" }, 1))["_operation"]!.Value<string>("operationId")!;
+        var (release, operationId) = await TimedOutExport(scope);
 
         var status = JObject.Parse(await FailureTools.GetOperationStatus(operationId, 1));
         Assert.Equal("running", status.Value<string>("execution"));
