@@ -47,11 +47,10 @@ internal sealed class RvtMcpConfig
     }
 
     /// <summary>
-    /// Applies the server flags, which win over the file, and returns the arguments left over.
+    /// Applies the server flags and DALNORIX_ENABLE_USER_SKILLS=0, which win over the file.
     /// </summary>
-    internal string[] ApplyArguments(string[] args)
+    internal void ApplyArguments(string[] args)
     {
-        var remaining = new List<string>();
         for (int i = 0; i < args.Length; i++)
         {
             switch (args[i])
@@ -60,14 +59,9 @@ internal sealed class RvtMcpConfig
                 case "--disable-send-code": EnableSendCode = false; break;
                 case "--disable-user-skills": EnableUserSkills = false; break;
                 case "--target" when i + 1 < args.Length: Target = args[++i]; break;
-                default:
-                    if (args[i].StartsWith("--target=", StringComparison.Ordinal)) Target = args[i].Substring("--target=".Length);
-                    else remaining.Add(args[i]);
-                    break;
             }
         }
-        if (Environment.GetEnvironmentVariable("DALNORIX_ENABLE_USER_SKILLS") is "0" or "false") EnableUserSkills = false;
-        return remaining.ToArray();
+        if (Environment.GetEnvironmentVariable("DALNORIX_ENABLE_USER_SKILLS") == "0") EnableUserSkills = false;
     }
 }
 
