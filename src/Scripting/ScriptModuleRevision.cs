@@ -56,9 +56,6 @@ public sealed class ScriptModuleManifestEntry
 {
     public ScriptModuleManifestEntry(string name, string hash, IEnumerable<string>? requires)
     {
-        ScriptModuleRevision.ValidateName(name);
-        if (hash == null || !Regex.IsMatch(hash, @"\A[a-f0-9]{64}\z"))
-            throw new ScriptContractException(ScriptErrorCodes.InputInvalid, "A module manifest entry needs a revision hash.");
         Name = name;
         Hash = hash;
         Requires = Array.AsReadOnly((requires ?? Enumerable.Empty<string>()).ToArray());
