@@ -3,8 +3,8 @@
  * registry does not serve: a skill package built from its files, whose entry (frontmatter read from
  * SKILL.md, manifest with SHA-256 digests and sizes) and whose ordinary resources, one per file at
  * skill://<skill-path>/<file>, come from the same bytes. Create refuses a package it could not serve
- * truthfully: no SKILL.md, a path outside the skill, a bad skill URI, or frontmatter that is missing,
- * malformed or whose name is not the skill path's last segment.
+ * truthfully: no SKILL.md, a bad skill URI, or frontmatter that is missing, malformed or whose name
+ * is not the skill path's last segment.
  */
 using System.Security.Cryptography;
 using System.Text;
@@ -27,12 +27,8 @@ public sealed class McpServerSkillFile
     public string Text { get; }
     public string? MimeType { get; }
 
-    public static McpServerSkillFile FromText(string path, string text, string? mimeType = null)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(path);
-        ArgumentNullException.ThrowIfNull(text);
-        return new McpServerSkillFile(path, text, mimeType);
-    }
+    public static McpServerSkillFile FromText(string path, string text, string? mimeType = null) =>
+        new(path, text, mimeType);
 }
 
 public sealed class McpServerSkillPackageCreateOptions
@@ -66,16 +62,7 @@ public sealed class McpServerSkillPackage
         IEnumerable<McpServerSkillFile> files,
         McpServerSkillPackageCreateOptions? options = null)
     {
-        ArgumentNullException.ThrowIfNull(files);
         var list = files.ToList();
-        foreach (var f in list)
-        {
-            if (f.Path.StartsWith('/') || f.Path.Contains('\\')
-                || f.Path.Split('/').Any(s => s is "" or "." or ".."))
-                throw new ArgumentException($"Skill file path '{f.Path}' is not a relative path inside the skill.");
-        }
-        if (list.Select(f => f.Path).Distinct(StringComparer.Ordinal).Count() != list.Count)
-            throw new ArgumentException("Skill file paths must be unique.");
         var main = list.FirstOrDefault(f => f.Path == SkillsProtocol.SkillFileName)
             ?? throw new ArgumentException("A skill package needs a SKILL.md file at its root.");
 
