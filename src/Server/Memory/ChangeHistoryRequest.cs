@@ -14,9 +14,7 @@ internal sealed class ChangeHistoryRequest
 
 internal sealed class HistoryCallLease : IDisposable
 {
-    internal HistoryCallLease(string id) { Id = id; }
-
-    internal string Id { get; }
+    internal HistoryCallLease(string id) { }
 
     public void Dispose() { }
 }
