@@ -47,8 +47,12 @@ internal sealed class GatewayScope : IDisposable
     internal void Stop(StandInHost host)
     {
         _hosts.Remove(host);
+        bool connected = ToolGateway.ConnectedTargetId == host.TargetId;
         host.Dispose();
         for (int i = 0; i < 100 && ToolGateway.ConnectedTargetId == host.TargetId; i++) Thread.Sleep(20);
+        // The gateway logs the closed connection after it stops counting as connected, then marks the binding lost.
+        for (int i = 0; i < 10 && connected && RevitTargetBinding.Snapshot() is { State: BindingState.Bound, Record: { } bound }
+            && bound.TargetId == host.TargetId; i++) Thread.Sleep(20);
     }
 
     public void Dispose()

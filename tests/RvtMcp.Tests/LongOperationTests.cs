@@ -120,6 +120,7 @@ public class DialogBlockingTests
     }
 }
 
+[Collection("Gateway")]
 public class RuntimeToolFilterTests
 {
     private static CallToolResult Text(JObject reply) => new() { Content = [new TextContentBlock { Text = reply.ToString() }] };
@@ -154,6 +155,7 @@ public class RuntimeToolFilterTests
     [Fact]
     public void AResultOverTheLimitLosesItsChangeInventoryAndOneThatCannotFitIsRefused()
     {
+        using var scope = new GatewayScope();
         var reminder = new AgentReportReminder(() => false);
         var big = new JObject { ["complete"] = true, ["documents"] = new JArray(), ["log"] = new string('x', RuntimeToolFilter.MaxResultBytes) };
         using var capture = new ChangeCaptureContext();

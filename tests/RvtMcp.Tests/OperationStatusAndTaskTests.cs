@@ -157,6 +157,7 @@ public class RevitTaskTests
     [Fact]
     public async Task ACancelAfterDispatchLeavesTheTaskWorkingAndItsResultSaysTheCancelCameTooLate()
     {
+        using var scope = new GatewayScope();
         var store = Store(wait: TimeSpan.FromSeconds(2));
         var created = await store.CreateTaskAsync();
         RevitTaskContext.Current = null;
@@ -181,6 +182,7 @@ public class RevitTaskTests
     [Fact]
     public async Task AnEndedTaskExpiresAfterItsTimeToLiveAndAnUnknownIdIsRecoveredFromTheLedger()
     {
+        using var scope = new GatewayScope();
         using var ledger = new LedgerScope();
         var now = DateTimeOffset.UtcNow;
         var store = Store(() => now, () => new FailureLedgerStore(ledger.Ledger.DatabasePath, true));
