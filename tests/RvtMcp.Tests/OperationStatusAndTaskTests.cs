@@ -159,6 +159,7 @@ public class RevitTaskTests
     [Fact]
     public async Task ACancelAfterDispatchLeavesTheTaskWorkingAndItsResultSaysTheCancelCameTooLate()
     {
+        using var scope = new GatewayScope();
         var store = Store(wait: TimeSpan.FromSeconds(2));
         var created = await store.CreateTaskAsync();
         RevitTaskContext.Current = null;
@@ -183,6 +184,7 @@ public class RevitTaskTests
     [Fact]
     public async Task AnEndedTaskExpiresAfterItsTimeToLiveAndAnUnknownIdIsRecoveredFromTheLedger()
     {
+        using var scope = new GatewayScope();
         using var ledger = new LedgerScope();
         var now = DateTimeOffset.UtcNow;
         var store = Store(() => now, () => new FailureLedgerStore(ledger.Ledger.DatabasePath, true));
