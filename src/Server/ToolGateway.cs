@@ -153,8 +153,7 @@ internal static partial class ToolGateway
         if (planned is FailPlan fail) throw Failed(TargetCallContext.Current, fail.Payload);
         var plan = (ConnectPlan)planned;
         var descriptor = plan.FirstCandidate.Descriptor;
-        var catalog = RevitMessageLookup.Read(RevitMessageLookup.CachePath(plan.Record.HostYear, descriptor.RevitBuild, descriptor.RevitLanguage));
-        var validated = DialogAnswerPolicy.Validate(answers!, catalog?.RevitYear == plan.Record.HostYear ? catalog : null!);
+        var validated = DialogAnswerPolicy.Validate(answers!, FailureTools.Catalog(plan.Record.HostYear, descriptor.RevitBuild, descriptor.RevitLanguage)!);
         if (DialogDocumentContext.Read(plan.Record.TargetId) is not { } stamp)
             return new JObject
             {
