@@ -1,7 +1,8 @@
 /*
  * Stands in for the add-in's listener inside Revit: writes the per-instance discovery file
  * revit-<year>-<pid>.json into the data folder (removed again on Dispose), listens on 127.0.0.1
- * (or a named pipe), checks each connection's token and answers its requests.
+ * (or a named pipe), checks each connection's token and answers its requests; at start it writes
+ * the message catalogue, and it saves each answered request in the failure ledger (StandInLedger).
  *
  * Wire: one JSON object per line, UTF-8.
  *   gateway -> {"frame":"hello","token":"<auth_token from the discovery file>", ...}
@@ -37,16 +38,21 @@ public sealed class StandInHost : IDisposable
         TargetId = $"revit-{options.Year}-{Environment.ProcessId}";
         PipeName = $"rvt-mcp-standin-{options.Year}-{Environment.ProcessId}";
         Model = new StandInModel(this);
+        Ledger = new StandInLedger(this);
     }
 
     public string DiscoveryFile { get; }
     public string TargetId { get; }
     public string PipeName { get; }
     public int Year => _options.Year;
+    public string Build => $"{_options.Year}.0.0-standin";
+    public string Language => "ENU";
     public bool KnowsHealth => _options.KnowsHealth;
     public StandInOptions Options => _options;
     public int Port { get; private set; }
     public StandInModel Model { get; }
+    /// <summary>The add-in's message catalogue and failure ledger.</summary>
+    public StandInLedger Ledger { get; }
     /// <summary>Every request that passed the token check, in arrival order.</summary>
     public ConcurrentQueue<JObject> Received { get; } = new();
 
@@ -60,6 +66,7 @@ public sealed class StandInHost : IDisposable
             Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
             _ = Task.Run(TcpLoopAsync);
         }
+        Ledger.WriteCatalogue();
         WriteDiscoveryFile();
     }
 
@@ -83,8 +90,8 @@ public sealed class StandInHost : IDisposable
             ["port"] = _options.Transport == "tcp" ? Port : null,
             ["pipe_name"] = _options.Transport == "pipe" ? PipeName : null,
             ["auth_token"] = _options.Token,
-            ["revit_build"] = $"{_options.Year}.0.0-standin",
-            ["revit_language"] = "ENU",
+            ["revit_build"] = Build,
+            ["revit_language"] = Language,
             ["capabilities"] = _options.KnowsHealth ? new JArray("health") : new JArray(),
             ["process_start_utc"] = Process.GetCurrentProcess().StartTime.ToUniversalTime(),
         };
@@ -158,7 +165,10 @@ public sealed class StandInHost : IDisposable
         }
     }
 
-    /// <summary>Runs one request through the model and sends its final frame; interim frames go out through the call's Emit.</summary>
+    /// <summary>
+    /// Runs one request through the model, saves it in the failure ledger and sends its final frame;
+    /// interim frames go out through the call's Emit.
+    /// </summary>
     private async Task AnswerAsync(JObject request, Func<JObject, Task> send)
     {
         var id = request.Value<string>("id");
@@ -167,6 +177,7 @@ public sealed class StandInHost : IDisposable
         StandInResult result;
         try { result = await Model.HandleAsync(call); }
         catch (Exception ex) { result = StandInResult.Failed("STANDIN_FAILED: " + ex.Message); }
+        var operation = Ledger.Complete(id!, call.Command, result);
         var frame = new JObject
         {
             ["frame"] = "response",
@@ -179,10 +190,11 @@ public sealed class StandInHost : IDisposable
         {
             ["operationId"] = id,
             ["execution"] = "completed",
-            ["outcome"] = result.Mutated ? "committed" : "not_started",
+            ["outcome"] = operation.Outcome,
             ["complete"] = true,
-            ["mutationApplied"] = result.Mutated,
+            ["mutationApplied"] = operation.MutationApplied,
         };
+        if (result.Incident != null) frame["_operation"]!["incidentIds"] = new JArray(result.Incident.IncidentId);
         frame["_target"] = new JObject
         {
             ["target_id"] = TargetId,
@@ -192,6 +204,7 @@ public sealed class StandInHost : IDisposable
             ["document_title"] = Model.DocumentTitle,
         };
         if (result.Frame != null) foreach (var property in result.Frame.Properties()) frame[property.Name] = property.Value;
+        Ledger.Save(operation, frame, result.Incident);
         try { await send(frame); }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException) { }
     }

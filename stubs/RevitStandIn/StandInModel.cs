@@ -1,20 +1,23 @@
 /*
  * Stands in for the Revit document and the add-in's command handlers: a small in-memory model of
  * elements and one dispatch from command name to handler. create_* adds an element and returns its
- * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
+ * new id (a name that an element of the same category holds raises Revit's failure instead: the
+ * change rolls back and the incident goes to the failure ledger, see StandInLedger), delete_element removes the ids it holds and reports the others, get_* and list_* return
  * the held elements (only the given ids when the parameters name some), health answers ok with
  * its own assembly as setup_plugin (or, started with --without-health, as an unknown command),
  * report_task_result adds a new report id, send_code_to_revit answers script requests as
- * StandInScripts describes, get_current_view_info names the document, batch_execute runs its
- * commands in order and rolls the model back on a failure, show_message stands for Revit's message
- * box (a dialog_wait event of kind window, then after --dialog-seconds a window_closed event and the
- * answer), export_* and clash_detection take --export-seconds before they answer, and every other
+ * StandInScripts describes, show_issue opens an incident of this model (StandInLedger),
+ * get_current_view_info names the document, batch_execute runs its
+ * commands in order and rolls the model back on a failure, show_message stands for Revit's
+ * TaskDialog (a dialog_wait event with the catalogue's dialog, then after --dialog-seconds a
+ * window_closed event and the answer), export_* and clash_detection take --export-seconds before they answer, and every other
  * command returns its name and the parameters it received. Every answer's data echoes the command
  * and parameters. New commands are entries in Handlers.
  */
 using System.Diagnostics;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
+using RvtMcp.Failures;
 
 namespace RevitStandIn;
 
@@ -22,9 +25,12 @@ namespace RevitStandIn;
 public sealed record StandInCall(string Command, JObject Parameters, JObject Request, Func<JObject, Task> Emit);
 
 /// <summary>A handler's answer: data on success, or an error text; Mutated when the model changed;
-/// Frame holds fields for the response frame's top level (a script's _script and _task).</summary>
+/// Frame holds fields for the response frame's top level (a script's _script and _task, a failure's
+/// _failure); Incident is the failure the command raised, for the ledger.</summary>
 public sealed record StandInResult(JObject? Data, bool Mutated = false, string? Error = null, JObject? Frame = null)
 {
+    public FailureIncident? Incident { get; init; }
+
     public static StandInResult Failed(string error) => new(null, false, error);
 }
 
@@ -42,6 +48,7 @@ public sealed class StandInModel
         {
             ["delete_element"] = call => Task.FromResult(Delete(call)),
             ["send_code_to_revit"] = call => Task.FromResult(StandInScripts.Answer(call, Host)),
+            ["show_issue"] = call => Task.FromResult(Host.Ledger.ShowIssue(call)),
             // setup_plugin is this program's own assembly and process, as the add-in reports its own.
             ["health"] = call => Task.FromResult(!Host.KnowsHealth ? StandInResult.Failed("Unknown command: health") : new StandInResult(new JObject
             {
@@ -92,25 +99,18 @@ public sealed class StandInModel
     }
 
     /// <summary>
-    /// The message box: announces a window dialog with a fresh appearance id and waits for the user,
-    /// who here closes it after --dialog-seconds; the close is announced before the answer.
+    /// The TaskDialog: announces the catalogue's dialog with the message and a fresh appearance id
+    /// and waits for the user, who here closes it after --dialog-seconds; the close is announced
+    /// before the answer.
     /// </summary>
     private async Task<StandInResult> ShowMessageAsync(StandInCall call)
     {
         var appearanceId = Guid.NewGuid().ToString("N");
-        await call.Emit(new JObject
-        {
-            ["frame"] = "event", ["event"] = "dialog_wait",
-            ["payload"] = new JObject
-            {
-                ["dialog"] = new JObject
-                {
-                    ["kind"] = "window", ["appearanceId"] = appearanceId,
-                    ["title"] = call.Parameters.Value<string>("title") ?? "Revit",
-                    ["text"] = call.Parameters.Value<string>("message") ?? "",
-                },
-            },
-        });
+        var dialog = RevitMessageLookup.DialogInfo(StandInLedger.MessageDialogId, "TaskDialog", call.Parameters.Value<string>("message") ?? "",
+            RevitMessageLookup.FindDialog(Host.Ledger.Catalogue, StandInLedger.MessageDialogId));
+        dialog["appearanceId"] = appearanceId;
+        dialog["title"] = call.Parameters.Value<string>("title") ?? "Revit";
+        await call.Emit(new JObject { ["frame"] = "event", ["event"] = "dialog_wait", ["payload"] = new JObject { ["dialog"] = dialog } });
         await Task.Delay(TimeSpan.FromSeconds(Host.Options.DialogSeconds));
         await call.Emit(new JObject { ["frame"] = "event", ["event"] = "window_closed", ["appearanceId"] = appearanceId });
         var data = Echo(call);
@@ -137,15 +137,14 @@ public sealed class StandInModel
 
     private StandInResult Create(StandInCall call)
     {
-        var element = new JObject
-        {
-            ["category"] = call.Command.Substring("create_".Length),
-            ["name"] = call.Parameters.Value<string>("name") ?? "",
-            ["parameters"] = call.Parameters.DeepClone(),
-        };
+        string category = call.Command.Substring("create_".Length), name = call.Parameters.Value<string>("name") ?? "";
+        var element = new JObject { ["category"] = category, ["name"] = name, ["parameters"] = call.Parameters.DeepClone() };
         long id;
         lock (_gate)
         {
+            if (name.Length > 0 && _elements.Values.FirstOrDefault(e => e.Value<string>("category") == category && e.Value<string>("name") == name) is { } holder)
+                return Host.Ledger.Refuse(call, StandInLedger.NameInUse,
+                    $"The {category} name \"{name}\" is already in use by element {holder["id"]}; the change was rolled back.", holder.Value<long>("id"));
             id = ++_lastId;
             element.AddFirst(new JProperty("id", id));
             _elements[id] = element;

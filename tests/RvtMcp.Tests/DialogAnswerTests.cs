@@ -1,8 +1,8 @@
 /*
  * Tests of declared dialog answers at the gateway: ToolGateway.ConfigureDialogAnswers checks them
  * against the message catalogue of the instance the next call goes to and keeps nothing when no
- * document stamp can be read. The stand-in runs in this process with a catalogue written for it in
- * the test's own data folder.
+ * document stamp can be read. The stand-in runs in this process and writes its catalogue into the
+ * test's own data folder, as the add-in does.
  */
 using Newtonsoft.Json.Linq;
 using RvtMcp.Failures;
@@ -14,17 +14,6 @@ namespace RvtMcp.Tests;
 [Collection("Gateway")]
 public class DialogAnswerTests
 {
-    internal static RevitMessageCatalogData Catalogue(int year, string? build = null, string? language = null) => new()
-    {
-        RevitYear = year, Build = build, Language = language,
-        TaskDialogs =
-        {
-            new TaskDialogEntry { Id = "TaskDialog_Save_File", CommonButtons = "Yes, No" },
-            new TaskDialogEntry { Id = "TaskDialog_Unresolved_References", CommonButtons = "Close",
-                Buttons = { new CatalogButton { Id = "1001", Text = "Ignore and continue" } } },
-        },
-    };
-
     private static JArray Answer(string code, string button) => new() { new JObject { ["code"] = code, ["button"] = button } };
 
     [Fact]
@@ -36,10 +25,12 @@ public class DialogAnswerTests
         try
         {
             // The stand-in's descriptor names a build and language, so a year-only file is not its catalogue.
-            RevitMessageLookup.Write(RevitMessageLookup.CachePath(2026), Catalogue(2026));
+            var own = RevitMessageLookup.CachePath(2026, revit.Build, revit.Language);
+            File.Move(own, own + ".away");
+            File.Copy(own + ".away", RevitMessageLookup.CachePath(2026));
             var unavailable = Assert.Throws<ArgumentException>(() => ToolGateway.ConfigureDialogAnswers(Answer("Unresolved_References", "1001"), "next", false));
             Assert.Contains("catalogue is unavailable", unavailable.Message);
-            RevitMessageLookup.Write(RevitMessageLookup.CachePath(2026, "2026.0.0-standin", "ENU"), Catalogue(2026, "2026.0.0-standin", "ENU"));
+            File.Move(own + ".away", own);
 
             var denied = Assert.Throws<ArgumentException>(() => ToolGateway.ConfigureDialogAnswers(Answer("Save_File", "Yes"), "next", false));
             Assert.Contains("denied", denied.Message);

@@ -1,8 +1,9 @@
 /*
  * Tests of the failure tools (FailureTools.cs): failure records read from a ledger made with
- * FailureLedgerStore, their argument checks, message lookup in the bound target's catalogue,
- * the dialog-answer tool's own refusals and revit_show_issue reaching the stand-in. Each test
- * uses its own temporary data folder.
+ * FailureLedgerStore, their argument checks, message lookup in the catalogue the bound target
+ * wrote, the dialog-answer tool's own refusals, and a failure Revit raises followed from its
+ * receipt to the ledger's records, the durable status and revit_show_issue. Each test uses its own
+ * temporary data folder.
  */
 using Newtonsoft.Json.Linq;
 using RvtMcp.Failures;
@@ -64,7 +65,6 @@ public class FailureToolsGatewayTests
         var previousYear = FailureTools.YearProvider;
         try
         {
-            RevitMessageLookup.Write(RevitMessageLookup.CachePath(2026, "2026.0.0-standin", "ENU"), DialogAnswerTests.Catalogue(2026, "2026.0.0-standin", "ENU"));
             await ToolGateway.CallAsync("health");
 
             var found = JObject.Parse(FailureTools.LookupMessage(" Save_File "));
@@ -98,20 +98,34 @@ public class FailureToolsGatewayTests
     }
 
     [Fact]
-    public async Task ShowIssueReachesRevitOnlyWithAKnownAction()
+    public async Task AFailureRevitRaisesIsRecordedAndShownOnItsIncident()
     {
         using var scope = new GatewayScope();
         var revit = scope.Start();
-        var incidentId = Guid.NewGuid().ToString("N");
+        var previous = FailureTools.StoreFactory;
+        FailureTools.StoreFactory = () => new FailureLedgerStore(revit.Ledger.Store.DatabasePath, true);
+        try
+        {
+            var level = await GatewayTests.Tool("revit_create_level", """{"elevation":0,"name":"L1"}""");
+            var refused = await GatewayTests.Tool("revit_create_level", """{"elevation":3000,"name":"L1"}""");
 
-        var refused = JObject.Parse(await FailureTools.ShowIssue(incidentId, "Rework"));
-        Assert.Equal("INVALID_ARGUMENT", refused.Value<string>("error"));
-        Assert.Empty(revit.Received);
-        var shown = JObject.Parse(await FailureTools.ShowIssue(incidentId, "create_rule"));
+            Assert.StartsWith("REVIT_FAILURE_ROLLED_BACK", refused.Value<string>("error"));
+            Assert.Equal("rolled_back", refused["_operation"]!.Value<string>("outcome"));
+            var incidentId = refused["_failure"]!["incidentIds"]![0]!.Value<string>()!;
+            var operationId = refused["_operation"]!.Value<string>("operationId")!;
+            var record = Assert.Single(JObject.Parse(FailureTools.GetFailureRecords(operationId: operationId, includeDetails: true))["records"]!);
+            Assert.Equal(incidentId, record.Value<string>("incidentId"));
+            Assert.Equal(level["data"]!.Value<long>("elementId"), record["messages"]![0]!["failingElementIds"]![0]!.Value<long>());
+            Assert.Equal("rolled_back", JObject.Parse(await FailureTools.GetOperationStatus(operationId)).Value<string>("outcome"));
+            Assert.Single((await GatewayTests.Tool("revit_get_element_details"))["data"]!["elements"]!);
 
-        Assert.True(shown.Value<bool>("success"));
-        var sent = Assert.Single(revit.Received);
-        Assert.Equal("show_issue", sent.Value<string>("command"));
-        Assert.Equal("create_rule", sent["parameters"]!.Value<string>("action"));
+            Assert.Equal("INVALID_ARGUMENT", JObject.Parse(await FailureTools.ShowIssue(incidentId, "Rework")).Value<string>("error"));
+            Assert.DoesNotContain(revit.Received, r => r.Value<string>("command") == "show_issue");
+            var shown = JObject.Parse(await FailureTools.ShowIssue(incidentId, "create_rule"));
+            Assert.True(shown.Value<bool>("success"));
+            Assert.Equal("create_rule", revit.Received.Last()["parameters"]!.Value<string>("action"));
+            Assert.StartsWith("INCIDENT_NOT_FOUND", JObject.Parse(await FailureTools.ShowIssue(Guid.NewGuid().ToString("N"))).Value<string>("error"));
+        }
+        finally { FailureTools.StoreFactory = previous; }
     }
 }
