@@ -47,9 +47,12 @@ internal static partial class ToolGateway
     internal static bool RestoreAfterFailedVerification(BindingSnapshot snapshot, long generation) =>
         RevitTargetBinding.Restore(snapshot, generation, RevitTargetBinding.Scan().Live);
 
-    /// <summary>A purge preview (dry_run) deletes nothing, so a read-only session may send it, as revit_purge_unused allows.</summary>
+    /// <summary>
+    /// A purge or viewport alignment preview (dry_run) changes nothing, so a read-only session may
+    /// send it, as revit_purge_unused and revit_align_viewports allow.
+    /// </summary>
     private static bool IsPreview(string command, JObject parameters) =>
-        command == "purge_unused" && parameters["dry_run"] is JValue { Type: JTokenType.Boolean } dryRun && (bool)dryRun!;
+        command is "purge_unused" or "align_viewports" && parameters["dry_run"] is JValue { Type: JTokenType.Boolean } dryRun && (bool)dryRun!;
 
     /// <summary>
     /// Runs one tool call and records it in Session: failed when it throws, is an error result, or

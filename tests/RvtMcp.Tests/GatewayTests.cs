@@ -7,6 +7,7 @@
  */
 using System.Reflection;
 using Dalnorix.Targeting;
+using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
 using Newtonsoft.Json.Linq;
 using RevitStandIn;
@@ -174,6 +175,40 @@ public class GatewayTests
         var read = await Tool("revit_list_rooms");
         Assert.True(read.Value<bool>("success"));
         Assert.Equal("list_rooms", Assert.Single(revit.Received).Value<string>("command"));
+    }
+
+    [Fact]
+    public async Task TheFamilyAuditReachesRevitAndAsksForAReportOfWhatItFound()
+    {
+        using var scope = new GatewayScope();
+        var revit = scope.Start();
+        using var capture = new ChangeCaptureContext();
+        var reply = new CallToolResult { Content = [new TextContentBlock { Text = await FamiliesTools.AuditFamilies() }] };
+
+        var result = RuntimeToolFilter.Complete("revit_audit_families", reply, capture, new AgentReportReminder(() => true));
+
+        Assert.Equal("audit_families", Assert.Single(revit.Received).Value<string>("command"));
+        Assert.Equal(AgentReportReminder.CheckText, JObject.Parse(((TextContentBlock)result.Content[0]).Text).Value<string>("_reportReminder"));
+    }
+
+    [Fact]
+    public async Task ReadOnlyAlignsViewportsAsADryRunOnlyAndAnEmptyListIsNotSent()
+    {
+        using var scope = new GatewayScope(new RvtMcpConfig { ReadOnly = true });
+        var revit = scope.Start();
+        const string two = """"[{"viewportId":1,"xMm":100,"yMm":200},{"viewportId":2,"xMm":300,"yMm":200}]"""";
+
+        var empty = await Tool("revit_align_viewports", """{"sheetNumber":"A101","viewports":[]}""");
+        Assert.Equal("INVALID_ARGUMENT", empty.Value<string>("error"));
+        var move = await Tool("revit_align_viewports", $$"""{"sheetNumber":"A101","viewports":{{two}},"dry_run":false}""");
+        Assert.Equal("READ_ONLY", move.Value<string>("error"));
+        Assert.Empty(revit.Received);
+
+        var plan = await Tool("revit_align_viewports", $$"""{"sheetNumber":"A101","viewports":{{two}}}""");
+        Assert.True(plan.Value<bool>("success"), plan.ToString());
+        var sent = Assert.Single(revit.Received)["parameters"]!;
+        Assert.True(sent.Value<bool>("dry_run"));
+        Assert.Equal(2, sent["viewports"]!.Count());
     }
 
     [Fact]
