@@ -18,10 +18,6 @@ internal static class PromptBody
 
     private static readonly Regex Placeholder = new("\\{([a-z_]+)\\}", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    /// <summary>Every tool name this build defines, whatever the session enables.</summary>
-    private static readonly Lazy<HashSet<string>> DefinedTools = new(() => ToolNames(
-        new HashSet<string>(ToolsetFilter.KnownToolsets, StringComparer.OrdinalIgnoreCase), new RvtMcpConfig()));
-
     internal static string BodiesDirectory => Path.Combine(AppContext.BaseDirectory, "Workflows");
 
     /// <summary>The Markdown body shipped for a catalogue id, or <see cref="MissingBody"/>.</summary>
@@ -68,8 +64,8 @@ internal static class PromptBody
 
     /// <summary>
     /// True, with the notice, when a required toolset is not enabled, when the workflow needs
-    /// revit_send_code_to_revit and the session hides it, or when a required tool this build
-    /// defines is not registered in this session.
+    /// revit_send_code_to_revit and the session hides it, or when a required tool is not registered
+    /// in this session.
     /// </summary>
     internal static bool TryGetUnavailableNotice(
         string[]? requiredToolsets,
@@ -96,7 +92,7 @@ internal static class PromptBody
         if (requiredTools is { Length: > 0 })
         {
             var registered = ToolNames(enabled, config ?? new RvtMcpConfig());
-            var hidden = requiredTools.Where(t => DefinedTools.Value.Contains(t) && !registered.Contains(t)).ToList();
+            var hidden = requiredTools.Where(t => !registered.Contains(t)).ToList();
             if (hidden.Count > 0)
                 reasons.Add("it needs the tool(s) " + string.Join(", ", hidden) + ", which this session does not register");
         }
