@@ -2,7 +2,8 @@
  * The way every tool reaches Revit. A command is first checked against the session's read policy,
  * then planned against the live targets (RevitTargetBinding), sent over the connection to the
  * bound instance (opened and authenticated on first use, replaced when the binding moves) with a
- * fresh operation id, and awaited through its GatewayPendingRequest for at most the call's timeout.
+ * fresh operation id and its report context (a new call id, the session's id and the client's name),
+ * and awaited through its GatewayPendingRequest for at most the call's timeout.
  * CallAsync gives the reply as JSON text and turns every target failure into a JSON envelope;
  * SendToRevit gives the reply object with the command's data fields at its top level and throws.
  * Replies carry the summaries of earlier operations that finished since (_previousOperation) and,
@@ -211,6 +212,7 @@ internal static partial class ToolGateway
         {
             ["frame"] = "request", ["id"] = operationId, ["command"] = command, ["parameters"] = parameters,
             ["timeout_seconds"] = timeoutSeconds ?? DefaultTimeoutSeconds,
+            ["report_context"] = JObject.FromObject(new ReportCallContext { CallId = Guid.NewGuid().ToString("N"), Session = Session.Id, ClientName = ClientName }),
         };
         if (verification) request["verification"] = true;
         JObject? script = null;
