@@ -6,11 +6,12 @@
  * Wire: one JSON object per line, UTF-8.
  *   gateway -> {"frame":"hello","token":"<auth_token from the discovery file>", ...}
  *   host    -> {"frame":"hello","ok":true,"target_id":...} or {"frame":"hello","ok":false,"error":...} and close
- *   gateway -> {"frame":"request","id":"<operation id>","command":"...","parameters":{...},"timeout_seconds":n, ...}
+ *   gateway -> {"frame":"request","id":"<operation id>","command":"...","parameters":{...},"timeout_seconds":n,
+ *               "report_context":{"call_id":...,"client_session":...,"history_requested":false,"client_name":...}, ...}
  *   host    -> frames carrying the same "id": events {"frame":"event","event":"dialog_wait"|"window_closed",...}
  *              and progress frames (_operation.execution running|queued|waiting_for_user) leave it open;
  *              the final frame {"frame":"response","success":...,"data"|"error":...,"_operation":{...},"_target":{...}}
- *              ends it.
+ *              ends it; a command that changed the model adds _changes and _report_capture (StandInReports).
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -37,6 +38,7 @@ public sealed class StandInHost : IDisposable
         TargetId = $"revit-{options.Year}-{Environment.ProcessId}";
         PipeName = $"rvt-mcp-standin-{options.Year}-{Environment.ProcessId}";
         Model = new StandInModel(this);
+        Reports = new StandInReports(this);
     }
 
     public string DiscoveryFile { get; }
@@ -47,6 +49,7 @@ public sealed class StandInHost : IDisposable
     public StandInOptions Options => _options;
     public int Port { get; private set; }
     public StandInModel Model { get; }
+    public StandInReports Reports { get; }
     /// <summary>Every request that passed the token check, in arrival order.</summary>
     public ConcurrentQueue<JObject> Received { get; } = new();
 
@@ -165,7 +168,7 @@ public sealed class StandInHost : IDisposable
         var call = new StandInCall(request.Value<string>("command") ?? "", request["parameters"] as JObject ?? new JObject(), request,
             frame => { frame["id"] = id; return send(frame); });
         StandInResult result;
-        try { result = await Model.HandleAsync(call); }
+        try { result = await Reports.RunAsync(call); }
         catch (Exception ex) { result = StandInResult.Failed("STANDIN_FAILED: " + ex.Message); }
         var frame = new JObject
         {

@@ -4,7 +4,8 @@
  * new id, delete_element removes the ids it holds and reports the others, get_* and list_* return
  * the held elements (only the given ids when the parameters name some), health answers ok with
  * its own assembly as setup_plugin (or, started with --without-health, as an unknown command),
- * report_task_result adds a new report id, send_code_to_revit answers script requests as
+ * report_task_result and show_report are StandInReports' (which also records, per call, each
+ * created or deleted element's state before and after), send_code_to_revit answers script requests as
  * StandInScripts describes, get_current_view_info names the document, batch_execute runs its
  * commands in order and rolls the model back on a failure, show_message stands for Revit's message
  * box (a dialog_wait event of kind window, then after --dialog-seconds a window_closed event and the
@@ -47,13 +48,6 @@ public sealed class StandInModel
             {
                 ["ok"] = true, ["target_id"] = Host.TargetId, ["host_year"] = Host.Year, ["setup_plugin"] = SetupPlugin(),
             })),
-            // A filed report gets a new 32-hex report id, as revit_show_report takes it.
-            ["report_task_result"] = call =>
-            {
-                var data = Echo(call);
-                data["report_id"] = Guid.NewGuid().ToString("N");
-                return Task.FromResult(new StandInResult(data));
-            },
             ["get_current_view_info"] = call =>
             {
                 var data = Echo(call);
@@ -150,6 +144,7 @@ public sealed class StandInModel
             element.AddFirst(new JProperty("id", id));
             _elements[id] = element;
         }
+        Host.Reports.Changed(id, null, element);
         var data = Echo(call);
         data["elementId"] = id;
         data["element"] = element.DeepClone();
@@ -202,7 +197,8 @@ public sealed class StandInModel
         var notFound = new JArray();
         lock (_gate)
             foreach (var id in ids)
-                (_elements.Remove(id) ? deleted : notFound).Add(id);
+                if (_elements.Remove(id, out var element)) { deleted.Add(id); Host.Reports.Changed(id, element, null); }
+                else notFound.Add(id);
         var data = Echo(call);
         data["deleted"] = deleted;
         data["not_found"] = notFound;

@@ -1,8 +1,11 @@
 /*
- * Tests of the Agent Report limits and of reading a report's capture history page by page from a
- * history database the test makes through the shipped schema.
+ * Tests of the Agent Report limits, of reading a report's capture history page by page from a
+ * history database the test makes through the shipped schema, and of the report path through the
+ * real gateway and the stand-in (captures on model changes, a filed report's history). The last
+ * uses the gateway's static state, so the class runs in the Gateway collection.
  */
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RvtMcp.Plugin.Reports.History;
 using RvtMcp.Plugin.Reports.Model;
@@ -10,6 +13,7 @@ using Xunit;
 
 namespace RvtMcp.Tests;
 
+[Collection("Gateway")]
 public class ReportTests
 {
     const string ReportId = "0123456789abcdef0123456789abcdef";
@@ -86,6 +90,38 @@ public class ReportTests
         Assert.Throws<ArgumentException>(() => lookup.Read(ReportId, 0, 0, 5, 26));
         Assert.Throws<ArgumentException>(() => lookup.Read(ReportId, -1, 0, 5, 10));
         Assert.Throws<ArgumentException>(() => lookup.Read("01234567-89ab-cdef-0123-456789abcdef", 0, 0, 5, 10));
+    }
+
+    [Fact]
+    public async Task ModelChangesAreCapturedAndAFiledReportHoldsTheirHistory()
+    {
+        using var scope = new GatewayScope();
+        scope.Start();
+        var first = await GatewayTests.Tool("revit_create_level", """{"elevation":3000,"name":"L2"}""");
+        var second = await GatewayTests.Tool("revit_create_level", """{"elevation":6000,"name":"L3"}""");
+        var deleted = await GatewayTests.Tool("revit_delete_element", $$"""{"elementIds":"[{{first["data"]!.Value<long>("elementId")}}]"}""");
+        var replies = new[] { first, second, deleted };
+        Assert.All(replies, reply => Assert.True(RvtMcp.Server.AgentReportReminder.ChangedModel((JObject)reply["_changes"]!)));
+        var callIds = replies.Select(reply => reply["_report_capture"]!.Value<string>("call_id")!).Append(ReportId).ToArray();
+
+        var filed = await GatewayTests.Tool("revit_report_task_result", new JObject
+        {
+            ["task_id"] = "levels", ["outcome"] = "completed", ["summary"] = "Two levels", ["call_ids"] = JsonConvert.SerializeObject(callIds),
+        }.ToString());
+        var reportId = filed["data"]!.Value<string>("report_id");
+        var page = await GatewayTests.Tool("revit_get_report_history", $$"""{"report_id":"{{reportId}}","call_limit":2}""");
+        var rest = await GatewayTests.Tool("revit_get_report_history", $$"""{"report_id":"{{reportId}}","call_limit":2,"call_offset":{{page["next_call_offset"]}}}""");
+
+        Assert.Equal("found", page.Value<string>("state"));
+        var calls = page["calls"]!.Concat(rest["calls"]!).ToList();
+        Assert.Equal(callIds, calls.Select(call => call.Value<string>("call_id")));
+        Assert.Equal(new[] { "recorded", "recorded", "recorded", "missing" }, calls.Select(call => call.Value<string>("state")));
+        Assert.Equal(JTokenType.Null, calls[1]["elements"]![0]!["before"]!.Type);
+        Assert.Equal("L3", calls[1]["elements"]![0]!["after"]!.Value<string>("name"));
+        Assert.Equal("L2", calls[2]["elements"]![0]!["before"]!.Value<string>("name"));
+        Assert.Equal(JTokenType.Null, calls[2]["elements"]![0]!["after"]!.Type);
+        var shown = await GatewayTests.Tool("revit_show_report", """{"report_id":"ffffffffffffffffffffffffffffffff"}""");
+        Assert.StartsWith("REPORT_NOT_FOUND", shown.Value<string>("error"));
     }
 
     static void Execute(SqliteConnection c, string sql)
