@@ -7,11 +7,12 @@
  * Wire: one JSON object per line, UTF-8.
  *   gateway -> {"frame":"hello","token":"<auth_token from the discovery file>", ...}
  *   host    -> {"frame":"hello","ok":true,"target_id":...} or {"frame":"hello","ok":false,"error":...} and close
- *   gateway -> {"frame":"request","id":"<operation id>","command":"...","parameters":{...},"timeout_seconds":n, ...}
+ *   gateway -> {"frame":"request","id":"<operation id>","command":"...","parameters":{...},"timeout_seconds":n,
+ *               "report_context":{"call_id":...,"client_session":...,"history_requested":false,"client_name":...}, ...}
  *   host    -> frames carrying the same "id": events {"frame":"event","event":"dialog_wait"|"window_closed",...}
  *              and progress frames (_operation.execution running|queued|waiting_for_user) leave it open;
  *              the final frame {"frame":"response","success":...,"data"|"error":...,"_operation":{...},"_target":{...}}
- *              ends it.
+ *              ends it; a command that changed the model adds _changes and _report_capture (StandInReports).
  */
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -39,6 +40,7 @@ public sealed class StandInHost : IDisposable
         PipeName = $"rvt-mcp-standin-{options.Year}-{Environment.ProcessId}";
         Model = new StandInModel(this);
         Ledger = new StandInLedger(this);
+        Reports = new StandInReports(this);
     }
 
     public string DiscoveryFile { get; }
@@ -53,6 +55,7 @@ public sealed class StandInHost : IDisposable
     public StandInModel Model { get; }
     /// <summary>The add-in's message catalogue and failure ledger.</summary>
     public StandInLedger Ledger { get; }
+    public StandInReports Reports { get; }
     /// <summary>Every request that passed the token check, in arrival order.</summary>
     public ConcurrentQueue<JObject> Received { get; } = new();
 
@@ -175,7 +178,7 @@ public sealed class StandInHost : IDisposable
         var call = new StandInCall(request.Value<string>("command") ?? "", request["parameters"] as JObject ?? new JObject(), request,
             frame => { frame["id"] = id; return send(frame); });
         StandInResult result;
-        try { result = await Model.HandleAsync(call); }
+        try { result = await Reports.RunAsync(call); }
         catch (Exception ex) { result = StandInResult.Failed("STANDIN_FAILED: " + ex.Message); }
         var operation = Ledger.Complete(id!, call.Command, result);
         var frame = new JObject
