@@ -78,7 +78,7 @@ internal static class Program
                 try
                 {
                     (result, guardLog) = await ToolArgumentGuard.InvokeAsync(request, next, ct);
-                    outcome = result?.IsError == true ? "error" : "ok";
+                    outcome = RuntimeToolFilter.Failed(result!) ? "error" : "ok";
                     return result!;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { outcome = "cancelled"; throw; }

@@ -3,7 +3,8 @@
  * opens the call's ChangeCaptureContext, so the changes, history receipt and report captures of
  * the Revit requests under the call reach its result even where a tool left them out; adds the
  * report reminder that AgentReportReminder picks; and shrinks a result over MaxResultBytes with
- * McpSafetyResponseCompactor.Fit. Serialize gives a result's wire JSON, by which results are measured.
+ * McpSafetyResponseCompactor.Fit. Serialize gives a result's wire JSON, by which results are measured;
+ * Failed is the one reading of a failed call, which the call log and the session's journal share.
  */
 using System.Text;
 using ModelContextProtocol;
@@ -53,7 +54,7 @@ internal static class RuntimeToolFilter
         Fill("_history", capture.History);
         if (data["_report_capture"] == null && capture.ReportCaptures is { Count: > 0 } captures) Fill("_report_captures", captures);
 
-        bool failed = result.IsError == true || data.Value<bool?>("success") == false;
+        bool failed = Failed(result);
         var command = tool != null && tool.StartsWith("revit_", StringComparison.Ordinal) ? tool.Substring(6) : tool;
         if (tool == ReportTool && !failed) reminder.Reported();
         else if (reminder.For(command, capture.Changes, failed) is { } text)
@@ -73,6 +74,21 @@ internal static class RuntimeToolFilter
             if (data["_operation"]?["operationId"] is { } operationId) refusal["_operation"] = new JObject { ["operationId"] = operationId.DeepClone() };
             return new CallToolResult { IsError = true, Content = [new TextContentBlock { Text = refusal.ToString(Formatting.None) }] };
         }
+    }
+
+    /// <summary>
+    /// Whether a tool call failed: an error result, or a reply that is an "Error: ..." line or a JSON
+    /// object with success or ok false. The call log, the session's journal and the report reminder
+    /// read a call this one way.
+    /// </summary>
+    internal static bool Failed(CallToolResult result)
+    {
+        if (result.IsError == true) return true;
+        if (result.Content.OfType<TextContentBlock>().FirstOrDefault()?.Text is not { } text) return false;
+        if (text.StartsWith("Error:", StringComparison.Ordinal)) return true;
+        if (!TryParseObject(text, out var reply)) return false;
+        bool False(string key) => reply[key] is JValue { Type: JTokenType.Boolean } value && !(bool)value!;
+        return False("success") || False("ok");
     }
 
     /// <summary>A tool's reply text as one JSON object; false for any other text.</summary>

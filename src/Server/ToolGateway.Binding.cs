@@ -52,8 +52,8 @@ internal static partial class ToolGateway
         command == "purge_unused" && parameters["dry_run"] is JValue { Type: JTokenType.Boolean } dryRun && (bool)dryRun!;
 
     /// <summary>
-    /// Runs one tool call and records it in Session: failed when it throws, is an error result, or
-    /// its text is an "Error: ..." line or a JSON object with success or ok false.
+    /// Runs one tool call and records it in Session: failed when it throws or when
+    /// RuntimeToolFilter.Failed reads its result as failed.
     /// </summary>
     internal static async ValueTask<CallToolResult> RecordCallAsync(string? tool, Func<ValueTask<CallToolResult>> call)
     {
@@ -62,21 +62,12 @@ internal static partial class ToolGateway
         try
         {
             var result = await call();
-            success = result.IsError != true && !ReportsFailure(result);
+            success = !RuntimeToolFilter.Failed(result);
             return result;
         }
         finally
         {
             Session.Record(tool ?? "(unnamed)", success, (long)Stopwatch.GetElapsedTime(started).TotalMilliseconds);
         }
-    }
-
-    private static bool ReportsFailure(CallToolResult result)
-    {
-        if (result.Content.OfType<TextContentBlock>().FirstOrDefault()?.Text is not { } text) return false;
-        if (text.StartsWith("Error:", StringComparison.Ordinal)) return true;
-        if (!RuntimeToolFilter.TryParseObject(text, out var reply)) return false;
-        bool False(string key) => reply[key] is JValue { Type: JTokenType.Boolean } value && !(bool)value!;
-        return False("success") || False("ok");
     }
 }
