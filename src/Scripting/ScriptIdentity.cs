@@ -3,9 +3,9 @@
  * script call carries to Revit, so that the plugin can check that what it runs is what was sent;
  * ScriptProtocol.Describe sums up the protocol version and limits for health reports.
  */
-using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using RvtMcp.Server.Prompts;
 
 namespace RvtMcp.Scripting;
 
@@ -15,19 +15,16 @@ public static class ScriptIdentity
     public static long Utf8Bytes(string? text) => text == null ? 0 : Encoding.UTF8.GetByteCount(text);
 
     /// <summary>Lowercase hex SHA-256 of the code's UTF-8 bytes; null hashes as empty.</summary>
-    public static string CodeSha256(string? code) => Sha256Hex(code ?? "");
+    public static string CodeSha256(string? code) => UserSkillStore.ComputeSha256Hex(code ?? "");
 
     /// <summary>
     /// Hash over the entries in the given order, each as name, revision hash and requirements;
     /// an empty manifest has a hash too.
     /// </summary>
     public static string ManifestHash(IEnumerable<ScriptModuleManifestEntry> entries) =>
-        Sha256Hex(new JArray("manifest", ScriptLimits.IdentityVersion,
+        UserSkillStore.ComputeSha256Hex(new JArray("manifest", ScriptLimits.IdentityVersion,
             new JArray((entries ?? Enumerable.Empty<ScriptModuleManifestEntry>()).Select(e =>
                 new JArray(e.Name, e.Hash, new JArray(e.Requires))))).ToString(Newtonsoft.Json.Formatting.None));
-
-    internal static string Sha256Hex(string text) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))).ToLowerInvariant();
 }
 
 /// <summary>

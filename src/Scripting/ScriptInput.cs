@@ -8,6 +8,7 @@ using System.Collections.ObjectModel;
 using System.IO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using RvtMcp.Server.Prompts;
 
 namespace RvtMcp.Scripting;
 
@@ -53,7 +54,7 @@ public sealed class ScriptData
     {
         Json = json;
         ByteCount = ScriptIdentity.Utf8Bytes(json);
-        Hash = json == null ? null : ScriptIdentity.Sha256Hex(json);
+        Hash = json == null ? null : UserSkillStore.ComputeSha256Hex(json);
     }
 
     /// <summary>Compact JSON text of the data object, or null when no data was given.</summary>

@@ -8,6 +8,7 @@ using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using RvtMcp.Server.Prompts;
 
 namespace RvtMcp.Scripting;
 
@@ -31,7 +32,7 @@ public sealed class ScriptModuleRevision
         Requires = Array.AsReadOnly((requires ?? Enumerable.Empty<string>()).ToArray())!;
         foreach (var required in Requires) ValidateName(required);
         CodeSha256 = ScriptIdentity.CodeSha256(Code);
-        Hash = ScriptIdentity.Sha256Hex(new JArray("module", ScriptLimits.IdentityVersion, Name, CodeSha256,
+        Hash = UserSkillStore.ComputeSha256Hex(new JArray("module", ScriptLimits.IdentityVersion, Name, CodeSha256,
             new JArray(Requires)).ToString(Newtonsoft.Json.Formatting.None));
     }
 

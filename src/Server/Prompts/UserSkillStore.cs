@@ -936,7 +936,7 @@ internal static class UserSkillStore
     /// Returns 64 lowercase hex characters over the BOM-less UTF-8 bytes, so the value matches a
     /// hash of the written file's contents.
     /// </summary>
-    private static string ComputeSha256Hex(string text)
+    internal static string ComputeSha256Hex(string text)
     {
         using var sha = SHA256.Create();
         var hash = sha.ComputeHash(Utf8NoBom.GetBytes(text));
