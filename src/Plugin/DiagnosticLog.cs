@@ -37,6 +37,8 @@ namespace RvtMcp.Plugin
         public const long FileBytes = 10485760L;
         private static readonly Encoding Utf8 = new UTF8Encoding(false);
         internal static string LocalAppDataOverride { get; set; }
+        /// <summary>The data folder the log writes into: Dalnorix/rvt-mcp under LocalAppDataOverride or the local application data folder.</summary>
+        internal static string DataRoot => Path.Combine(LocalAppDataOverride ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnorix", "rvt-mcp");
         /// <summary>
         /// Clock for cleanup retry scheduling in Stopwatch ticks, replaceable so retry timing can
         /// be driven without real waiting.
@@ -58,7 +60,7 @@ namespace RvtMcp.Plugin
             // bounds what 256 queued entries can hold.
             string masked = SecretMasker.Mask(message ?? "").Replace("\r", "\\r").Replace("\n", "\\n");
             if (masked.Length > 2048) masked = masked.Substring(0, 2048) + " [truncated]";
-            string root = Path.Combine(LocalAppDataOverride ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnorix", "rvt-mcp");
+            string root = DataRoot;
             // Root, component, year and message together form the repeat key, so identical text
             // under another root or year is logged separately.
             if (!Queue.TryAdd(new Entry { Component = component, Message = masked, Year = year ?? "unknown", Root = root }))
@@ -79,7 +81,7 @@ namespace RvtMcp.Plugin
         /// <summary>Queues the legacy log cleanup once per root.</summary>
         public static void MaintainLegacyLogs()
         {
-            string root = Path.Combine(LocalAppDataOverride ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Dalnorix", "rvt-mcp");
+            string root = DataRoot;
             // A second call for the same root returns without queuing anything.
             if (!CleanupRoots.TryAdd(root, 0)) return;
             if (LogRetentionPolicy.KeepAll)

@@ -272,14 +272,13 @@ internal static class AdminHost
         }
 
         /// <summary>
-        /// Reads the instance files in the data folder into one entry per process id, ordered by
-        /// pid, adding whether that process is alive and its main window title.
+        /// Reads the instance files in a folder into one file per instance (process id and host
+        /// year), ordered by pid: its name and its JSON.
         /// </summary>
-        internal static List<object> ReadTargets()
+        internal static IEnumerable<(int Pid, string File, Newtonsoft.Json.Linq.JObject Json)> ReadFiles(string root)
         {
-            var root = DataDir();
-            var byPid = new Dictionary<int, Newtonsoft.Json.Linq.JObject>();
-            if (!System.IO.Directory.Exists(root)) return new List<object>();
+            var byPid = new Dictionary<(int Pid, int? Year), (string File, Newtonsoft.Json.Linq.JObject Json)>();
+            if (!System.IO.Directory.Exists(root)) return [];
             // Files are read in name order, so a name like "revit-2024-x.json" sorts before
             // "revit-2024.json" because '-' precedes '.'.
             foreach (var path in System.IO.Directory.GetFiles(root, "revit-*.json").OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
@@ -291,19 +290,28 @@ internal static class AdminHost
                     // Files without a positive pid, or that fail to parse, are skipped.
                     if (pid <= 0) continue;
                     // A year-only file such as "revit-2024.json" never replaces an entry already
-                    // read for the same pid; any other matching file overwrites it, so the last
-                    // one in name order wins.
-                    if (Regex.IsMatch(System.IO.Path.GetFileName(path), @"^revit-\d{4}\.json$") && byPid.ContainsKey(pid)) continue;
-                    byPid[pid] = obj;
+                    // read for the same pid; any other matching file overwrites the entry of its
+                    // pid and year, so the last one in name order wins.
+                    if (Regex.IsMatch(System.IO.Path.GetFileName(path), @"^revit-\d{4}\.json$") && byPid.Keys.Any(k => k.Pid == pid)) continue;
+                    byPid[(pid, Year(obj))] = (System.IO.Path.GetFileName(path), obj);
                 }
                 catch { }
             }
+            return byPid.OrderBy(p => p.Key.Pid).ThenBy(p => p.Key.Year).Select(p => (p.Key.Pid, p.Value.File, p.Value.Json));
+        }
 
+        /// <summary>An instance file's host year: revit_year, else host_year.</summary>
+        internal static int? Year(Newtonsoft.Json.Linq.JObject obj) => obj.Value<int?>("revit_year") ?? obj.Value<int?>("host_year");
+
+        /// <summary>
+        /// The instance files in the data folder, one entry per instance, ordered by pid, adding
+        /// whether that process is alive and its main window title.
+        /// </summary>
+        internal static List<object> ReadTargets()
+        {
             var list = new List<object>();
-            foreach (var kv in byPid.OrderBy(p => p.Key))
+            foreach (var (pid, _, obj) in ReadFiles(DataDir()))
             {
-                var obj = kv.Value;
-                int pid = kv.Key;
                 string title = null;
                 bool alive = false;
                 try
@@ -319,7 +327,7 @@ internal static class AdminHost
                 {
                     pid,
                     alive,
-                    year = obj.Value<int?>("revit_year") ?? obj.Value<int?>("host_year"),
+                    year = Year(obj),
                     targetId = obj.Value<string>("target_id"),
                     transport = obj.Value<string>("transport"),
                     port = obj.Value<int?>("port"),
