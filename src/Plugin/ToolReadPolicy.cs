@@ -10,8 +10,7 @@ namespace RvtMcp.Plugin
 {
     internal static class ToolReadPolicy
     {
-        private static readonly HashSet<string> ReadOnlyCommands = typeof(ToolReadPolicy).Assembly.GetTypes()
-            .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null)
+        private static readonly HashSet<string> ReadOnlyCommands = RvtMcp.Server.ToolsetFilter.ToolTypes
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             .Select(m => m.GetCustomAttribute<McpServerToolAttribute>())
             .Where(a => a is { ReadOnly: true, Name: not null } && a.Name.StartsWith("revit_", StringComparison.Ordinal))

@@ -141,9 +141,8 @@ internal static class Program
     /// </summary>
     internal static IEnumerable<MethodInfo> ResolveRegisteredToolMethods(HashSet<string> toolsets, RvtMcpConfig config)
     {
-        var types = typeof(Program).Assembly.GetTypes()
-            .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null
-                && t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name)
+        var types = ToolsetFilter.ToolTypes
+            .Where(t => t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name)
                 && !CodeModuleToolRegistration.Definitions.Contains(t))
             .Concat(CodeModuleToolRegistration.Resolve(toolsets, config, true));
         bool sendCode = !config.ReadOnlyOrDefault && config.EnableSendCodeOrDefault;

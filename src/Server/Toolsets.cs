@@ -1,6 +1,6 @@
 /*
- * Names the toolset a tool type belongs to, and resolves which toolsets a session exposes: the
- * config's "toolsets" list when it is set, else every known toolset.
+ * Names the toolset a tool type belongs to, lists the program's tool types, and resolves which
+ * toolsets a session exposes: the config's "toolsets" list when it is set, else every known toolset.
  */
 using System.Reflection;
 using ModelContextProtocol.Server;
@@ -18,10 +18,17 @@ public sealed class ToolsetAttribute : Attribute
 internal static class ToolsetFilter
 {
     /// <summary>
+    /// Every tool type ([McpServerToolType]) of the program: the one scan that the tool selection,
+    /// the toolsets and ToolReadPolicy read.
+    /// </summary>
+    internal static readonly IReadOnlyList<Type> ToolTypes = typeof(ToolsetFilter).Assembly.GetTypes()
+        .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null)
+        .ToList();
+
+    /// <summary>
     /// Every toolset named by a [Toolset] attribute or required by a bundled workflow.
     /// </summary>
-    internal static readonly IReadOnlyList<string> KnownToolsets = typeof(ToolsetFilter).Assembly.GetTypes()
-        .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null)
+    internal static readonly IReadOnlyList<string> KnownToolsets = ToolTypes
         .Select(t => t.GetCustomAttribute<ToolsetAttribute>()?.Name)
         .Concat(Prompts.WorkflowCatalog.All.SelectMany(w => w.RequiredToolsets))
         .Where(n => !string.IsNullOrEmpty(n))

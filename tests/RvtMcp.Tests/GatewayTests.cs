@@ -71,7 +71,7 @@ public class GatewayTests
     /// <summary>Calls a tool method (sync or async) the way the server registers it, binding arguments by parameter name.</summary>
     internal static async Task<JObject> Tool(string name, string arguments = "{}")
     {
-        var method = typeof(ToolGateway).Assembly.GetTypes()
+        var method = ToolsetFilter.ToolTypes
             .SelectMany(t => t.GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance | BindingFlags.DeclaredOnly))
             .Single(m => m.GetCustomAttribute<McpServerToolAttribute>()?.Name == name);
         var args = JObject.Parse(arguments);
