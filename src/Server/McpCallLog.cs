@@ -1,11 +1,10 @@
 /*
  * The call log that the admin console shows: one JSON line per tool call in mcp-calls.jsonl in the
  * data folder, appended through BoundedLogFile in the "mcp-calls" group that DiagnosticLog
- * maintains. A line holds the tool, its outcome and duration, the argument guard's log item, the
- * arguments redacted by the existing helpers, and the operation and script fields of a result
- * that carries them.
+ * maintains. A line holds the tool, its outcome and duration, the argument guard's log item (the
+ * redacted arguments or rejection it logs), and the operation and script fields of a result that
+ * carries them.
  */
-using System.Text.Json;
 using ModelContextProtocol.Protocol;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -18,23 +17,15 @@ internal static class McpCallLog
 {
     internal static string PathIn(string dataDir) => Path.Combine(dataDir, "mcp-calls.jsonl");
 
-    internal static JObject Record(string tool, string outcome, TimeSpan duration, string? guardLog,
-        IDictionary<string, JsonElement>? arguments, CallToolResult? result)
+    internal static JObject Record(string tool, string outcome, TimeSpan duration, string? guardLog, CallToolResult? result)
     {
-        var json = arguments is null ? "{}" : System.Text.Json.JsonSerializer.Serialize(arguments);
         var line = new JObject
         {
             ["utc"] = DateTime.UtcNow.ToString("o"),
             ["tool"] = tool,
             ["outcome"] = outcome,
             ["duration_ms"] = (long)duration.TotalMilliseconds,
-            ["guard"] = guardLog is null ? null : JToken.Parse(guardLog),
-            // Script code is reduced to hashes, code-module arguments to their audit form, and
-            // other arguments to text with secrets and local paths masked.
-            ["arguments"] = tool == "revit_send_code_to_revit" ? ScriptTelemetry.SafeArguments(json)
-                : tool.StartsWith("revit_", StringComparison.Ordinal) && CodeModuleAudit.IsTool(tool.Substring("revit_".Length))
-                    ? JToken.Parse(CodeModuleAudit.SafeArguments(json))
-                    : ScriptTelemetry.Safe(json, 1024)
+            ["guard"] = guardLog is null ? null : JToken.Parse(guardLog)
         };
         var envelope = Envelope(result);
         if (envelope?["_operation"] is JObject operation) line["operation"] = ScriptTelemetry.LogOperation(operation);
@@ -45,11 +36,11 @@ internal static class McpCallLog
     /// <summary>A line that cannot be built or appended is reported to the diagnostic log and never
     /// fails the call.</summary>
     internal static void Append(string dataDir, string tool, string outcome, TimeSpan duration, string? guardLog,
-        IDictionary<string, JsonElement>? arguments, CallToolResult? result)
+        CallToolResult? result)
     {
         try
         {
-            var line = Record(tool, outcome, duration, guardLog, arguments, result);
+            var line = Record(tool, outcome, duration, guardLog, result);
             BoundedLogFile.Append(PathIn(dataDir), line.ToString(Formatting.None), "mcp-calls");
         }
         catch (Exception ex) { DiagnosticLog.Write("mcp-calls", "append failed: " + ex.GetType().Name); }

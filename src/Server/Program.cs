@@ -85,7 +85,7 @@ internal static class Program
                 finally
                 {
                     McpCallLog.Append(AuthToken.DiscoveryDir(), request.Params?.Name ?? "(unknown)", outcome,
-                        System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, request.Params?.Arguments, result);
+                        System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, result);
                 }
             })));
         // tools/list carries the runtime identity under the key that revit_health names.

@@ -1,7 +1,7 @@
 /*
  * Tests of revit_health: the health reply of a stand-in running in this process, aligned with the
  * server's own identity, and each failure kind as HealthTools maps it (no target, an add-in that
- * does not know health, an invalid reply). Also the redaction of the call log line written per call.
+ * does not know health, an invalid reply).
  */
 using Newtonsoft.Json.Linq;
 using RevitStandIn;
@@ -58,23 +58,5 @@ public class HealthTests
         Assert.True(isError);
         Assert.Equal("INVALID_HEALTH_RESPONSE", health["error"]!.Value<string>("code"));
         Assert.False(health.Value<bool>("host_connected"));
-    }
-
-    [Fact]
-    public void CallLogLineHoldsScriptCodeOnlyAsItsHashAndTheResultsOperation()
-    {
-        var arguments = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(
-            """{"code":"return \"secret-body\";"}""");
-        var result = new ModelContextProtocol.Protocol.CallToolResult
-        {
-            Content = [new ModelContextProtocol.Protocol.TextContentBlock { Text = """{"success":true,"_operation":{"operationId":"op1","outcome":"committed","extra":"x"}}""" }]
-        };
-
-        var line = McpCallLog.Record("revit_send_code_to_revit", "ok", TimeSpan.FromMilliseconds(12), null, arguments, result);
-
-        Assert.DoesNotContain("secret-body", line.ToString());
-        Assert.Equal(64, line["arguments"]!.Value<string>("code_hash")!.Length);
-        Assert.True(JToken.DeepEquals(new JObject { ["operationId"] = "op1", ["outcome"] = "committed" }, line["operation"]));
-        Assert.Equal(12, line.Value<long>("duration_ms"));
     }
 }
