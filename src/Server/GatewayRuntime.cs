@@ -1,9 +1,8 @@
 /*
- * The identity of this server process as revit_health reports it: the assembly's name, version
- * and informational version, its module version id, and the process id and start time.
+ * The identity of this server process as revit_health reports it: the assembly's informational
+ * version and module version id, and the process id and start time.
  */
 using System.Diagnostics;
-using System.Reflection;
 using Newtonsoft.Json.Linq;
 
 namespace RvtMcp.Server;
@@ -20,8 +19,6 @@ internal static class GatewayRuntime
             var assembly = typeof(GatewayRuntime).Assembly;
             return new JObject
             {
-                ["assembly_name"] = assembly.GetName().Name,
-                ["assembly_version"] = assembly.GetName().Version?.ToString(),
                 ["assembly_informational_version"] = Program.ServerVersion,
                 ["module_version_id"] = assembly.ManifestModule.ModuleVersionId.ToString("D"),
                 ["process_id"] = Environment.ProcessId,
