@@ -1,6 +1,6 @@
 /*
- * The condensed code an ICodeCondenser makes from redacted samples; no caller reads it yet, so it
- * is only the condenser's return type.
+ * The condensed code an ICodeCondenser makes from redacted samples: the condenser's return type,
+ * with no members.
  */
 namespace RvtMcp.Server.Handlers;
 

@@ -1,7 +1,8 @@
 /*
- * A request to carry a command's change history back with its reply (its Id names it), and the
- * lease a pending request holds on it until its reply or interruption ends the request. Nothing
- * creates history requests yet, so both are the minimum GatewayPendingRequest needs.
+ * A request to carry a command's change history back with its reply: its Id stamps the history
+ * receipt that ToolGateway.CaptureHistory takes from the final frame. HistoryCallLease is the lease
+ * a pending request holds on it until its reply or interruption ends the request; it holds no
+ * state and its Dispose does nothing.
  */
 namespace RvtMcp.Server.Memory;
 
