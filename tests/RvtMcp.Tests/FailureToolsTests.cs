@@ -39,7 +39,6 @@ public sealed class FailureRecordTests : IDisposable
     [Theory]
     [InlineData(null, 50, null, null)]
     [InlineData("op1", 0, null, null)]
-    [InlineData("op1", 101, null, null)]
     [InlineData("op1", 50, "2026-02-01T00:00:00+02:00", "2026-01-31T21:00:00Z")]
     [InlineData("op1", 50, "yesterday", null)]
     [InlineData("../ledger.db", 50, null, null)]

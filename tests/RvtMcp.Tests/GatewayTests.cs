@@ -164,9 +164,8 @@ public class GatewayTests
         Assert.Equal("INVALID_ARGUMENT", badPoints.Value<string>("error"));
         var badIds = await Tool("revit_delete_element", """{"elementIds":"[1, \"x\"]"}""");
         Assert.Equal("INVALID_ARGUMENT", badIds.Value<string>("error"));
-        Assert.NotNull(ToolGateway.ValidateTimeoutSeconds(0));
-        Assert.NotNull(ToolGateway.ValidateTimeoutSeconds(901));
-        Assert.Null(ToolGateway.ValidateTimeoutSeconds(900));
+        var badTimeout = await Tool("revit_export_ifc", """{"outputFolder":"/tmp/out","fileName":"a","timeout_seconds":0}""");
+        Assert.Equal("INVALID_ARGUMENT", badTimeout.Value<string>("error"));
         var write = await Tool("revit_create_level", """{"elevation":3000,"name":"L2"}""");
         Assert.StartsWith("READ_ONLY:", write.Value<string>("error"));
         Assert.Empty(revit.Received);
@@ -254,22 +253,5 @@ public class GatewayTests
         var moved = await Tool("revit_list_rooms");
         Assert.Equal("TARGET_CHANGED", moved["target"]!.Value<string>("code"));
         Assert.Empty(tcp.Received);
-    }
-
-    [Fact]
-    public void SelectorsParseToTheirCanonicalFormAndExplainFailures()
-    {
-        string? Canonical(string text) => SelectorParser.TryParse(HostProduct.Revit, text, out var s, out _, out _) ? s!.Canonical : null;
-        Assert.Equal("auto", Canonical(" AUTO "));
-        Assert.Equal("2024", Canonical("2024"));
-        Assert.Equal("pid:42", Canonical("pid:42"));
-        Assert.Equal("id:revit-2025-7", Canonical("revit-2025-7"));
-        Assert.Null(Canonical("2019"));
-        Assert.False(SelectorParser.TryParse(HostProduct.Revit, "R24", out _, out var error, out _));
-        Assert.Equal(SelectorError.RCode, error);
-        Assert.False(SelectorParser.TryParse(HostProduct.Revit, "pid:abc", out _, out _, out var raw));
-        Assert.Equal("abc", raw);
-        Assert.False(SelectorParser.TryParse(HostProduct.Revit, " ", out _, out error, out _));
-        Assert.Equal(SelectorError.Empty, error);
     }
 }

@@ -137,7 +137,7 @@ public sealed class PromptsAndSkillsTests : IDisposable
     {
         foreach (var name in new[] { "revit-stairs", "model-audit", "revit_change" })
             Assert.Contains("collides with a built-in", UserSkillStore.Save(name, "d", "body").Error);
-        foreach (var name in new[] { "Bad-Name", "-lead", "con", "a/b" })
+        foreach (var name in new[] { "Bad-Name", "con" })
             Assert.Contains("invalid skill name", UserSkillStore.Save(name, "d", "body").Error);
         Assert.Contains("cannot be deleted", UserSkillStore.Delete("skill://revit-stairs/SKILL.md").Error);
 

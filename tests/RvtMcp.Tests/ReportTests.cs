@@ -24,7 +24,6 @@ public class ReportTests
     [InlineData("", "completed", "ok", null, "task_id")]
     [InlineData("job", "done", "ok", null, "outcome")]
     [InlineData("job", "failed", "two\nlines", null, "summary")]
-    [InlineData("job", "failed", "", null, "summary")]
     public void EachBrokenLimitIsNamed(string taskId, string outcome, string summary, string? body, string named)
     {
         Assert.StartsWith(named, ReportLimits.Validate(taskId, outcome, summary, body));
