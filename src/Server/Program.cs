@@ -78,14 +78,14 @@ internal static class Program
                 try
                 {
                     (result, guardLog) = await ToolArgumentGuard.InvokeAsync(request, next, ct);
-                    outcome = result?.IsError == true ? "error" : "ok";
+                    outcome = RuntimeToolFilter.Failed(result!) ? "error" : "ok";
                     return result!;
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested) { outcome = "cancelled"; throw; }
                 finally
                 {
                     McpCallLog.Append(AuthToken.DiscoveryDir(), request.Params?.Name ?? "(unknown)", outcome,
-                        System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, request.Params?.Arguments, result);
+                        System.Diagnostics.Stopwatch.GetElapsedTime(started), guardLog, result);
                 }
             })));
         // tools/list carries the runtime identity under the key that revit_health names.
@@ -141,9 +141,8 @@ internal static class Program
     /// </summary>
     internal static IEnumerable<MethodInfo> ResolveRegisteredToolMethods(HashSet<string> toolsets, RvtMcpConfig config)
     {
-        var types = typeof(Program).Assembly.GetTypes()
-            .Where(t => t.GetCustomAttribute<McpServerToolTypeAttribute>() != null
-                && t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name)
+        var types = ToolsetFilter.ToolTypes
+            .Where(t => t.GetCustomAttribute<ToolsetAttribute>() is { } set && toolsets.Contains(set.Name)
                 && !CodeModuleToolRegistration.Definitions.Contains(t))
             .Concat(CodeModuleToolRegistration.Resolve(toolsets, config, true));
         bool sendCode = !config.ReadOnlyOrDefault && config.EnableSendCodeOrDefault;
