@@ -56,7 +56,7 @@ namespace RvtMcp.Plugin
             if (compact) target.Remove("task_contract_hint");
             // A top-level value wins over one under "data". The same rule applies to failure,
             // operation, script, task and dialogs.
-            JObject transaction = source?["_target"] as JObject ?? source?["data"]?["_target"] as JObject;
+            JObject transaction = source?["_target"] as JObject ?? (source?["data"] as JObject)?["_target"] as JObject;
             if (transaction != null)
             {
                 var copy = new JObject();
@@ -78,17 +78,17 @@ namespace RvtMcp.Plugin
             }
             foreach (string name in new[] { "_failure", "_operation" })
             {
-                JObject value = source?[name] as JObject ?? source?["data"]?[name] as JObject;
+                JObject value = source?[name] as JObject ?? (source?["data"] as JObject)?[name] as JObject;
                 // Failure receipts get a 16 KiB budget and operation receipts get 4 KiB.
                 if (value != null) target[name] = Bound(value, name == "_failure" ? 16 * 1024 : 4 * 1024, compact);
             }
-            JObject script = source?["_script"] as JObject ?? source?["data"]?["_script"] as JObject;
-            JObject task = source?["_task"] as JObject ?? source?["data"]?["_task"] as JObject;
+            JObject script = source?["_script"] as JObject ?? (source?["data"] as JObject)?["_script"] as JObject;
+            JObject task = source?["_task"] as JObject ?? (source?["data"] as JObject)?["_task"] as JObject;
             if (script != null) target["_script"] = ScriptTelemetry.BoundScript(script, compact);
             if (task != null) target["_task"] = ScriptTelemetry.BoundTask(task, compact);
             if (!compact && source?["task_contract_hint"]?.Type == JTokenType.String)
                 target["task_contract_hint"] = ScriptTelemetry.Safe(source.Value<string>("task_contract_hint"), 256);
-            JObject dialogs = source?["_userDialogs"] as JObject ?? source?["data"]?["_userDialogs"] as JObject;
+            JObject dialogs = source?["_userDialogs"] as JObject ?? (source?["data"] as JObject)?["_userDialogs"] as JObject;
             // Dialogs are copied whole or not at all. They are dropped in compact mode or when
             // they exceed 8 KiB.
             if (dialogs != null && !compact && Bytes(dialogs) <= 8 * 1024) target["_userDialogs"] = dialogs.DeepClone();

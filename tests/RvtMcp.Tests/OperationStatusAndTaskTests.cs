@@ -98,6 +98,19 @@ public class OperationStatusWaitTests
         Assert.True(DateTime.UtcNow - started < TimeSpan.FromSeconds(5));
         Assert.Equal("INVALID_ARGUMENT", JObject.Parse(await FailureTools.GetOperationStatus(operationId, 91)).Value<string>("error"));
     }
+
+    [Fact]
+    public async Task AFinishedReplyWithNullDataAndNoTargetGivesItsStatus()
+    {
+        using var ledger = new LedgerScope();
+        var operationId = Guid.NewGuid().ToString("N");
+        ToolGateway.PreviousOperations.Remember(operationId, "revit_get_current_view_info",
+            Task.FromResult("{\"success\":true,\"data\":null,\"_operation\":{\"outcome\":\"no_change\"}}"), isRead: true);
+
+        var status = JObject.Parse(await FailureTools.GetOperationStatus(operationId));
+        Assert.Equal("completed", status.Value<string>("execution"));
+        Assert.True(status["finalResult"]!.Value<bool>("success"));
+    }
 }
 
 [Collection("Gateway")]
