@@ -173,8 +173,10 @@ internal sealed class GatewayPendingRequest
                 try { _finalizeScript?.Invoke(frame); }
                 catch { frame["_script"]!["telemetry_status"]="write_failed"; }
             }
-            // The lease is released even if capturing the history throws.
+            // A capture that throws leaves no receipt but still ends the request below, and the
+            // lease is released either way.
             try { HistoryReceipt = ToolGateway.CaptureHistory(frame, History, false); }
+            catch (Exception error) { DiagnosticLog.Write("Gateway", $"history receipt for {OperationId} could not be captured: {error.Message}"); }
             finally
             {
                 _historyLease?.Dispose();
