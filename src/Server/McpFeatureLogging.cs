@@ -285,9 +285,9 @@ internal static class McpFeatureLogging
         }
 
         // Last resort reads the client-capabilities entry under the request's _meta; anything
-        // other than a JSON object there counts as not declared.
-        var extensions = jsonRpcRequest?.Params?["_meta"]?[
-            "io.modelcontextprotocol/clientCapabilities"]?["extensions"] as NewJson.Nodes.JsonObject;
+        // other than a JSON object along the way counts as not declared.
+        var extensions = ((jsonRpcRequest?.Params?["_meta"] as NewJson.Nodes.JsonObject)?[
+            "io.modelcontextprotocol/clientCapabilities"] as NewJson.Nodes.JsonObject)?["extensions"] as NewJson.Nodes.JsonObject;
         return extensions?.ContainsKey(extensionId) == true;
     }
 
@@ -305,8 +305,8 @@ internal static class McpFeatureLogging
             return true;
         }
 
-        return jsonRpcRequest?.Params?["_meta"]?[
-            "io.modelcontextprotocol/clientCapabilities"]?["elicitation"] is not null;
+        return ((jsonRpcRequest?.Params?["_meta"] as NewJson.Nodes.JsonObject)?[
+            "io.modelcontextprotocol/clientCapabilities"] as NewJson.Nodes.JsonObject)?["elicitation"] is not null;
     }
 
     /// <summary>

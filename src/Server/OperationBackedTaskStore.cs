@@ -472,11 +472,13 @@ namespace RvtMcp.Server
             if (!_tasks.TryGetValue(taskId, out var record))
             {
                 var outcome = "missing";
-                // For an id known only from the ledger with an active execution, the request time
-                // is remembered so later recovered snapshots carry the cancel wording; the result
-                // is still false because nothing was stopped.
+                // For an id known only from the ledger with an active execution (a missing one
+                // reads as running, as in recovery), the request time is remembered so later
+                // recovered snapshots carry the cancel wording; the result is still false because
+                // nothing was stopped.
                 if (FailureCapture.IsKey(taskId)
-                    && IsActiveExecution(TryReadLedgerOperation(taskId)?.Execution))
+                    && TryReadLedgerOperation(taskId) is { } ledgerOperation
+                    && IsActiveExecution(ledgerOperation.Execution ?? "running"))
                 {
                     _cancelledRecoveredTasks[taskId] = _utcNow();
                     outcome = "recovered";

@@ -19,10 +19,11 @@ namespace RvtMcp.Server.Admin;
 internal static class Markdown
 {
     /// <summary>
-    /// Group 1 is the run of hashes, and its length is the level; group 2 is the text. Trailing
-    /// hashes and spaces are dropped, so "## Setup ##" gives level 2 and "Setup".
+    /// Group 1 is the run of hashes, and its length is the level; group 2 is the text. A closing
+    /// run of hashes after a space and trailing spaces are dropped, so "## Setup ##" gives level 2
+    /// and "Setup", while "## C#" keeps "C#".
     /// </summary>
-    private static readonly Regex Heading = new(@"^(#{1,6})\s+(.+?)\s*#*\s*$", RegexOptions.Compiled);
+    private static readonly Regex Heading = new(@"^(#{1,6})\s+(.+?)(?:\s+#+)?\s*$", RegexOptions.Compiled);
     private static readonly Regex Fence = new(@"^\s*(```|~~~)", RegexOptions.Compiled);
 
     internal static object BuildPayload(string markdown)
