@@ -134,8 +134,8 @@ public static class FailureCapture
         // whole incident, not per message.
         var ids = new HashSet<long>();
         var snapshots = new HashSet<long>();
-        // Maps each duplicate key to the Source of the first message that produced it.
-        var duplicateSnapshots = new Dictionary<string, string?>(StringComparer.Ordinal);
+        // Maps each duplicate key to the first message that produced it.
+        var duplicateSnapshots = new Dictionary<string, FailureMessage>(StringComparer.Ordinal);
         long operationBytes = 0;
         int suppressedDuplicates = 0;
         foreach (var input1 in input.Messages)
@@ -150,7 +150,7 @@ public static class FailureCapture
                 DefinitionId = input1.DefinitionId, Description = SafeText(input1.Description), Severity = input1.Severity,
                 Source = input1.Source,
                 TransactionKey = input1.TransactionKey, Cycle = input1.Cycle, Sequence = input1.Sequence, Complete = input1.Complete,
-                TextTruncated = input1.TextTruncated || (input1.Description?.Length ?? 0) > MaxText,
+                TextTruncated = input1.TextTruncated || SafeText(input1.Description, int.MaxValue).Length > MaxText,
                 ResolutionsApplied = input1.ResolutionsApplied, PreExisting = input1.PreExisting
             };
             // Reason: in-row refinement can expose one OriginalSeverity twice. Suppress only the
@@ -174,11 +174,19 @@ public static class FailureCapture
                     : null;
             }
             // A message is dropped only when an earlier message with the same key came from a
-            // different, non-empty Source; same-source repeats are kept.
-            if (duplicateKey != null && duplicateSnapshots.TryGetValue(duplicateKey, out var priorSource)
-                && priorSource != message.Source && !string.IsNullOrEmpty(priorSource) && !string.IsNullOrEmpty(message.Source))
-            { suppressedDuplicates++; continue; }
-            if (duplicateKey != null) duplicateSnapshots[duplicateKey] = message.Source;
+            // different, non-empty Source; same-source repeats are kept. The dropped message's
+            // existing-element ids, which the key does not cover, join the earlier message's under
+            // the shared cap.
+            if (duplicateKey != null && duplicateSnapshots.TryGetValue(duplicateKey, out var prior)
+                && prior.Source != message.Source && !string.IsNullOrEmpty(prior.Source) && !string.IsNullOrEmpty(message.Source))
+            {
+                suppressedDuplicates++;
+                foreach (var id in input1.ExistingElementIds.Distinct().Except(prior.ExistingElementIds).ToList())
+                    if (ids.Contains(id) || ids.Count < MaxElementRefs) { ids.Add(id); prior.ExistingElementIds.Add(id); }
+                    else { incident.OmittedElementCount++; prior.Complete = false; incident.Complete = false; }
+                continue;
+            }
+            if (duplicateKey != null) duplicateSnapshots[duplicateKey] = message;
             // A truncated description makes both the message and the incident incomplete.
             if (message.TextTruncated) { message.Complete = false; incident.Complete = false; }
             // Reason: identifiers come from unvalidated document parameter values and fragment
@@ -340,7 +348,7 @@ public static class FailureCapture
             ["modelScopeKey"] = bounded.ModelScopeKey,
             ["action"] = bounded.Action,
             ["mutationApplied"] = mutationApplied.HasValue ? (Newtonsoft.Json.Linq.JToken)mutationApplied.Value : Newtonsoft.Json.Linq.JValue.CreateNull(),
-            ["gate"] = "open",
+            ["gate"] = gate,
             ["requiresReview"] = review,
             ["warningPolicy"] = bounded.WarningPolicy,
             ["persistence"] = bounded.Persistence,

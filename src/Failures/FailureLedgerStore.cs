@@ -793,7 +793,7 @@ WHERE s.scope=$s AND o.id!=$i AND o.execution!='completed' AND o.execution!='int
         if (result["_task"] is JObject task)
             compact["_task"] = Scripting.ScriptTelemetry.BoundTask(task, true);
         if (result["_script"] is JObject script)
-            compact["_script"] = RvtMcp.Scripting.ScriptTelemetry.BoundScript(script, false);
+            compact["_script"] = RvtMcp.Scripting.ScriptTelemetry.BoundScript(script, true);
         foreach (var key in new[] { "_failure", "_operation", "_changes", "_history" })
             if (result[key] is JObject src)
             {
