@@ -135,23 +135,23 @@ public static class FailureCapture
         var ids = new HashSet<long>();
         var snapshots = new HashSet<long>();
         // Maps each duplicate key to the first message that produced it.
-        var duplicateSnapshots = new Dictionary<string, FailureMessage>(StringComparer.Ordinal);
+        var messageByDuplicateKey = new Dictionary<string, FailureMessage>(StringComparer.Ordinal);
         long operationBytes = 0;
         int suppressedDuplicates = 0;
-        foreach (var input1 in input.Messages)
+        foreach (var inputMessage in input.Messages)
         {
             // A null entry counts as omitted and marks the incident incomplete, so the total stays
             // honest.
-            if (input1 == null) { incident.Complete = false; incident.OmittedMessageCount++; continue; }
+            if (inputMessage == null) { incident.Complete = false; incident.OmittedMessageCount++; continue; }
             // Once MaxMessages rows are kept, each further message is only counted as omitted.
             if (messages.Count >= MaxMessages) { incident.OmittedMessageCount++; incident.Complete = false; continue; }
             var message = new FailureMessage
             {
-                DefinitionId = input1.DefinitionId, Description = SafeText(input1.Description), Severity = input1.Severity,
-                Source = input1.Source,
-                TransactionKey = input1.TransactionKey, Cycle = input1.Cycle, Sequence = input1.Sequence, Complete = input1.Complete,
-                TextTruncated = input1.TextTruncated || SafeText(input1.Description, int.MaxValue).Length > MaxText,
-                ResolutionsApplied = input1.ResolutionsApplied, PreExisting = input1.PreExisting
+                DefinitionId = inputMessage.DefinitionId, Description = SafeText(inputMessage.Description), Severity = inputMessage.Severity,
+                Source = inputMessage.Source,
+                TransactionKey = inputMessage.TransactionKey, Cycle = inputMessage.Cycle, Sequence = inputMessage.Sequence, Complete = inputMessage.Complete,
+                TextTruncated = inputMessage.TextTruncated || SafeText(inputMessage.Description, int.MaxValue).Length > MaxText,
+                ResolutionsApplied = inputMessage.ResolutionsApplied, PreExisting = inputMessage.PreExisting
             };
             // Reason: in-row refinement can expose one OriginalSeverity twice. Suppress only the
             // later observation from the same transaction cycle, while retaining its element ids.
@@ -165,28 +165,28 @@ public static class FailureCapture
                 // observation; it hashes definition id, severity, the raw description and both
                 // sorted id lists, so id order does not matter, while ExistingElementIds is not
                 // part of it.
-                duplicateKey = message.Complete && !message.TextTruncated && input1.Sequence.HasValue &&
-                    input1.FailingElementIds.Count <= MaxElementRefs && input1.AdditionalElementIds.Count <= MaxElementRefs
-                    ? message.TransactionKey + ":" + message.Cycle + ":" + input1.Sequence + ":" +
-                      Fingerprint(message.DefinitionId + "|" + message.Severity + "|" + input1.Description + "|" +
-                        string.Join(",", input1.FailingElementIds.Take(MaxElementRefs).OrderBy(i => i)) + "|" +
-                        string.Join(",", input1.AdditionalElementIds.Take(MaxElementRefs).OrderBy(i => i)))
+                duplicateKey = message.Complete && !message.TextTruncated && inputMessage.Sequence.HasValue &&
+                    inputMessage.FailingElementIds.Count <= MaxElementRefs && inputMessage.AdditionalElementIds.Count <= MaxElementRefs
+                    ? message.TransactionKey + ":" + message.Cycle + ":" + inputMessage.Sequence + ":" +
+                      Fingerprint(message.DefinitionId + "|" + message.Severity + "|" + inputMessage.Description + "|" +
+                        string.Join(",", inputMessage.FailingElementIds.Take(MaxElementRefs).OrderBy(i => i)) + "|" +
+                        string.Join(",", inputMessage.AdditionalElementIds.Take(MaxElementRefs).OrderBy(i => i)))
                     : null;
             }
             // A message is dropped only when an earlier message with the same key came from a
             // different, non-empty Source; same-source repeats are kept. The dropped message's
             // existing-element ids, which the key does not cover, join the earlier message's under
             // the shared cap.
-            if (duplicateKey != null && duplicateSnapshots.TryGetValue(duplicateKey, out var prior)
+            if (duplicateKey != null && messageByDuplicateKey.TryGetValue(duplicateKey, out var prior)
                 && prior.Source != message.Source && !string.IsNullOrEmpty(prior.Source) && !string.IsNullOrEmpty(message.Source))
             {
                 suppressedDuplicates++;
-                foreach (var id in input1.ExistingElementIds.Distinct().Except(prior.ExistingElementIds).ToList())
+                foreach (var id in inputMessage.ExistingElementIds.Distinct().Except(prior.ExistingElementIds).ToList())
                     if (ids.Contains(id) || ids.Count < MaxElementRefs) { ids.Add(id); prior.ExistingElementIds.Add(id); }
                     else { incident.OmittedElementCount++; prior.Complete = false; incident.Complete = false; }
                 continue;
             }
-            if (duplicateKey != null) duplicateSnapshots[duplicateKey] = message;
+            if (duplicateKey != null) messageByDuplicateKey[duplicateKey] = message;
             // A truncated description makes both the message and the incident incomplete.
             if (message.TextTruncated) { message.Complete = false; incident.Complete = false; }
             // Reason: identifiers come from unvalidated document parameter values and fragment
@@ -194,7 +194,7 @@ public static class FailureCapture
             message.DefinitionId = SafeText(message.DefinitionId, 128);
             // The three input lists and the three new target lists line up by index, so g pairs
             // each source with its destination.
-            var lists = new[] { input1.FailingElementIds, input1.AdditionalElementIds, input1.ExistingElementIds };
+            var lists = new[] { inputMessage.FailingElementIds, inputMessage.AdditionalElementIds, inputMessage.ExistingElementIds };
             var targets = new[] { message.FailingElementIds, message.AdditionalElementIds, message.ExistingElementIds };
             for (int g = 0; g < 3; g++)
             {
@@ -209,7 +209,7 @@ public static class FailureCapture
             // A snapshot is kept only for a retained element id, and the Add call inside the
             // filter makes the first snapshot per element win across all messages, with at most
             // MaxSnapshots elements.
-            message.Snapshots = input1.Snapshots
+            message.Snapshots = inputMessage.Snapshots
                 .Where(s => s != null && ids.Contains(s.ElementId) && (snapshots.Contains(s.ElementId) || snapshots.Count < MaxSnapshots) && snapshots.Add(s.ElementId))
                 .Select(s => new FailureElementSnapshot
                 {
@@ -325,7 +325,7 @@ public static class FailureCapture
         // True only when a mutation was applied and the incident's warnings were accepted by
         // policy, rule or one-use grant; NextStep then gets no error code and the acceptance flag,
         // otherwise it gets the rolled-back code.
-        bool rollback = mutationApplied.GetValueOrDefault() && bounded.Action == "accepted_warning" &&
+        bool acceptedWarnings = mutationApplied.GetValueOrDefault() && bounded.Action == "accepted_warning" &&
             (bounded.State == "accepted_by_policy" || bounded.State == "accepted_by_rule" || bounded.State == "accepted_once");
         // Groups form per definition id and severity in order of first appearance, and only the
         // first 20 are kept, each with a 256-character description and up to 20 distinct failing
@@ -356,7 +356,7 @@ public static class FailureCapture
             ["messageCount"] = bounded.MessageCount,
             ["countKind"] = bounded.CountKind,
             ["groups"] = groups,
-            ["nextStep"] = NextStep(rollback ? null : "REVIT_FAILURE_ROLLED_BACK", review, rollback,
+            ["nextStep"] = NextStep(acceptedWarnings ? null : "REVIT_FAILURE_ROLLED_BACK", review, acceptedWarnings,
                 bounded.State == "accepted_by_policy" ? bounded.WarningPolicy : "rollback")
         };
         // The groups array sits inside summary, so dropping its last groups shrinks the compact
