@@ -59,10 +59,10 @@ public static class FailureCompletion
         // A run that started, was not stopped, committed nothing and whose handler did not succeed
         // is relabelled "rolled_back". Under dynamic_code_unverified coverage the same run becomes
         // "unknown" instead, and that case is exempt from review.
-        bool uncommittedSuccess = cleanObservation && !providerGapForRollback && !facts.HandlerSucceeded;
+        bool uncommittedFailure = cleanObservation && !providerGapForRollback && !facts.HandlerSucceeded;
         if (providerGapForRollback)
             operation.Outcome = "unknown";
-        if (uncommittedSuccess)
+        if (uncommittedFailure)
             operation.Outcome = "rolled_back";
         operation.RequiresReview = !providerGapForRollback
             && (operation.Outcome == "unknown" || facts.StorageFailed || !operation.Complete);
