@@ -330,7 +330,7 @@ public sealed class FailureRecordPage
 
 public sealed class FailureElementIndexStatus
 {
-    public int Limit { get; set; } = 200000;
+    public int Limit { get; set; } = FailureElementIndex.DefaultLimit;
     public bool Complete { get; set; }
     public int? ElementCount { get; set; }
     /// <summary>

@@ -875,11 +875,11 @@ ON CONFLICT(id) DO UPDATE SET execution=$e,outcome=$o,review_required=$r,updated
             if (Scalar(c, tx, "SELECT 1 FROM incidents WHERE id=$i;", "$i", bounded.IncidentId) != null) return;
             if (agentAuthorization && !bounded.Complete)
                 throw new InvalidOperationException("Agent authorization capture is incomplete.");
-            // 33554432 bytes is 32 MiB, summed over the stored payload bytes of this operation's
-            // incidents plus this incident's JSON. Example: 31.5 MiB already stored plus a 1 MiB
+            // FailureCapture.MaxOperationBytes, 32 MiB, bounds the summed stored payload bytes of this
+            // operation's incidents plus this incident's JSON. Example: 31.5 MiB already stored plus a 1 MiB
             // incident goes over the limit.
             if (Convert.ToInt64(Scalar(c, tx, "SELECT COALESCE(SUM(length(CAST(payload AS BLOB))),0) FROM incidents WHERE operation_id=$o;", "$o", bounded.OperationId))
-                + Encoding.UTF8.GetByteCount(FailureJson.Serialize(bounded)) > 33554432)
+                + Encoding.UTF8.GetByteCount(FailureJson.Serialize(bounded)) > FailureCapture.MaxOperationBytes)
             {
                 bounded.OmittedMessageCount += bounded.Messages.Count;
                 bounded.Messages.Clear();

@@ -645,7 +645,7 @@ public static class DialogAnswerPolicy
             // The text comes from the matching custom button, or from the button name for a common
             // button, bounded to 120 characters.
             normalized.Add(new JObject { ["code"] = entry.Id, ["button"] = normalizedButton,
-                ["text"] = FailureCapture.SafeText(dialogButtons.FirstOrDefault(x => x.Id == normalizedButton)?.Text ?? normalizedButton, 120) });
+                ["text"] = FailureCapture.SafeText(dialogButtons.FirstOrDefault(x => x.Id == normalizedButton)?.Text ?? normalizedButton, RevitMessageLookup.MaxButtonText) });
         }
         return normalized;
     }
