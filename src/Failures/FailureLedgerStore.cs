@@ -258,12 +258,11 @@ PRAGMA user_version=1;");
         if (Scalar(c, tx, "SELECT 1 FROM operations WHERE id=$i;", "$i", opId) != null) return;
         // RequiresReview and Complete=false make WriteOperation store review_required=1, so this
         // operation blocks until a human review is recorded.
-        var op = new FailureOperation
+        WriteOperation(c, tx, new FailureOperation
         {
             OperationId = opId, HostInstanceId = identity.HostInstanceId, Tool = "identity_resolution",
             ModelScopeKeys = new List<string> { scope }, Execution = "completed", Outcome = "unknown", Complete = false, RequiresReview = true
-        };
-        WriteOperation(c, tx, op);
+        });
         WriteIncident(c, tx, new FailureIncident
         {
             IncidentId = FailureCapture.Fingerprint("identity-incident:" + scope), OperationId = opId,
@@ -1073,8 +1072,7 @@ ON CONFLICT(id) DO UPDATE SET execution=$e,outcome=$o,review_required=$r,updated
         var gate = new FailureGate();
         lock (_sync) if (_uncertainScopes.Contains(scope)) { gate.Blocked = true; gate.Reason = "FAILURE_STORAGE_FAILED"; }
         if (PendingFor(scope)) { gate.Blocked = true; gate.Reason = "FAILURE_STORAGE_FAILED"; }
-        var originalModel = ReadModel(c, null, scope);
-        gate.Revision = originalModel?.Revision ?? 0;
+        gate.Revision = ReadModel(c, null, scope)?.Revision ?? 0;
         // ConflictingScopes includes scope itself, whose own blockers are listed without excluding
         // its identity-uncertain operation.
         foreach (var related in ConflictingScopes(c, null, scope))
@@ -1215,7 +1213,7 @@ AND ($e IS NULL OR EXISTS(SELECT 1 FROM failure_elements f WHERE f.incident_id=i
             // Grants also go through ValidateWarning, because the loop treats them as rules. Each
             // is stamped with the revision the model will have after this decision's own
             // increment: at model revision 7 they get 8, which the final UPDATE sets.
-            foreach (var r in rules.Cast<FailureRule>().Concat(grants)) ValidateWarning(r, incident, model.Revision + 1);
+            foreach (var r in rules.Concat(grants)) ValidateWarning(r, incident, model.Revision + 1);
             // create_rule needs at least one rule and no grants; accept_once needs at least one
             // grant and no rules.
             if ((decision.Action=="create_rule" && (rules.Count==0 || grants.Count!=0)) || (decision.Action=="accept_once" && (grants.Count==0 || rules.Count!=0))) throw new ArgumentException("Missing acceptance constraints.");
