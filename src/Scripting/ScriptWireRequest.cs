@@ -30,8 +30,8 @@ namespace RvtMcp.Scripting
             Modules = Array.AsReadOnly((modules ?? Enumerable.Empty<ScriptModuleRevision>()).ToArray());
             // At most 32 modules, and their code may total at most 262144 UTF-8 bytes, summed as a
             // long; 33 tiny modules still fail.
-            if (Modules.Count > 32 ||
-                Modules.Sum(m => ScriptIdentity.Utf8Bytes(m.Code)) > 262144L)
+            if (Modules.Count > ScriptLimits.ModuleCount ||
+                Modules.Sum(m => ScriptIdentity.Utf8Bytes(m.Code)) > ScriptLimits.ResolvedModuleBytes)
                 throw new ScriptContractException("MODULE_LIMIT_EXCEEDED", "Resolved modules exceed their budget.");
             // Every requested name needs a snapshot with an exactly equal name. Extra snapshots
             // that were not requested are allowed, and an empty request list always passes.
@@ -47,7 +47,7 @@ namespace RvtMcp.Scripting
             var p = new JObject
             {
                 ["code"] = Input.Code,
-                ["script_protocol"] = 1,
+                ["script_protocol"] = ScriptLimits.ProtocolVersion,
                 ["modules"] = new JArray(Input.Modules),
                 ["compile_only"] = Input.CompileOnly,
                 ["result_contract"] = Input.ResultContract,
@@ -103,7 +103,7 @@ namespace RvtMcp.Scripting
             // Null metadata throws. Otherwise the protocol must be 1, the id must be a GUID, and
             // the code, manifest and data hashes must all match. Either the normal or the child
             // case must hold, and usage_context must match the input in both cases.
-            if (metadata == null || metadata.Value<int?>("script_protocol") != 1 ||
+            if (metadata == null || metadata.Value<int?>("script_protocol") != ScriptLimits.ProtocolVersion ||
                 !Guid.TryParse(metadata.Value<string>("logical_call_id"), out _) ||
                 metadata.Value<string>("script_code_sha256") != expected.CodeSha256 ||
                 metadata.Value<string>("module_manifest_hash") != expected.ModuleManifestHash ||
@@ -144,7 +144,7 @@ namespace RvtMcp.Scripting
             var o = JObject.Parse(parameters, new JsonLoadSettings { DuplicatePropertyNameHandling = DuplicatePropertyNameHandling.Error });
             // The protocol must be an integer token equal to 1; the string "1" or the float 1.0
             // fail with SCRIPT_CAPABILITY_REQUIRED.
-            if (o["script_protocol"]?.Type != JTokenType.Integer || o.Value<int?>("script_protocol") != 1)
+            if (o["script_protocol"]?.Type != JTokenType.Integer || o.Value<int?>("script_protocol") != ScriptLimits.ProtocolVersion)
                 throw new ScriptContractException("SCRIPT_CAPABILITY_REQUIRED", "Script protocol version is required.");
             // A raw "data" field is always rejected, because data must arrive as data_json text.
             // modules must be an array made only of strings.
