@@ -56,17 +56,17 @@ namespace RvtMcp.Plugin
             if (compact) target.Remove("task_contract_hint");
             // A top-level value wins over one under "data". The same rule applies to failure,
             // operation, script, task and dialogs.
-            JObject transaction = source?["_target"] as JObject ?? (source?["data"] as JObject)?["_target"] as JObject;
-            if (transaction != null)
+            JObject identity = source?["_target"] as JObject ?? (source?["data"] as JObject)?["_target"] as JObject;
+            if (identity != null)
             {
                 var copy = new JObject();
                 foreach (string name in compact
                     ? new[] { "target_id", "pid", "host_year", "document_id" }
                     : new[] { "target_id", "pid", "host_year", "process_start_utc", "window_title",
                         "document_id", "document_title", "is_family_document" })
-                    if (transaction[name] != null)
+                    if (identity[name] != null)
                     {
-                        var token = transaction[name].DeepClone();
+                        var token = identity[name].DeepClone();
                         // A 600-character window title is cut to 512 characters. Fields other than
                         // the two titles are capped at 128.
                         int limit = name == "window_title" ? 512 : name == "document_title" ? 256 : 128;
