@@ -89,8 +89,7 @@ namespace RvtMcp.Plugin
             // On a full queue the root is released so a later call can queue the cleanup again.
             if (!Queue.TryAdd(new Entry { Cleanup = true, Root = root }))
             {
-                byte ignored;
-                CleanupRoots.TryRemove(root, out ignored);
+                CleanupRoots.TryRemove(root, out _);
                 Interlocked.Increment(ref _dropped);
             }
         }

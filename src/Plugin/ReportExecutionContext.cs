@@ -26,10 +26,9 @@ namespace RvtMcp.Plugin
 
         public static bool IsId(string value)
         {
-            Guid id;
             // The length check rejects null and every hyphenated or braced form, so only 32 hex
             // digits pass; either letter case is accepted.
-            return value?.Length == 32 && Guid.TryParseExact(value, "N", out id);
+            return value?.Length == 32 && Guid.TryParseExact(value, "N", out _);
         }
 
         public static IReadOnlyList<string> ParseCallIds(string json)
