@@ -55,8 +55,7 @@ internal sealed class McpSessionObserver
         var client = McpFeatureLogging.ResolveClientName(server, jsonRpcRequest);
         // Without a server session id, all negotiations on this transport share the transport name
         // as their session id.
-        var sessionRaw = server?.SessionId ?? _transport;
-        var sessionId = McpFeatureLogging.FormatToken(sessionRaw);
+        var sessionId = McpFeatureLogging.FormatToken(server?.SessionId ?? _transport);
 
         var hasTasks = McpFeatureLogging.HasExtension(
             server, jsonRpcRequest, McpFeatureLogging.TasksExtensionId);
@@ -168,8 +167,7 @@ internal static class McpFeatureLogging
                 ModelContextProtocol.Protocol.ListToolsResult>(
                 async (request, ct) =>
                 {
-                    var jsonRpc = request.JsonRpcRequest;
-                    observer.Observe(request.Server, jsonRpc);
+                    observer.Observe(request.Server, request.JsonRpcRequest);
                     return await next(request, ct);
                 }));
 
@@ -178,8 +176,7 @@ internal static class McpFeatureLogging
                 ModelContextProtocol.Protocol.CallToolResult>(
                 async (request, ct) =>
                 {
-                    var jsonRpc = request.JsonRpcRequest;
-                    observer.Observe(request.Server, jsonRpc);
+                    observer.Observe(request.Server, request.JsonRpcRequest);
                     return await next(request, ct);
                 }));
         });
