@@ -1,3 +1,7 @@
+/*
+ * The MCP resources the server serves: revit://session/context, the session summary that
+ * SessionContext.GetSummary builds, or a fixed no-session object until a session is set.
+ */
 using System.ComponentModel;
 using ModelContextProtocol.Server;
 using RvtMcp.Server.Memory;
