@@ -103,7 +103,7 @@ internal sealed class AgentReportReminder
         if (changes == null) return false;
         // Only an explicit false for complete counts as a change here; a missing or null value
         // falls through to the counts.
-        if ((bool?)changes.Value<bool?>("complete") == false) return true;
+        if (changes.Value<bool?>("complete") == false) return true;
         // Example: documents [{added:{count:0}},{deleted:{count:2}}] returns true, while a missing
         // documents array, non-object entries or counts that are all zero or absent return false.
         return ((changes["documents"] as JArray) ?? new JArray())
