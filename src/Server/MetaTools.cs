@@ -615,7 +615,7 @@ public class MetaTools
                     Newtonsoft.Json.Formatting.Indented);
             }
             // For example, 21 commands get BatchExecutor's too-many message built from that count.
-            if (parsed.Count > 20)
+            if (parsed.Count > RvtMcp.Plugin.Handlers.BatchExecutor.MaxCommands)
             {
                 return Newtonsoft.Json.JsonConvert.SerializeObject(
                     new { success = false, error = RvtMcp.Plugin.Handlers.BatchExecutor.TooManyCommandsMessage(parsed.Count) },
