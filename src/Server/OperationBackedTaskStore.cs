@@ -112,15 +112,15 @@ namespace RvtMcp.Server
 
             // A zero timeout is allowed and makes GetTaskAsync skip the wait entirely; only
             // negative values are rejected.
-            var getWaitMs = getWaitTimeout ?? DefaultGetWaitTimeout;
-            if (getWaitMs < TimeSpan.Zero)
+            var getWait = getWaitTimeout ?? DefaultGetWaitTimeout;
+            if (getWait < TimeSpan.Zero)
             {
                 throw new ArgumentOutOfRangeException(nameof(getWaitTimeout), "Get wait timeout must be non-negative.");
             }
 
             _defaultTimeToLive = timeToLive ?? RecommendedTimeToLive;
             _defaultPollIntervalMs = pollIntervalMs;
-            _getWaitTimeout = getWaitMs;
+            _getWaitTimeout = getWait;
             // When no delegates are passed, these defaults bind to the process-wide ledger factory
             // and the previous-operation status lookup.
             _ledgerFactory = ledgerFactory ?? (() => FailureTools.StoreFactory());
