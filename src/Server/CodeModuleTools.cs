@@ -12,6 +12,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Dalnorix.Targeting;
 using Microsoft.Data.Sqlite;
 using ModelContextProtocol.Server;
 using Newtonsoft.Json;
@@ -337,7 +338,7 @@ namespace RvtMcp.Server
                 || string.IsNullOrWhiteSpace(
                     ReadString(compileHost, "runtime_identity"))
                 || ReadInt(compileHost, "host_year") is not int year
-                || year < 2022 || year > 2027
+                || year < SelectorParser.FirstYear || year > SelectorParser.LastYear
                 || ReadInt(compileHost, "process_id") is not int processId
                 || processId <= 0
                 || year != ReadInt(session, "host_year")

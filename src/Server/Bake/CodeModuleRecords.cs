@@ -7,6 +7,7 @@
  * records for paged listings.
  */
 using System.Collections.ObjectModel;
+using Dalnorix.Targeting;
 using Newtonsoft.Json.Linq;
 using RvtMcp.Scripting;
 
@@ -23,7 +24,7 @@ internal sealed class CodeModuleCompilation
         // Host years outside 2022 through 2027, such as 2021 or 2028, are rejected with
         // SCRIPT_INPUT_INVALID before any property is set, as are null, empty or whitespace-only
         // runtime identities.
-        if (hostYear is < 2022 or > 2027 || string.IsNullOrWhiteSpace(runtimeIdentity))
+        if (hostYear is < SelectorParser.FirstYear or > SelectorParser.LastYear || string.IsNullOrWhiteSpace(runtimeIdentity))
             throw new ScriptContractException("SCRIPT_INPUT_INVALID",
                 "A verified compile host and runtime identity are required.");
         HostYear = hostYear;
