@@ -135,7 +135,7 @@ description=$description,signatures_json=$signatures,compiled_host_json=$host,up
             // as different, and at most 32 are allowed.
             if (names.Distinct(StringComparer.Ordinal).Count() != names.Length)
                 throw Error("SCRIPT_INPUT_INVALID", "Duplicate module roots.");
-            if (names.Length > 32)
+            if (names.Length > ScriptLimits.ModuleCount)
                 throw Error("MODULE_LIMIT_EXCEEDED", "Too many module roots.");
             ScriptModuleManifestEntry[] manifest = pinned == null ? null : pinned.ToArray();
             string expectedManifest = manifest == null ? null : ScriptIdentity.ManifestHash(manifest);
@@ -243,14 +243,14 @@ description=$description,signatures_json=$signatures,compiled_host_json=$host,up
             void Visit(string name, int depth)
             {
                 // Roots start at depth 1, so a chain of 16 modules is the deepest allowed.
-                if (depth > 16)
+                if (depth > ScriptLimits.DependencyDepth)
                     throw Error("MODULE_LIMIT_EXCEEDED", "Module dependency graph is too deep.");
                 if (active.Contains(name)) throw Error("MODULE_CYCLE", "Module dependency cycle.");
                 // A finished module is not walked again, but its chain must still fit: reaching a
                 // module of height 15 at depth 3 gives 3 + 15 - 1 = 17, over 16, so this throws.
                 if (heights.TryGetValue(name, out int existingHeight))
                 {
-                    if (depth + existingHeight - 1 > 16)
+                    if (depth + existingHeight - 1 > ScriptLimits.DependencyDepth)
                         throw Error("MODULE_LIMIT_EXCEEDED", "Module dependency graph is too deep.");
                     return;
                 }
@@ -261,7 +261,7 @@ description=$description,signatures_json=$signatures,compiled_host_json=$host,up
                 bytes += ScriptIdentity.Utf8Bytes(revision.Code);
                 // A resolve allows at most 32 distinct modules and 262144 UTF-8 bytes of code,
                 // with each module counted once.
-                if (loaded.Count > 32 || bytes > 262144L)
+                if (loaded.Count > ScriptLimits.ModuleCount || bytes > ScriptLimits.ResolvedModuleBytes)
                     throw Error("MODULE_LIMIT_EXCEEDED", "Resolved modules exceed their budget.");
                 active.Add(name);
                 foreach (string dependency in revision.Requires) Visit(dependency, depth + 1);
