@@ -115,9 +115,8 @@ internal static class SendCodeCore
             if (modules is null && input.Modules.Count > 0)
             {
                 using var db = StoreFactory();
-                var manifest = new RvtMcp.Server.Bake.CodeModuleStore(db)
+                modules = new RvtMcp.Server.Bake.CodeModuleStore(db)
                     .Resolve(input.Modules).Modules;
-                modules = manifest;
             }
             var response = await SendResolvedAsync(input, modules);
             return response.ToString(Formatting.Indented);

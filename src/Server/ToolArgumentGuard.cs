@@ -170,12 +170,11 @@ namespace RvtMcp.Server
                 {
                     // A contract failure becomes an error result carrying its ErrorCode, and the
                     // log is reduced to key names.
-                    var ignoredLog = new JObject
+                    safeArgsForIgnoredLog = new JObject
                     {
                         ["received_keys"] = Names(received),
                         ["rejected"] = true
                     }.ToString(Newtonsoft.Json.Formatting.None);
-                    safeArgsForIgnoredLog = ignoredLog;
                     result = ScriptResult($"Error: {ex.ErrorCode}: {ex.Message}");
                 }
             }
