@@ -3,9 +3,9 @@
  * handler runs. InvokeAsync reads the schema through TryReadSchema and works out which keys are
  * missing, unknown or nested. It then either returns a structured rejection or passes the call on
  * to next; enhanced script calls are the exception, and it runs those itself through SendCodeCore.
- * Its second return value is a compact JSON log string, which holds redacted arguments for probe
- * and capability scripts. The remaining helpers only turn the computed lists into text and JSON,
- * with every list capped at MaxKeys and every name at MaxNameLength.
+ * Its second return value is a compact JSON log string, which holds redacted arguments for
+ * code-module tools and capability scripts. The remaining helpers only turn the computed lists
+ * into text and JSON, with every list capped at MaxKeys and every name at MaxNameLength.
  */
 using System;
 using System.Collections.Generic;
@@ -44,7 +44,7 @@ namespace RvtMcp.Server
         /// otherwise it is compact JSON describing the rejection or a redacted copy of the
         /// arguments.
         /// </summary>
-        internal static async ValueTask<(CallToolResult? Rejection, string? IgnoredLog)> InvokeAsync(
+        internal static async ValueTask<(CallToolResult? Result, string? GuardLog)> InvokeAsync(
             RequestContext<CallToolRequestParams> request,
             McpRequestHandler<CallToolRequestParams, CallToolResult> next,
             CancellationToken ct)
@@ -57,7 +57,7 @@ namespace RvtMcp.Server
             var name = tool.ProtocolTool.Name;
             // Marks tools whose name, minus the revit_ prefix, CodeModuleAudit recognises; these
             // get script-style validation and redacted logging below.
-            var isProbeFromCode = name.StartsWith("revit_", System.StringComparison.Ordinal)
+            var isModuleTool = name.StartsWith("revit_", System.StringComparison.Ordinal)
                 && CodeModuleAudit.IsTool(name.Substring("revit_".Length));
 
             var arguments = request.Params?.Arguments;
@@ -123,32 +123,32 @@ namespace RvtMcp.Server
 
             // Validation reads the raw JSON-RPC params rather than the parsed dictionary. Any
             // listed exception becomes the single SCRIPT_INPUT_INVALID error.
-            if (name == "revit_send_code_to_revit" || isProbeFromCode)
+            if (name == "revit_send_code_to_revit" || isModuleTool)
             {
                 try
                 {
                     SendCodeCore.ValidateOriginalRequest(request.JsonRpcRequest.Params);
-                    if (isProbeFromCode)
+                    if (isModuleTool)
                         CodeModuleAudit.ValidateArguments(name.Substring("revit_".Length), arguments);
                 }
                 catch (Exception ex) when (ex is RvtMcp.Scripting.ScriptContractException || ex is JsonException || ex is ArgumentException)
                 {
                     // The log keeps only the received key names, never argument values.
-                    var ignoredLog = new JObject
+                    var rejectionLog = new JObject
                     {
                         ["received_keys"] = Names(received),
                         ["rejected"] = true
                     }.ToString(Newtonsoft.Json.Formatting.None);
                     return (
                         ScriptResult("Error: SCRIPT_INPUT_INVALID: Invalid or duplicate script request properties."),
-                        ignoredLog);
+                        rejectionLog);
                 }
             }
 
-            // Probe calls log the arguments as filtered by CodeModuleAudit.SafeArguments rather
+            // Module tools log the arguments as filtered by CodeModuleAudit.SafeArguments rather
             // than the raw values. Other calls log nothing unless the enhanced path below sets a
             // value.
-            var safeArgsForIgnoredLog = isProbeFromCode
+            var guardLog = isModuleTool
                 ? CodeModuleAudit.SafeArguments(JsonSerializer.Serialize(arguments))
                 : null;
 
@@ -163,14 +163,14 @@ namespace RvtMcp.Server
                     // Only scripts needing a capability replace the log value, using
                     // SendCodeCore's redacted form.
                     if (source.RequiresCapability)
-                        safeArgsForIgnoredLog = SendCodeCore.SafeLogArguments(source);
+                        guardLog = SendCodeCore.SafeLogArguments(source);
                     result = ScriptResult(await SendCodeCore.SendAsync(source, null));
                 }
                 catch (ScriptContractException ex)
                 {
                     // A contract failure becomes an error result carrying its ErrorCode, and the
                     // log is reduced to key names.
-                    safeArgsForIgnoredLog = new JObject
+                    guardLog = new JObject
                     {
                         ["received_keys"] = Names(received),
                         ["rejected"] = true
@@ -188,7 +188,7 @@ namespace RvtMcp.Server
             // instead.
             if (unknown.Count > 0)
                 AttachIgnored(result, new JObject { ["unknown"] = Unknown(unknown, properties), ["note"] = Ignored(name, nestedUnder) });
-            return (result, safeArgsForIgnoredLog);
+            return (result, guardLog);
         }
 
         /// <summary>
