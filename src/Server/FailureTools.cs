@@ -331,10 +331,8 @@ public class FailureTools
         var snapshot = RevitTargetBinding.Snapshot();
         if (snapshot.State == BindingState.Bound && snapshot.Record is { } record)
         {
-            /// <summary>
-            /// Build and language are taken from the descriptor only when its TargetId matches the
-            /// bound record. A missing or mismatched descriptor leaves a year-only target.
-            /// </summary>
+            // Build and language are taken from the descriptor only when its TargetId matches the
+            // bound record. A missing or mismatched descriptor leaves a year-only target.
             var descriptor = AuthToken.ReadDescriptorFor(record.Pid, record.HostYear, null);
             return descriptor is { } live && live.TargetId == record.TargetId
                 ? new CatalogTarget(record.HostYear, live.RevitBuild, live.RevitLanguage)

@@ -68,8 +68,8 @@ namespace RvtMcp.Server
             => await ToolGateway.CallAsync("delete_view_template", new { templateId, dryRun, clearFromViews, max_used_by_views = maxUsedByViews });
 
         /// <summary>
-        /// Three inputs are renamed to snake_case keys: include_element_ids,
-        /// max_element_id_results, and the flags beside them keep camelCase. When elementIds is
+        /// Two inputs are renamed to snake_case keys, include_element_ids and
+        /// max_element_id_results; the flags beside them keep camelCase. When elementIds is
         /// null and useActiveSelectionIfIdsOmitted stays true, the null is forwarded together with
         /// the flag.
         /// </summary>
