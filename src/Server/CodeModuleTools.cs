@@ -152,9 +152,8 @@ namespace RvtMcp.Server
                     metadata.EntryTool = "revit_save_code_module";
                     metadata.ExecutionKind = "module_compile";
                     metadata.ParentLogicalCallId = logicalId;
-                    JObject accepted = await _send(input, snapshot.Modules, metadata)
+                    validationReceipt = await _send(input, snapshot.Modules, metadata)
                         .ConfigureAwait(false);
-                    validationReceipt = accepted;
                     return ValidateCompilation(
                         validationReceipt, metadata, snapshot, name);
                 }, cancellation).ConfigureAwait(false);
