@@ -189,7 +189,7 @@ namespace RvtMcp.Plugin
         static readonly Encoding Utf8 = new System.Text.UTF8Encoding(false);
 
         // The store's one safe reader. An unbounded ReadLine lets a single giant,
-        // newline-free record exhaust memory; this reader holds at most maxLine
+        // newline-free record exhaust memory; this reader holds at most maxLineCharacters
         // characters and skips records beyond that size, so a corrupt or oversized
         // file can never become a memory hazard during replay or scan.
         public static IEnumerable<string> ReadLines(string path, int maxLineCharacters = 5242880)
